@@ -1,0 +1,25 @@
+using ALNEVIO.RSProduction.Framework.Collections;
+using ALNEVIO.RSProduction.Framework.UI;
+using ALNEVIO.RSProduction.Framework.UI.Data;
+using ALNEVIO.RSProduction.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.Widgets;
+using Library.DataProxy.Model.Interfaces;
+
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
+{
+    /// <summary>
+    /// A base class for RSX events
+    /// </summary>
+    public class SystemEventBase : ISystemEvent
+    {
+        /// <summary>
+        /// A subscriber can set Handled so that later handlers may skip the event; nothing here
+        /// enforces that.
+        /// </summary>
+        public bool Handled
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace ALNEVIO.RSProduction.Framework.Services
+{
+    /// <summary>
+    /// Reads the person's id from the JSON "id" field of the registration response.
+    /// </summary>
+    public class createNPSUser
+    {
+        [JsonProperty("id")]
+        public string ID { get; set; }
+    }    
+}

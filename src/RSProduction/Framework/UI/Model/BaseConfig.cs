@@ -1,0 +1,62 @@
+using DataProxyShared.Interfaces;
+using DataRepositoryShared;
+using ALNEVIO.RSProduction.Framework.Helpers.RsCommandHelper;
+using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
+using ALNEVIO.RSProduction.Framework.Security;
+using ALNEVIO.RSProduction.Framework.UI.HelperClasses;
+using Microsoft.Practices.Unity;
+using System.Collections.Concurrent;
+
+namespace ALNEVIO.RSProduction.Framework.UI.Model
+{
+	public abstract partial class BaseConfig
+	{
+		#region Properties
+		/// <summary>
+		/// This value is read-only here and is set elsewhere in the partial class.
+		/// </summary>
+		public RSMessageDispatcher Messaging
+		{
+			get
+			{
+				return _messageDispacher;
+			}
+		}
+
+		public IDataProxy DataProxy
+		{
+			get;
+			set;
+		}
+
+		public string DataSource
+		{
+			get;
+			set;
+		}
+
+		public RSXAMLConverter XAMLConverter
+		{
+			get { return _xamlConverter; }
+			set { _xamlConverter = value; }
+		}
+
+		/// <summary>
+		/// Default ModelBinder
+		/// </summary>
+		public RSModelBinder ModelBinder
+		{
+			get
+			{
+				return _modelBinder;
+			}
+		}
+
+		public DataRepositoryShared.Validation.IDataValidator Validator
+		{
+			get { return _validator; }
+			set { _validator = value; }
+		}
+		#endregion
+	}
+}

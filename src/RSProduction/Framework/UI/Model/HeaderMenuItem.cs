@@ -1,0 +1,6 @@
+namespace ALNEVIO.RSProduction.Framework.UI.Model
+{
+    public class HeaderMenuItem : MenuItem
+    {
+    }
+}

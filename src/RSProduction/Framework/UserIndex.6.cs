@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ALNEVIO.RSProduction.Framework.UI.Model;
+using ALNEVIO.RSProduction.Data.Client.Model;
+using ALNEVIO.RSProduction.Framework.Data.Model;
+using DataRepositoryShared;
+
+namespace ALNEVIO.RSProduction.Framework
+{
+	public class UserIndex
+	{
+
+		private IEnvironment environment;
+		private HashSet<Guid> excludedUsers;
+
+		public int OfficeToolsUniqueActiveUsers()
+		{
+			try
+			{
+				int result = 0;
+				IEnumerable<IRSProxyItem> userList = from x in (IEnumerable<IRSProxyItem>)environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
+				foreach (IRSProxyItem user in userList)
+				{
+					// Each user is counted at most once: the break stops at the first qualifying
+					// history entry, so a user with several recent entries still adds one.
+					foreach (dynamic item in ((dynamic)user).History)
+					{
+						// The seven-day cutoff is recomputed on every entry.
+						if (item.TimeStamp > RSDateTime.Now.AddDays(-7) && item.Menu != null && item.Menu.Page != null && item.Menu.OperatorToolsEnabled == false)
+						{
+							result++;
+							break;
+						}
+					}
+				}
+				return result;
+			}
+
+			catch (Exception ex)
+			{
+				return 0;
+			}
+		}
+	}
+}

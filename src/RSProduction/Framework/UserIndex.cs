@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataRepositoryShared;
+using ALNEVIO.RSProduction.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.Services;
+
+namespace ALNEVIO.RSProduction.Framework {
+    public partial class UserIndex {
+        private IEnvironment environment;
+        private HashSet<Guid> excludedUsers; //Users with time-controlled access
+        /// <summary>
+        /// The listed users have time-controlled access and are excluded from the index.
+        /// </summary>
+        public UserIndex(IEnvironment environment) {
+            this.environment = environment;
+            excludedUsers = new HashSet<Guid>();
+            excludedUsers.Add(new Guid("0b413a15-1dce-4e48-8cbb-108102c632d5"));
+            excludedUsers.Add(new Guid("c0cbd63b-de03-49a1-a2e1-a63f03f0c7dd"));
+            excludedUsers.Add(new Guid("b94ceaa0-918c-4f3d-852a-ce35f9250f6b"));
+            excludedUsers.Add(new Guid("091b3f37-fb70-43b1-9ab2-eee1f401e79d")); //WindowsUserAdmin
+        }
+
+        /// <summary>
+        /// Every key must be unique across the fixed entries, BeyondOEE and DataHealth.
+        /// Dictionary.Add throws on a duplicate, so a clashing key fails the whole collection.
+        /// </summary>
+        public Dictionary<string, Object> GetAllIndexData() {
+            Dictionary<string, Object> allemson = new Dictionary<string, object>();
+            //Current installation
+            allemson.Add("UniqueEmailRecipients", UniqueEmailRecipients());
+            allemson.Add("UsersLookingAtReports", UsersLookingAtReports());
+            allemson.Add("RegularlyUsedReports", RegularlyUsedReports());
+            allemson.Add("InfoScreens", InfoScreens());
+            allemson.Add("SavedReports", SavedReports());
+            allemson.Add("AutoEmails", AutoEmails());
+            allemson.Add("AutoPrintOuts", AutoPrintOuts());
+            allemson.Add("OfficeToolsUniqueActiveUsers", OfficeToolsUniqueActiveUsers());
+            allemson.Add("OfficeToolsAllUsers", OfficeToolsAllUsers());
+            allemson.Add("OfficeToolsActivity", OfficeToolsActivity());
+            allemson.Add("OperatorToolsActivity", OperatorToolsActivity());
+            allemson.Add("TotalScheduledTime", TotalScheduledTime());
+            allemson.Add("ActivatedFeatures", ActivatedFeatures());
+            allemson.Add("IoTDevicesCollectingData", IoTDevicesCollectingData());
+            allemson.Add("HasCustomAdaptation", HasCustomAdaptation());
+            allemson.Add("HasCustomIntegration", HasCustomIntegration());
+            allemson.Add("ActiveMeasurepoints__OfLicenseMax", ActiveMeasurepoints__OfLicenseMax());
+            allemson.Add("ActiveScreens_OfLicenseMax", ActiveScreens_OfLicenseMax());
+            allemson.Add("PotentialOfFullFactory", PotentialOfFullFactory());
+            // Producing units hidden from reports are left out of the count.
+            allemson.Add("TotalProducingUnits", environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.RSProducingUnit, true)
+                .Cast<dynamic>().Where(x=>!x.HideFromReports).Count());
+            //Other installations
+            Dictionary<string, string> indexDataOtherInstallation = BeyondOEE();
+            foreach (KeyValuePair<string, string> entry in indexDataOtherInstallation) {
+                // A null value from another installation is stored as an empty string, so when
+                // sent it counts as 0.
+                allemson.Add(entry.Key, (entry.Value != null ? entry.Value : ""));
+            }
+            Dictionary<string, double> indexDataDataHealth = DataHealth();
+            foreach (KeyValuePair<string, double> entry in indexDataDataHealth) {
+                allemson.Add(entry.Key, entry.Value);
+            }
+            return allemson;
+        }
+        /// <summary>
+        /// Each value is written as its own point, named by its key and tagged with the
+        /// installation ID.
+        /// </summary>
+        public void SendDataToInflux(Dictionary<string, Object> userIndexData) {
+            InfluxDBTimeSeriesService influx = new InfluxDBTimeSeriesService("https://westeurope-1.azure.cloud2.influxdata.com",
+                                "INFLUX_TOKEN_PLACEHOLDER",
+                                "RSProductionUsageIndex", "owner@vendor.example");
+
+            // All points in one send share a single local timestamp, so they group as one sample
+            // per installation.
+            var time = DateTime.Now;
+            // Booleans are sent as 1 or 0, with the original text kept as a "bool" tag. Strings
+            // are sent only as 1 when non-empty and 0 otherwise, so their content never reaches
+            // the database. Every other value must unbox to double, or the cast throws.
+            foreach (KeyValuePair<string, dynamic> entry in userIndexData) {
+                if (entry.Value is Boolean) {
+                    influx.AddValue(time, (entry.Value ? 1 : 0), entry.Key, "installation", environment.Installation.InstallationID.ToString(), "bool", entry.Value.ToString());
+                }
+                else if (entry.Value is String) {
+                    influx.AddValue(time, (string.IsNullOrEmpty(entry.Value) ? 0 : 1), entry.Key, "installation", environment.Installation.InstallationID.ToString());
+                }
+                else {
+                    influx.AddValue(time, (double)entry.Value, entry.Key, "installation", environment.Installation.InstallationID.ToString());
+                }
+            }
+        }
+    }
+}
