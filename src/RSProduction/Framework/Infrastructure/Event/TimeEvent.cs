@@ -1,10 +1,7 @@
 using System;
-using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.UI;
 using ALNEVIO.RSProduction.Framework.UI.Data;
 using ALNEVIO.RSProduction.Framework.UI.Model;
-using ALNEVIO.RSProduction.Framework.Widgets;
-using Library.DataProxy.Model.Interfaces;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
 {

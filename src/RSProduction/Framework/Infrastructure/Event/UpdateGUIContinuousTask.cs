@@ -2,7 +2,6 @@ using System;
 using System.Net.Cache;
 using System.Threading;
 using System.Threading.Tasks;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Collections;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
