@@ -1,8 +1,6 @@
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
-using ALNEVIO.RSProduction.Framework.Infrastructure;
-using Unity;
+using System.Linq;
+using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
+using DataRepositoryShared;
 using Xunit;
 
 namespace ALNEVIO.RSProduction.Tests
@@ -10,20 +8,16 @@ namespace ALNEVIO.RSProduction.Tests
     public class StartTests
     {
         [Fact]
-        public void TheProgramStartsWithASettingsFileAndStopsCleanly()
+        public void TheProgramLoadsTheInstallationFromTheHubAndStopsCleanly()
         {
-            string settings = Path.GetTempFileName();
-            File.WriteAllText(settings, "{}");
-            var application = new ConsoleApplication(new[] { "--settings", settings });
-            var stop = new ManualResetEvent(false);
-
-            var run = Task.Run(() => application.Run(stop));
-            Assert.True(SpinWait.SpinUntil(() => application.Container != null, 10000));
-            Assert.NotNull(application.Container.Resolve<ILog>());
-            stop.Set();
-
-            Assert.True(run.Wait(10000));
-            Assert.Equal(0, run.Result);
+            using (var program = new ProgramFixture())
+            {
+                Assert.Equal("Framework initialized.", program.Environment.FrameworkInitializedMessage.Message);
+                Assert.Null(program.Environment.FrameworkInitializedMessage.Error);
+                Assert.Equal("Administrator", program.Environment.CurrentUser.Caption);
+                Assert.Equal(1001L, (long)program.Environment.Installation.InstallationID);
+                Assert.NotEmpty(program.Model.GetItems(RSEntityTypes.RSLanguage));
+            }
         }
     }
 }

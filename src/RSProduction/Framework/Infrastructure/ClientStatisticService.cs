@@ -1,11 +1,10 @@
 using DataRepositoryShared.Syncronization;
 using ALNEVIO.RSProduction.Data.Client.Model;
-using ALNEVIO.RSProduction.Framework.Configuration;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.UI.Model;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Threading;
 using System;
 

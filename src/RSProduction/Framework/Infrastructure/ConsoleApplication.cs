@@ -2,12 +2,15 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Unity;
+using ALNEVIO.RSProduction.Data.Client.Model;
+using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure
 {
     /// <summary>
-    /// The console shell of the program: it builds the container, prints the framework's messages
+    /// The console shell of the program: it builds the container, logs in as the user of the
+    /// settings, starts the data manager (which loads the model), prints the framework's messages
     /// one line each, and runs until it is told to stop. A restart builds everything anew; a
     /// restart after a critical error ends the run with exit code 1.
     /// </summary>
@@ -51,10 +54,18 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             messenger.Register<ErrorMessage>(this, m => Console.WriteLine("Error: " + m.Message));
             messenger.Register<FrameworkInitialized>(this, m => Console.WriteLine(m.Message));
             Container.Resolve<ILog>().Information("RSProduction started", "ConsoleApplication");
+
+            var statistics = Container.Resolve<IClientStatisticService>();
+            statistics.CurrentItem.LoginStarted = RSDateTime.Now;
+            statistics.Enable();
+            Container.Resolve<IProductFeatureHandler>();
+            statistics.CurrentItem.LoginFinished = RSDateTime.Now;
+            Container.Resolve<DataManager>();
         }
 
         private void Stop()
         {
+            Container.Resolve<DataManager>().ShutDown();
             Container.Resolve<ILog>().Information("RSProduction stopped", "ConsoleApplication");
             Container.Resolve<IMessenger>().Unregister(this);
             Container.Dispose();

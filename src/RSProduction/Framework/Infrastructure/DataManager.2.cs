@@ -4,14 +4,11 @@ using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
 using Library.DataProxy;
 using Library.DataRepositoryShared;
-using Library.DataRepositoryShared.Domain;
-using Microsoft.Practices.Unity;
-using Prism.Events;
+using Unity;
 using System;
 using System.Linq;
 using DataRepositoryShared;
 using DataRepositoryShared.Syncronization;
-using DataRepositoryShared.DomainClient;
 using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Collections;
 

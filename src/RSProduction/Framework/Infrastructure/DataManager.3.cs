@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Microsoft.Practices.Unity;
+using Unity;
 using DataRepositoryShared;
 using DataRepositoryShared.Syncronization;
 using ALNEVIO.RSProduction.Utils;
@@ -29,7 +29,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                     Guid loginEventTypeId = new Guid("b40e4d6d-038a-4f42-a5af-3b3b917d4885");
                     // The queries are lazy. They are run again by Except and by the loop, which
                     // reads the model's current contents each time.
-                    var userEvents = from x in _environment.Model.GetItems(loginEventTypeId, includeDisabled: true)
+                    var userEvents = from x in _environment.Model.GetItems(loginEventTypeId, inherit: true)
                                      where ((dynamic)x).User == _environment.CurrentUser
                                      select x;
                     var latestEvents = (from x in userEvents
@@ -115,7 +115,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                         if (_environment != null && _eventDispatcher != null)
                         {
                             dynamic rsApplicationOpenedEvent = _environment.Model.CreateNew(RSEntityTypes.RSApplicationOpenedEvent);
-                            rsApplicationOpenedEvent.MillisecondsToOpen = totalStartupDuration;
+                            rsApplicationOpenedEvent.MillisecondsToOpen = totalStartupDuration * 1000;
                             _eventDispatcher.RaiseEvent(rsApplicationOpenedEvent);
                         }
                     }

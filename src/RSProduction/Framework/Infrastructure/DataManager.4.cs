@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Interfaces.Logging;
 using DataRepositoryShared;
 using DataRepositoryShared.Data;
 using DataRepositoryShared.Syncronization;
-using DataRepositoryShared.Attributes;
-using Library.DataRepositoryShared.Syncronization;
-using Library.RSComboBox;
-using RSProduction.Infrastructure.Services;
 using ALNEVIO.RSProduction.Utils;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Library.DataProxy.Helpers;
 using Library.DataRepositoryShared;
-using Library.WPF.Common.Messenger;
 using ALNEVIO.RSProduction.Framework.Data;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using DataRepositoryShared;

@@ -9,7 +9,6 @@ using DataRepositoryShared.Data;
 using Library.DataProxy.Helpers;
 using DataRepositoryShared.Syncronization;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
-using Common.Interfaces.Messages;
 using DataRepositoryShared;
 using Library.DataRepositoryShared;
 
@@ -18,7 +17,7 @@ using Library.DataProxy;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils.Time;
-using Microsoft.Practices.Unity;
+using Unity;
 using ALNEVIO.RSProduction.Utils;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure
@@ -126,7 +125,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             {
                 _log.UnhandledException("Exiting the application because this could result in a faulty model.", ex, "InitializeProxyInstance");
 
-                Environment.Exit(8);
+                System.Environment.Exit(8);
             }
             catch (Exception ex)
             {
@@ -135,7 +134,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 if (ex.InnerException is OutOfMemoryException)
                 {
                     _log.UnhandledException("Exiting the application because this could result in a faulty model.", ex.InnerException, "InitializeProxyInstance");
-                    Environment.Exit(8);
+                    System.Environment.Exit(8);
                 }
 
                 _log.UnhandledException(ex, "InitializeProxyInstance");
@@ -175,7 +174,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 // script failure is logged and does not undo the save.
                 if (item.CreateScript != Guid.Empty)
                 {
-                    var scriptItem = _model.GetItem(Guid.Empty, createScriptId);
+                    dynamic scriptItem = _model.GetItem(Guid.Empty, createScriptId);
 
                     if (scriptItem != null && !string.IsNullOrEmpty(scriptItem.Script.Value))
                     {

@@ -15,15 +15,12 @@ using Deedle;
 using DataRepositoryShared.Data;
 using DataRepositoryShared.Syncronization;
 using Library.DataRepositoryShared.Xml;
-using Library.WPF.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
-using ALNEVIO.RSProduction.Framework.UI.Messages;
-using ALNEVIO.RSProduction.Framework.Plugins;
 using ALNEVIO.RSProduction.Framework.Scripting;
 using ALNEVIO.RSProduction.Framework.UI;
 using ALNEVIO.RSProduction.Utils;

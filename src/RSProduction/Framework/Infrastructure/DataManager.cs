@@ -4,14 +4,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Data;
 using DataRepositoryShared;
 using DataRepositoryShared.Syncronization;
 using DataRepositoryShared.Data;
 using Library;
-using Library.DataRepositoryShared.Syncronization;
 using Library.DataProxy.Helpers;
 using Library.DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Data.Model;
@@ -20,12 +19,10 @@ using ALNEVIO.RSProduction.Utils;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
-using ALNEVIO.RSProduction.Data.Client.Helpers;
 using ALNEVIO.RSProduction.Framework.Workflow.ComponentModel;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
-using Library.WPF.Utils;
 
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure

@@ -6,7 +6,7 @@ using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils.JSON;
 using Library.DataProxy.Model;
 using Library.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -5,7 +5,7 @@ using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 using ALNEVIO.RSProduction.Framework.Properties;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using DataRepositoryShared;
 
 namespace ALNEVIO.RSProduction.Framework.Services

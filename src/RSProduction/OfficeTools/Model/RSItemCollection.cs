@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Windows.Media;
+using Module.ClientFramework;
 
 namespace ALNEVIO.RSProduction.OfficeTools.Model
 {

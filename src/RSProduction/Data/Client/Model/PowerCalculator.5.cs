@@ -16,7 +16,7 @@ using IDataLogResult = Library.DataProxy.IDataLogResult;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Logic.Custom;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows;
 using ALNEVIO.RSProduction.Framework.Logic.DataLogs;
 using ALNEVIO.RSProduction.Services.Settings.Locations;

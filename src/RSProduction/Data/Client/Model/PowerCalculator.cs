@@ -12,7 +12,7 @@ using System.Windows.Markup;
 using ALNEVIO.RSProduction.Data.Client.View.DetailedEnergyConsumptionControl;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Data.Client.View;
-using Microsoft.Practices.Unity;
+using Unity;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using Deedle;
 using ALNEVIO.RSProduction.Framework.Services;

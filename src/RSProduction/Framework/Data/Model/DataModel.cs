@@ -5,14 +5,12 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using ALNEVIO.RSProduction.Utils;
 using ALNEVIO.RSProduction.Framework.Data;
-using ALNEVIO.RSProduction.Framework.Entity;
 using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.Scripting;
-using ALNEVIO.RSProduction.Framework.Serialization;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
@@ -23,15 +21,9 @@ using DataRepositoryShared;
 using DataRepositoryShared.Data;
 using DataRepositoryShared.Syncronization;
 
-using Library.WPF.Utils;
 using Library.DataProxy;
-using Library.DataProxy.Model;
-using Library.DataProxy.Collections;
 using Library.DataRepositoryShared;
-using Library.DataRepositoryShared.Data;
 using Library.DataRepositoryShared.Xml;
-using Library.DataRepositoryShared.Query;
-using Library.DataRepositoryShared.Syncronization;
 using Library.DataRepositoryShared.DataPackaging;
 using Library.DataProxy;
 

@@ -2,7 +2,7 @@ using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.Workflow;
 using ALNEVIO.RSProduction.Framework.Workflow.ComponentModel;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -17,9 +17,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
     using ALNEVIO.RSProduction.Framework.Collections;
     using ALNEVIO.RSProduction.Framework.Data.Model;
     using ALNEVIO.RSProduction.Utils;
-    using System.ComponentModel;
     using DataRepositoryShared;
-    using ALNEVIO.RSProduction.Framework.Data.Repository.DataProxy;
 
     public class EventDispatcher : IEventDispatcher, IDisposable
     {
@@ -34,15 +32,15 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         CancellationTokenSource _tokenSource;
 
         IDataModel _model;
-        private UI.IEnvironment _environment;
-        private UI.IEnvironment Environment
+        private ALNEVIO.RSProduction.Framework.UI.Model.IEnvironment _environment;
+        private ALNEVIO.RSProduction.Framework.UI.Model.IEnvironment Environment
         {
             get
             {
                 lock (_lock)
                 {
                     if (_environment == null)
-                        _environment = _container.Resolve<UI.IEnvironment>();
+                        _environment = _container.Resolve<ALNEVIO.RSProduction.Framework.UI.Model.IEnvironment>();
                     return _environment;
                 }
             }
@@ -337,6 +335,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                             Action = actionToExecute,
                             Priority = priority,
                             ID = id,
+                            TimeoutMs = timeoutMs,
                             Timestamp = DateTime.Now
                         });
                     }
@@ -349,6 +348,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                         Action = actionToExecute,
                         Priority = priority,
                         ID = id,
+                        TimeoutMs = timeoutMs,
                         Timestamp = DateTime.Now
                     });
                 }
@@ -365,6 +365,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                     Action = actionToExecute,
                     Priority = priority,
                     ID = id,
+                    TimeoutMs = timeoutMs,
                     Timestamp = DateTime.Now
                 });
 
@@ -383,6 +384,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                     Action = actionToExecute,
                     Priority = priority,
                     ID = id,
+                    TimeoutMs = timeoutMs,
                     Timestamp = DateTime.Now
                 });
 

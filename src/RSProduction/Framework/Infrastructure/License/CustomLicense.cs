@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common.Constants;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.License {
   /// <summary>

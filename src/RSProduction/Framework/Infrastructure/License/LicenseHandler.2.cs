@@ -1,14 +1,3 @@
-using Common.Interfaces.ClientFramework;
-using Common.Interfaces.DataRepository;
-using Common.Interfaces.Library;
-using ALNEVIO.RS.Common.Library.Logic;
-using ALNEVIO.RS.Common.WPF.Utils;
-using ALNEVIO.RSLabelSync.OfflineDataLoader.Infra.Workflows;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Activation;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Environment;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Notification;
-using ALNEVIO.RSProduction.Framework.Infrastructure.System;
-using Prism.Events;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

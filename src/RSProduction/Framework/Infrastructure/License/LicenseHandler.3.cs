@@ -1,12 +1,9 @@
 using System.Security;
 using System.Security.Cryptography;
 
-using Common.Tools;
 
 using Newtonsoft.Json;
 
-using ALNEVIO.RSProduction.DataConnector.BusinessObjects.License;
-using ALNEVIO.RSProduction.DataConnector.BusinessObjects;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {

@@ -13,7 +13,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
         {
             return new RSAndonLicense(
                 license.Installation.InstallationID,
-                license.Installation,
                 license.CreateDate,
                 license.ExpireDate,
                 license.AgreementNumber,
@@ -31,7 +30,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
         {
             return new RSCMMSLicense(
                 license.Installation.InstallationID,
-                license.Installation,
                 license.CreateDate,
                 license.ExpireDate,
                 license.AgreementNumber,

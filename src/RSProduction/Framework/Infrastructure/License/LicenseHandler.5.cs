@@ -1,10 +1,4 @@
-using Library.Security.License.Offline;
-using Library.Security.License.LicenseFramework;
-using Common.Interfaces;
-using SystemInfo = Common.Interfaces.SystemInfo;
-using Library.Security.License;
 using System.ComponentModel;
-using Library.Security.License.FeatureFramework;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {

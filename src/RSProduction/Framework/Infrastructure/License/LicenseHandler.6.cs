@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Library.Logic.Common;
 using System.Windows.Forms;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.License

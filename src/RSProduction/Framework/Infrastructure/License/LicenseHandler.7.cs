@@ -9,13 +9,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 
 
-using Library.Misc;
-using Library.Logic.JSONDataProvider;
-using Library.Logic.JSONDataProvider.Messages;
-using Library.Logic.Json;
-using Library.Logic.Common;
-using Library.Logic.Register;
-using Library.Logic.Translations;
 using Newtonsoft.Json.Linq;
 
 

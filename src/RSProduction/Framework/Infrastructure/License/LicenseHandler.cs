@@ -4,9 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json;
 using ALNEVIO.RSProduction.Utils;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Product;
 using ALNEVIO.RSProduction.Framework.UI.Model;
-using ALNEVIO.RSProduction.Framework.Contracts.Services;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {

@@ -102,7 +102,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License {
             allFeatures.Clear();
             var allFrawFeatures = GetAllRawFeatures();
             if (FeaturePreviewTest != Guid.Empty) {
-                var previewFeature = environment.Model.GetItem(FeaturePreviewTest);
+                dynamic previewFeature = environment.Model.GetItem(FeaturePreviewTest);
                 foreach (var feature in previewFeature.Features) {
                     if (allFrawFeatures.ContainsKey(feature.ProductFeature.ID)) {
                         allFrawFeatures[feature.ProductFeature.ID].IsLicensed = true;
@@ -193,7 +193,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License {
             if (FeaturePreviewTest != Guid.Empty) {
                 // The preview set's features are added even when they are not active, so previewed
                 // features are never hidden by the cache, whatever their stored setting says.
-                var feature = environment.Model.GetItem(FeaturePreviewTest);
+                dynamic feature = environment.Model.GetItem(FeaturePreviewTest);
                 foreach (var fs in feature.Features)
                     licensedFeatures.Add(fs.ProductFeature.ID);
             }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using ALNEVIO.RSProduction.Framework.Data.Model;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.Messages
 {
@@ -56,5 +58,30 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Messages
     /// </summary>
     public class FrameworkReloadMessage
     {
+    }
+
+    /// <summary>
+    /// Tells the pages that items of the model changed.
+    /// </summary>
+    public class MessageBase
+    {
+        public IRSProxyItem[] Items { get; set; }
+    }
+
+    public class ModelItemAdded : MessageBase
+    {
+    }
+
+    public class ModelItemRemoved : MessageBase
+    {
+    }
+
+    /// <summary>
+    /// Asks the data manager to save new items; the callback gets the items and the error.
+    /// </summary>
+    public class SaveNewItemMessage
+    {
+        public IEnumerable<IRSProxyItem> Items { get; set; }
+        public Action<IEnumerable<IRSProxyItem>, Exception> callback { get; set; }
     }
 }

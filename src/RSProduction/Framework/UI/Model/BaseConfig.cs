@@ -1,10 +1,7 @@
 using DataProxyShared.Interfaces;
 using DataRepositoryShared;
-using ALNEVIO.RSProduction.Framework.Helpers.RsCommandHelper;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
-using ALNEVIO.RSProduction.Framework.Security;
 using ALNEVIO.RSProduction.Framework.UI.HelperClasses;
-using Microsoft.Practices.Unity;
 using System.Collections.Concurrent;
 
 namespace ALNEVIO.RSProduction.Framework.UI.Model

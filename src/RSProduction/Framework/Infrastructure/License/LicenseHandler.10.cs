@@ -1,15 +1,7 @@
 using System.Runtime.CompilerServices;
-using ALNEVIO.JaldaVia.Common.Exceptions;
-using ALNEVIO.JaldaVia.Common.Logger;
-using ALNEVIO.JaldaVia.Common.Network;
-using ALNEVIO.JaldaVia.DataRepository;
-using ALNEVIO.JaldaVia.Framework.Properties;
-using ALNEVIO.JaldaVia.Framework.Infrastructure.Encryption.AES;
-using ALNEVIO.JaldaVia.Workflow.Application;
-using ALNEVIO.JaldaVia.Framework.Infrastructure.License.Result;
-using ALNEVIO.JaldaVia.Framework.Infrastructure.License;
+using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 
-namespace ALNEVIO.JaldaVia.Framework.Infrastructure.License
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {
     public sealed partial class LicenseHandler : ILicenseHandler
     {

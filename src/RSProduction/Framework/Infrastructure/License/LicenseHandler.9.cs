@@ -1,11 +1,10 @@
-namespace ALNEVIO.JaldaVia.Framework.Infrastructure.License
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {
     using System;
     using System.Collections.Generic;
     using System.Linq;
     using Library.DataProxy;
-    using Library.Logic.Extension;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
 
     public sealed partial class LicenseHandler : ILicenseHandler

@@ -1,11 +1,10 @@
 using System;
-using ALNEVIO.JaldaVia.Framework.Infrastructure.Utils;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using Library.DataProxy;
 using System.ComponentModel;
 
-namespace ALNEVIO.JaldaVia.Framework.Infrastructure.License
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {
     public sealed partial class LicenseHandler : ILicenseHandler
     {

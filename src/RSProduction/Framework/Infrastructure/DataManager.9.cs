@@ -1,24 +1,18 @@
-using ALNEVIO.JaldaVia.Framework.Data;
-using ALNEVIO.JaldaVia.Framework.Data.Model;
-using Library.DataProxy.Collections;
+using ALNEVIO.RSProduction.Framework.Data;
+using ALNEVIO.RSProduction.Framework.Data.Model;
 using Library.DataRepositoryShared;
-using Library.DataRepositoryShared.Filter;
-using Library.DataRepositoryShared.Packages;
-using Library.DataRepositoryShared.Syncronization;
-using ALNEVIO.JaldaVia.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.UI.Model;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using Microsoft.Practices.Unity;
-using Library.DataRepositoryShared.Data;
-using ALNEVIO.JaldaVia.Utils;
-using DataRepositoryShared.Interfaces;
+using Unity;
+using ALNEVIO.RSProduction.Utils;
 using DataRepositoryShared.Data;
 using DataRepositoryShared.Syncronization;
 
-namespace ALNEVIO.JaldaVia.Framework.Infrastructure
+namespace ALNEVIO.RSProduction.Framework.Infrastructure
 {
     public partial class DataManager
     {
@@ -93,7 +87,7 @@ namespace ALNEVIO.JaldaVia.Framework.Infrastructure
             double t = (DateTime.Now - t1).TotalSeconds;
             try
             {
-                string message = ALNEVIO.JaldaVia.Framework.UI.Model.Environment.Current.GetLanguageString("SYSTEM_POSTINIT_LOAD:sv-SE|Laddar in datapaket|en-EN|Loading datapackage", false);
+                string message = ALNEVIO.RSProduction.Framework.UI.Model.Environment.Current.GetLanguageString("SYSTEM_POSTINIT_LOAD:sv-SE|Laddar in datapaket|en-EN|Loading datapackage", false);
                 double percentage = 100;
                 if (numberOfPackages > 0)
                 {

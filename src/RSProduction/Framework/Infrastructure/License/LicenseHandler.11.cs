@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using ALNEVIO.JaldaVia.Framework.ClientFramework;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using Library.Utils.Cryptography;
 using System.IO.Compression;
 
-namespace ALNEVIO.JaldaVia.Framework.Infrastructure.License
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.License
 {
    public sealed partial class LicenseHandler : ILicenseHandler
     {

@@ -1,0 +1,9 @@
+namespace DataProxyShared.Interfaces
+{
+    /// <summary>
+    /// The data access a page configuration uses.
+    /// </summary>
+    public interface IDataProxy
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace DataRepositoryShared.Validation
+{
+    /// <summary>
+    /// Checks the data a page edits.
+    /// </summary>
+    public interface IDataValidator
+    {
+    }
+}

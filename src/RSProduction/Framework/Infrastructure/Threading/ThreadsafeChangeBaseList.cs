@@ -1,0 +1,11 @@
+using DataRepositoryShared.Syncronization;
+
+namespace ALNEVIO.RSProduction.Framework.Infrastructure.Threading
+{
+    /// <summary>
+    /// The changes of the model waiting to be sent or merged.
+    /// </summary>
+    public class ThreadsafeChangeBaseList : ThreadsafeGenericList<ChangeBase>
+    {
+    }
+}
