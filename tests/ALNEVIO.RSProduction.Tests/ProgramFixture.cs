@@ -70,3 +70,11 @@ namespace ALNEVIO.RSProduction.Tests
         }
     }
 }
+
+namespace ALNEVIO.RSProduction.Tests
+{
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    {
+    }
+}
