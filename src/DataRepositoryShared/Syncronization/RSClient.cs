@@ -76,8 +76,10 @@ namespace DataRepositoryShared.Syncronization
         }
 
         /// <summary>
-        /// The method and method parameter definitions come in the pre-init packages, every other
-        /// record in the post-init packages.
+        /// Every record, the method and method parameter definitions among them, comes in the
+        /// pre-init packages, so that all references and back references are set when the
+        /// pre-init load completes and the login statistics at post-init see the whole model; no
+        /// record is left for post-init.
         /// </summary>
         public void GetCurrentModel(Guid startupModuleId)
         {
@@ -96,10 +98,8 @@ namespace DataRepositoryShared.Syncronization
                     return;
                 }
 
-                var preInit = model.Where(e => e.EntityTypeId == RSEntityTypes.RSMethodDefinition || e.EntityTypeId == RSEntityTypes.RSMethodParameterDefinition).ToList();
-                RaisePackages(preInit);
+                RaisePackages(model);
                 PreInitLoadCompleteEvent?.Invoke(this, new PreInitLoadCompleteEventArgs { InitializeManyReferences = true });
-                RaisePackages(model.Except(preInit).ToList());
                 PostInitLoadCompleteEvent?.Invoke(this, new PostInitLoadCompleteEventArgs());
 
                 Task.Run(Poll);
