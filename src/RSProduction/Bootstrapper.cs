@@ -70,6 +70,11 @@ namespace ALNEVIO.RSProduction
             container.RegisterFactory<ILocalizationService>(c => new LocalizationService(c.Resolve<IDataModel>(), c.Resolve<ILog>(), null), FactoryLifetime.Singleton);
             container.RegisterSingleton<ILicenseHandler, LicenseHandler>();
             container.RegisterSingleton<IProductFeatureHandler, ProductFeatureHandler>();
+            container.RegisterSingleton<IConfigService, ConfigService>();
+            container.RegisterSingleton<ISecurityService, SecurityService>();
+            container.RegisterSingleton<IIOMetricServiceClient, IOMetricServiceClient>();
+            container.RegisterSingleton<INPSService, NPSService>();
+            container.RegisterSingleton<ITimeSeriesService, RemoteTimeDataSeriesService>();
             container.RegisterSingleton<DataManager>();
             return container;
         }

@@ -1,7 +1,10 @@
-// Hosts the stand-ins on a loopback address: the data hub at /{installation}/api/.
+// Hosts the stand-ins on a loopback address: the data hub at /{installation}/api/ with its
+// time-series webhooks, and the NPS survey API at /nps/v1/.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -17,6 +20,8 @@ namespace Stubs.Servers
     {
         public string Url { get; private set; }
         public Hub Hub { get; private set; }
+        public TimeSeries TimeSeries { get; } = new TimeSeries();
+        public NpsApi Nps { get; } = new NpsApi();
         public WebApplication App { get; private set; }
 
         public static StubHost Start(string url, string installationFile)
@@ -63,6 +68,16 @@ namespace Stubs.Servers
                 Hub.Saved(JsonConvert.DeserializeObject<List<Guid>>(await Body(request)));
                 return Results.Ok();
             });
+            App.MapPost(api + "webhook/", async (HttpRequest request) =>
+            {
+                string user = new Guid(MD5.HashData(Encoding.UTF8.GetBytes("*RS TimeSeries generated user id " + Hub.InstallationID))).ToString();
+                if (request.Headers.Authorization.ToString() != "Bearer " + user)
+                    return Results.Unauthorized();
+                var result = TimeSeries.Call(JObject.Parse(await Body(request)));
+                return result == null ? Results.NotFound() : Json(result);
+            });
+            App.MapPost("/nps/v1/people.json", (HttpRequest request) => Nps.People(request));
+            App.MapPost("/nps/v1/survey_responses.json", (HttpRequest request) => Nps.SurveyResponses(request));
         }
 
         private static IResult Json(JToken token)

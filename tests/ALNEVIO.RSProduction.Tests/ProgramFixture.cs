@@ -57,6 +57,7 @@ namespace ALNEVIO.RSProduction.Tests
         {
             var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.local.json")));
             settings["DataStore"]["KnownHubs"] = new JArray(new JObject { ["URL"] = new Uri(stubs.Url).Authority });
+            settings["NPSApiAddress"] = stubs.Url + "/nps/v1/";
             string path = Path.GetTempFileName();
             File.WriteAllText(path, settings.ToString());
             return path;

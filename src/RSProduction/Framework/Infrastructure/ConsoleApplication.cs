@@ -5,6 +5,7 @@ using Unity;
 using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
+using ALNEVIO.RSProduction.Framework.Services;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure
 {
@@ -52,13 +53,19 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             var messenger = Container.Resolve<IMessenger>();
             messenger.Register<InformationMessage>(this, m => Console.WriteLine(m.Message));
             messenger.Register<ErrorMessage>(this, m => Console.WriteLine("Error: " + m.Message));
-            messenger.Register<FrameworkInitialized>(this, m => Console.WriteLine(m.Message));
+            messenger.Register<FrameworkInitialized>(this, m =>
+            {
+                Console.WriteLine(m.Message);
+                Container.Resolve<INPSService>().SendNPSItemsToApi();
+            });
             Container.Resolve<ILog>().Information("RSProduction started", "ConsoleApplication");
 
             var statistics = Container.Resolve<IClientStatisticService>();
             statistics.CurrentItem.LoginStarted = RSDateTime.Now;
             statistics.Enable();
             Container.Resolve<IProductFeatureHandler>();
+            Container.Resolve<IIOMetricServiceClient>();
+            Container.Resolve<ITimeSeriesService>();
             statistics.CurrentItem.LoginFinished = RSDateTime.Now;
             Container.Resolve<DataManager>();
         }

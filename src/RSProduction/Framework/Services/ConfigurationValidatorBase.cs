@@ -2,7 +2,6 @@ using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using System;
 using System.Collections.Generic;
-using System.Runtime.Remoting.Services;
 
 namespace ALNEVIO.RSProduction.Framework.Services
 {

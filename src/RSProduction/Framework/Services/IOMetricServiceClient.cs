@@ -18,7 +18,6 @@ using ALNEVIO.RSProduction.Framework.MeasurementTypes;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils;
 using Newtonsoft.Json;
-using Workflow.Interface;
 
 namespace ALNEVIO.RSProduction.Framework.Services
 {

@@ -1,7 +1,6 @@
 using DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Services;
 using ALNEVIO.RSProduction.Utils.Time;
-using Library.DataProxy.Model;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,7 +10,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using ALNEVIO.RSProduction.Framework.Collections;
-using Common.Interfaces;
 using System.Net;
 using System.Net.Http.Headers;
 

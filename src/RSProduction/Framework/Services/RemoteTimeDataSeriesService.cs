@@ -4,7 +4,6 @@ using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils.JSON;
-using Library.DataProxy.Model;
 using Library.Utils;
 using Unity;
 using Newtonsoft.Json;

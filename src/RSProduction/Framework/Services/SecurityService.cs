@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure.License;
-using ALNEVIO.RSProduction.Framework.Properties;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils;
 using Unity;

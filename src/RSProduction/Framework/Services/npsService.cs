@@ -9,10 +9,11 @@ using Newtonsoft.Json;
 
 namespace ALNEVIO.RSProduction.Framework.Services
 {
-public class NPSService
+public class NPSService : INPSService
     {
         private static readonly HttpClient client = new HttpClient();
         private IDataModel model;
+        private readonly string apiAddress = (string)ALNEVIO.RSProduction.Framework.UI.Model.Environment.Current.Settings.NPSApiAddress;
 
         public NPSService(IDataModel model)
         {
@@ -39,7 +40,7 @@ public class NPSService
                     // them without sending its own survey.
                     userDict.Add("send", "false");
                     var content = new FormUrlEncodedContent(userDict);
-                    var response = await client.PostAsync("https://api.delighted.com/v1/people.json", content);
+                    var response = await client.PostAsync(apiAddress + "people.json", content);
 
                     // The answer is posted only when registration returns 200; any other status
                     // skips this item for now.
@@ -53,7 +54,7 @@ public class NPSService
                         userDict2.Add("comment", npsItem.Comment);
 
                         var stringContent = new FormUrlEncodedContent(userDict2);
-                        response = await client.PostAsync("https://api.delighted.com/v1/survey_responses.json", stringContent);
+                        response = await client.PostAsync(apiAddress + "survey_responses.json", stringContent);
                                                 
                         // The item is flagged and saved only on 201, so a rejected answer stays
                         // unsent and is tried again.

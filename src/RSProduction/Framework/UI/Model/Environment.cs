@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Unity;
 using DataRepositoryShared;
+using DataRepositoryShared.Syncronization;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.License;
@@ -62,6 +63,11 @@ namespace ALNEVIO.RSProduction.Framework.UI.Model
         public dynamic Installation
         {
             get { return Model.GetItems(RSEntityTypes.RSInstallation, true).FirstOrDefault(); }
+        }
+
+        public long InstallationID
+        {
+            get { return Container.Resolve<IDataStore>().InstallationID; }
         }
 
         public IRSProxyItem CurrentUser

@@ -32,6 +32,11 @@ namespace ALNEVIO.RSProduction.Framework.UI.Model
         /// </summary>
         dynamic Installation { get; }
 
+        /// <summary>
+        /// The installation's number at the hub.
+        /// </summary>
+        long InstallationID { get; }
+
         IRSProxyItem CurrentUser { get; }
         Guid CurrentUserID { get; }
         bool CurrentUserHasAdminRights { get; }

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using DataRepositoryShared;
+using Unity;
+using ALNEVIO.RSProduction.Framework.Collections;
+using ALNEVIO.RSProduction.Framework.Data.Model;
+using ALNEVIO.RSProduction.Framework.Services;
+using Xunit;
+
+namespace ALNEVIO.RSProduction.Tests
+{
+    [Collection("Program")]
+    public class ServiceTests
+    {
+        private readonly ProgramFixture _program;
+
+        public ServiceTests(ProgramFixture program)
+        {
+            _program = program;
+        }
+
+        private IDataModel Model => _program.Model;
+
+        private static dynamic New(IDataModel model, string typeCaption)
+        {
+            return model.CreateNew(model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
+        }
+
+        [Fact]
+        public void TheConfigurationChecksFailAndPassWithTheModel()
+        {
+            using (var program = new ProgramFixture())
+            {
+                var model = program.Model;
+                var config = program.Container.Resolve<IConfigService>();
+                var scheduling = new SchedulingExistsValidator(model, program.Environment, ConfigurationSections.Global);
+                Assert.Equal(new[] { "No measure points", "", "", "No SNI" }, config.ValidateConfiguration(new ConfigurationSections[0]).Select(r => r.ResultDescription));
+                Assert.Equal(new[] { "No RSScheduleTemplates" }, config.ValidateConfiguration(scheduling).Select(r => r.ResultDescription));
+
+                dynamic unit = New(model, "RSProducingUnit");
+                model.Save((IRSProxyItem)unit);
+                program.Environment.Installation.SNI = "12345";
+                program.Environment.Installation.Name = "";
+                model.Save((IRSProxyItem)New(model, "RSScheduleTemplate"));
+
+                Assert.Equal(new[] { "", "Measure points without name", "No caption", "" }, config.ValidateConfiguration(new ConfigurationSections[0]).Select(r => r.ResultDescription));
+                Assert.Equal(new[] { "No caption", "" }, config.ValidateConfiguration(ConfigurationSections.Installation).Select(r => r.ResultDescription));
+                Assert.True(config.ValidateConfiguration(scheduling).Single().IsValid);
+                Assert.False(config.ConfigurationsAreValid(ConfigurationSections.EquipmentSettings));
+
+                unit.Name = "Press 1";
+                program.Environment.Installation.Name = "Plant";
+                Assert.True(config.ConfigurationsAreValid());
+            }
+        }
+
+        [Fact]
+        public void OperatorToolSettingsComeFromThePageTheStoreOrTheUnit()
+        {
+            var config = _program.Container.Resolve<IConfigService>();
+            dynamic shared = New(Model, "RSOperatorToolsConfiguration"), onPage = New(Model, "RSOperatorToolsConfiguration");
+            shared.Key = "Threshold";
+            shared.Value = "10";
+            Model.Save((IRSProxyItem)shared);
+            onPage.Key = "Threshold";
+            onPage.Value = "20";
+            Model.Save((IRSProxyItem)onPage);
+            dynamic page = New(Model, "Page"), unit = New(Model, "RSProducingUnit"), overrides = New(Model, "ConfigOverride");
+            page.Configurations.Add((IRSProxyItem)onPage);
+            Model.Save((IRSProxyItem)page);
+            Model.Save((IRSProxyItem)unit);
+            overrides.ProducingUnit = unit;
+            overrides.Configuration = shared;
+            overrides.Value = "30";
+            Model.Save((IRSProxyItem)overrides);
+
+            Assert.Equal("20", config.GetConfigValue(page, "Threshold", null));
+            Assert.Equal("10", config.GetConfigValue(null, "Threshold", null));
+            Assert.Equal("30", config.GetConfigValue(null, "Threshold", unit));
+            Assert.Equal("", config.GetConfigValue(null, "Unknown", null));
+
+            config.SetConfigValue("Threshold", "15");
+            config.SetConfigValue("Unknown", "1");
+            Assert.Equal("15", (string)shared.Value);
+            Assert.DoesNotContain(Model.GetItems(RSEntityTypes.RSOperatorToolsConfiguration), c => ((dynamic)c).Key == "Unknown");
+        }
+
+        [Fact]
+        public void AccessRightsFollowTheUsersGroupsAndFeatures()
+        {
+            var security = _program.Container.Resolve<ISecurityService>();
+            dynamic user = New(Model, "RSUser"), group = New(Model, "UserGroup");
+            Model.Save((IRSProxyItem)user);
+            group.Users.Add((IRSProxyItem)user);
+            Model.Save((IRSProxyItem)group);
+            IRSProxyItem Menu(IRSProxyItem allowedUser, IRSProxyItem allowedGroup)
+            {
+                dynamic menu = Model.CreateNew(RSEntityTypes.RSMenuItem);
+                if (allowedUser != null) menu.Users.Add(allowedUser);
+                if (allowedGroup != null) menu.UserGroups.Add(allowedGroup);
+                Model.Save((IRSProxyItem)menu);
+                return menu;
+            }
+            IRSProxyItem open = Menu(null, null), byUser = Menu(user, null), byGroup = Menu(null, group), forOthers = Menu(_program.Environment.CurrentUser, null);
+
+            Assert.True(security.GetUserRights(forOthers).CanRead);
+            Assert.True(security.GetUserRights(user, open).CanExecute);
+            Assert.True(security.GetUserRights(user, byUser).CanWrite);
+            Assert.True(security.GetUserRights(user, byGroup).CanRead);
+            Assert.False(security.GetUserRights(user, forOthers).CanRead);
+            Assert.True(security.GetUserRights(user, _program.Environment.Installation).CanWrite);
+        }
+
+        [Fact]
+        public void InfluxDbGetsTheLineProtocolOfTheValues()
+        {
+            int port = ProgramFixture.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var requests = new List<string>();
+            var serve = Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var context = listener.GetContext();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        requests.Add(context.Request.Url.PathAndQuery + "\n" + context.Request.Headers["Authorization"] + "\n" + reader.ReadToEnd());
+                    context.Response.StatusCode = 204;
+                    context.Response.Close();
+                }
+            });
+            var influx = new InfluxDBTimeSeriesService("http://127.0.0.1:" + port, "token", "bucket", "org");
+            var time = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+
+            influx.AddValue(time, 1.5, "Usage", "installation", "1001", "bool", "True");
+            influx.AddValues(new[] { new DataLogValue(time, 2), new DataLogValue(time.AddSeconds(1), 3) }, "Devices");
+            serve.Wait(5000);
+            listener.Stop();
+
+            Assert.Equal("/api/v2/write?org=org&bucket=bucket&precision=ns\nToken token\nUsage,installation=1001,bool=True Data=1.5 1714557600000000000" + System.Environment.NewLine, requests[0]);
+            Assert.Equal("Devices Data=2 1714557600000000000" + System.Environment.NewLine + "Devices Data=3 1714557601000000000" + System.Environment.NewLine, requests[1].Split('\n', 3)[2]);
+        }
+
+        [Fact]
+        public void TimeSeriesValuesAddedAtTheHubComeBack()
+        {
+            var series = _program.Container.Resolve<ITimeSeriesService>();
+            var time = DateTime.Now.AddMinutes(-5);
+            series.AddValue(time, 1.5, "press", "power");
+            series.AddValue(time.AddMinutes(1), 2.5, "press", "power");
+            series.AddValue(time, 9, "oven", "power");
+
+            Assert.True(SpinWait.SpinUntil(() => series.GetValues(time.AddMinutes(-1), DateTime.Now, "press", "power").Count() == 2, 10000));
+            Assert.Equal(new[] { 1.5, 2.5 }, series.GetValues(time.AddMinutes(-1), DateTime.Now, "press", "power").Select(v => v.Value));
+            Assert.Equal(time.ToString("s"), series.GetValues(time.AddMinutes(-1), DateTime.Now, "press", "power").First().Time.ToString("s"));
+            var logs = series.GetDataLogResults(time.AddMinutes(-1), DateTime.Now, "power").OrderBy(r => r.Dimensions[0]).ToList();
+            Assert.Equal(new[] { "oven", "press" }, logs.Select(r => r.Dimensions[0]));
+            Assert.Equal(2, logs[1].Values.Count);
+            Assert.Empty(series.GetEmptyDataLogResults("press").Single().Values);
+            Assert.Empty(series.GetEmptyDataLogResults(time.AddHours(1), time.AddHours(2), "press"));
+            Assert.Equal(new[] { 9.0 }, series.GetDataLogValues(time.AddMinutes(-1), DateTime.Now, logs[0].Hash).Values.Select(v => v.Value));
+        }
+
+        [Fact]
+        public void TheMetricsClientPostsAndQueriesNothingWithoutAnEnergyLicence()
+        {
+            var metrics = _program.Container.Resolve<IIOMetricServiceClient>();
+            dynamic quantity = New(Model, "PhysicalQuantity");
+            quantity.Name = "Power";
+            dynamic metric = New(Model, "IOMetric");
+            metric.PhysicalQuantity = quantity;
+
+            metrics.AddMeasure((object)metric, DateTime.Now, 12.5);
+
+            Assert.Equal("", metrics.GetMeasuresByQueryAsync("from(bucket: \"1001\")").Result);
+            Assert.Empty(metrics.QueryMeasurementAsync("Power", "Data", DateTime.Now.AddHours(-1), DateTime.Now));
+            var parsed = ((IOMetricServiceClient)metrics).DeserializeInfluxJson("[{\"tags\":{\"Metric\":\"m1\"},\"values\":[{\"time\":\"2024-05-01T10:00:00Z\",\"value\":1.5}]}]").Single();
+            Assert.Equal("m1", parsed.Tags["Metric"]);
+            Assert.Equal(1.5, parsed.Values.Single().Value);
+        }
+
+        [Fact]
+        public void PendingNpsItemsAreSentAtTheStartAndMarkedOrLeftPendingWhenRefused()
+        {
+            dynamic answered = Model.CreateNew(RSEntityTypes.RSNpsItem), refused = Model.CreateNew(RSEntityTypes.RSNpsItem);
+            answered.Email = "user@example.com";
+            answered.Score = 9;
+            answered.Comment = "Good";
+            Model.Save((IRSProxyItem)answered);
+            refused.Email = "no address";
+            refused.Score = 3;
+            Model.Save((IRSProxyItem)refused);
+
+            var second = new ALNEVIO.RSProduction.Framework.Infrastructure.ConsoleApplication(new[] { "--settings", _program.SettingsFile });
+            var stop = new ManualResetEvent(false);
+            var run = Task.Run(() => second.Run(stop));
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => (bool)answered.SentToServer, 20000));
+                Assert.Contains(_program.Stubs.Nps.Responses, r => r.Score == 9 && r.Comment == "Good");
+                Assert.False((bool)refused.SentToServer);
+            }
+            finally
+            {
+                stop.Set();
+                run.Wait(10000);
+            }
+        }
+    }
+}
