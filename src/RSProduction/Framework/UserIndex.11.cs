@@ -5,12 +5,12 @@ using System.Net.Http;
 using System.Xml.Serialization;
 
 namespace ALNEVIO.RSProduction.Framework {
-    public class UserIndex {
+    public partial class UserIndex {
         /// <summary>
         /// Returns an empty list when no shift overlaps.
         /// </summary>
-        public List<Data.Client.Model.ProductionDataInterval> GetProductionDayIntervals(DateTime dayStart, DateTime dayEnd, dynamic producingUnit) {
-            List<Data.Client.Model.ProductionDataInterval> results = new List<Data.Client.Model.ProductionDataInterval>();
+        public List<ALNEVIO.RSProduction.Data.Client.Model.ProductionDataInterval> GetProductionDayIntervals(DateTime dayStart, DateTime dayEnd, dynamic producingUnit) {
+            List<ALNEVIO.RSProduction.Data.Client.Model.ProductionDataInterval> results = new List<ALNEVIO.RSProduction.Data.Client.Model.ProductionDataInterval>();
 
             // A shift is kept only if both edges are set, it has positive length, and it overlaps
             // the span by more than a point. A shift ending exactly at dayStart is dropped.
@@ -18,7 +18,7 @@ namespace ALNEVIO.RSProduction.Framework {
             List<dynamic> shifts = (producingUnit.Shifts as IEnumerable<dynamic>).Where(x => x.IntervalStart != null && x.IntervalEnd != null && x.IntervalStart < x.IntervalEnd && x.IntervalStart < dayEnd && x.IntervalEnd > dayStart).OrderBy(x => x.IntervalStart).ToList();
 
             DateTime intervalStart, intervalEnd;
-            Data.Client.Model.ProductionDataInterval interval;
+            ALNEVIO.RSProduction.Data.Client.Model.ProductionDataInterval interval;
 
             foreach (var shift in shifts) {
                 intervalStart = (DateTime)((shift.IntervalStart > dayStart) ? shift.IntervalStart : dayStart);
@@ -26,7 +26,7 @@ namespace ALNEVIO.RSProduction.Framework {
                 // Guards against empty intervals after trimming, e.g. shift 06:00–14:00 over span
                 // 08:00–12:00 becomes 08:00–12:00.
                 if (intervalStart < intervalEnd) {
-                    interval = new Data.Client.Model.ProductionDataInterval();
+                    interval = new ALNEVIO.RSProduction.Data.Client.Model.ProductionDataInterval();
                     interval.ProducingUnit = producingUnit;
                     interval.IntervalStart = intervalStart;
                     interval.IntervalEnd = intervalEnd;

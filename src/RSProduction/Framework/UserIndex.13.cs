@@ -9,7 +9,7 @@ namespace ALNEVIO.RSProduction.Framework
     /// <summary>
     /// Provides some user-related data manipulation methods. 
     /// </summary>
-    public class UserIndex
+    public partial class UserIndex
     {
         /// <summary>
         /// Calculates the amount produced outside the scheduled shifts and the amount produced within the shifts but without work time.

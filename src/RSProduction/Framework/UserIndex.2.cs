@@ -6,9 +6,8 @@ using ALNEVIO.RSProduction.Framework.UI.Model;
 
 namespace ALNEVIO.RSProduction.Framework
 {
-    public class UserIndex
+    public partial class UserIndex
     {
-        private IEnvironment environment;
 
         public int UniqueEmailRecipients()
         {

@@ -7,13 +7,11 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace ALNEVIO.RSProduction.Framework {
-	public class UserIndex {
-		private IEnvironment environment;
+	public partial class UserIndex {
 
 
 
 
-		private HashSet<Guid> excludedUsers;
 
 		public int UsersLookingAtReports() {
 			try {

@@ -8,11 +8,9 @@ using DataRepositoryShared;
 
 namespace ALNEVIO.RSProduction.Framework
 {
-	public class UserIndex
+	public partial class UserIndex
 	{
 
-		private IEnvironment environment;
-		private HashSet<Guid> excludedUsers;
 
 		public int OfficeToolsUniqueActiveUsers()
 		{
@@ -28,6 +26,33 @@ namespace ALNEVIO.RSProduction.Framework
 					{
 						// The seven-day cutoff is recomputed on every entry.
 						if (item.TimeStamp > RSDateTime.Now.AddDays(-7) && item.Menu != null && item.Menu.Page != null && item.Menu.OperatorToolsEnabled == false)
+						{
+							result++;
+							break;
+						}
+					}
+				}
+				return result;
+			}
+
+			catch (Exception ex)
+			{
+				return 0;
+			}
+		}
+
+		public int OfficeToolsAllUsers()
+		{
+			try
+			{
+				int result = 0;
+				IEnumerable<IRSProxyItem> userList = from x in (IEnumerable<IRSProxyItem>)environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
+				foreach (IRSProxyItem user in userList)
+				{
+					// A user counts once for any Office Tools history entry, however old.
+					foreach (dynamic item in ((dynamic)user).History)
+					{
+						if (item.Menu != null && item.Menu.Page != null && item.Menu.OperatorToolsEnabled == false)
 						{
 							result++;
 							break;

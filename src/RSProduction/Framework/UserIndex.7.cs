@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Dynamic = System.Dynamic;
 using DataRepositoryShared;
-using Library.DataRepositoryShared.Interfaces;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 
 namespace ALNEVIO.RSProduction.Framework
@@ -13,11 +12,9 @@ namespace ALNEVIO.RSProduction.Framework
     /// Computes activity counts from the environment model; both methods return zero if any step
     /// throws, so a zero can mean either no activity or a failure.
     /// </summary>
-    public class UserIndex
+    public partial class UserIndex
     {
-        private IEnvironment environment;
 
-        private HashSet<Guid> excludedUsers;
 
         public int OfficeToolsActivity()
         {

@@ -7,7 +7,6 @@ namespace ALNEVIO.RSProduction.Framework
 {
     public partial class UserIndex
     {
-        IEnvironment environment;
 
         public double TotalScheduledTime()
         {
@@ -73,12 +72,12 @@ namespace ALNEVIO.RSProduction.Framework
                 //RSOEE Team
                 else if (environment.LicenseHandler.HasValidRSOEETeamLicense)
                 {
-                    licensedMeasurepoints = (int)environment.LicenseHandler.RSOEETrackLicense.AvailableMeasurePoints;
+                    licensedMeasurepoints = (int)environment.LicenseHandler.RSOEETeamLicense.AvailableMeasurePoints;
                 }
                 //RSOEE Pulse
                 else if (environment.LicenseHandler.HasValidRSOEEPulseLicense)
                 {
-                    licensedMeasurepoints = (int)environment.LicenseHandler.RSOEETrackLicense.AvailableMeasurePoints;
+                    licensedMeasurepoints = (int)environment.LicenseHandler.RSOEEPulseLicense.AvailableMeasurePoints;
                 }
                 return DivisionToPercent(actualMeasurepoints, licensedMeasurepoints);
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ALNEVIO.RSProduction.Data.Client.Model;
 using DataRepositoryShared;
-using ALNEVIO.RSProduction.Library.Logic;
 using ALNEVIO.RSProduction.Data.Client;
 using System.Collections.Concurrent;
 using ALNEVIO.RSProduction.Framework.UI.Model;

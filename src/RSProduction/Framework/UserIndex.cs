@@ -68,9 +68,9 @@ namespace ALNEVIO.RSProduction.Framework {
         /// installation ID.
         /// </summary>
         public void SendDataToInflux(Dictionary<string, Object> userIndexData) {
-            InfluxDBTimeSeriesService influx = new InfluxDBTimeSeriesService("https://westeurope-1.azure.cloud2.influxdata.com",
-                                "INFLUX_TOKEN_PLACEHOLDER",
-                                "RSProductionUsageIndex", "owner@vendor.example");
+            InfluxDBTimeSeriesService influx = new InfluxDBTimeSeriesService((string)environment.Settings.UsageIndex.Address,
+                                (string)environment.Settings.UsageIndex.Token,
+                                (string)environment.Settings.UsageIndex.Bucket, (string)environment.Settings.UsageIndex.Org);
 
             // All points in one send share a single local timestamp, so they group as one sample
             // per installation.

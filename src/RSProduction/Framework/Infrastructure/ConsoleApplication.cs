@@ -57,6 +57,18 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             {
                 Console.WriteLine(m.Message);
                 Container.Resolve<INPSService>().SendNPSItemsToApi();
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        var index = new UserIndex(Container.Resolve<UI.Model.IEnvironment>());
+                        index.SendDataToInflux(index.GetAllIndexData());
+                    }
+                    catch (Exception e)
+                    {
+                        Container.Resolve<ILog>().UnhandledException(e, "UserIndex");
+                    }
+                });
             });
             Container.Resolve<ILog>().Information("RSProduction started", "ConsoleApplication");
 

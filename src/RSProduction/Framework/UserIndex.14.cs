@@ -2,20 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DataRepositoryShared;
-using DataRepositoryShared.Entities;
-using ALNEVIO.JaldaVia.Framework.UI.Model;
-using ALNEVIO.JaldaVia.Framework.Infrastructure.License;
+using ALNEVIO.RSProduction.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 
-namespace ALNEVIO.JaldaVia.Framework
+namespace ALNEVIO.RSProduction.Framework
 {
-    public class UserIndex
+    public partial class UserIndex
     {
-        IEnvironment environment;
 
         public double ActiveScreens_OfLicenseMax()
         {
             // A non-numeric limit value makes int.Parse throw, and nothing here catches it.
-            var licenseMax = int.Parse(environment.Model.GetItem(Guid.Parse("8a84de9d-9cd7-4279-b3f4-318ca8a4dd91")).Value);
+            var licenseMax = int.Parse(((dynamic)environment.Model.GetItem(Guid.Parse("8a84de9d-9cd7-4279-b3f4-318ca8a4dd91"))).Value);
             // Counts only screens without parts that have at least one of the three views.
             var currentScreens = environment.Model.GetItems(RSEntityTypes.RSScreen, true).Cast<dynamic>().Where(x => x.Parts.Count == 0 && (x.OfficeToolsView != null || x.BigScreenView != null || x.OperatorToolsView != null)).Count();
             return DivisionToPercent(currentScreens, licenseMax);
