@@ -3,12 +3,14 @@ using Newtonsoft.Json.Linq;
 using Unity;
 using DataRepositoryShared.Syncronization;
 using Library.DataProxy.Helpers;
+using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Data;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
 using ALNEVIO.RSProduction.Framework.Infrastructure.License;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
+using ALNEVIO.RSProduction.Framework.Model;
 using ALNEVIO.RSProduction.Framework.Scripting;
 using ALNEVIO.RSProduction.Framework.Services;
 using ALNEVIO.RSProduction.Framework.UI.Data;
@@ -75,6 +77,8 @@ namespace ALNEVIO.RSProduction
             container.RegisterSingleton<IIOMetricServiceClient, IOMetricServiceClient>();
             container.RegisterSingleton<INPSService, NPSService>();
             container.RegisterSingleton<ITimeSeriesService, RemoteTimeDataSeriesService>();
+            container.RegisterSingleton<IDataExtractor, DataExtractor>();
+            container.RegisterType<IPowerCalculator, PowerCalculator>();
             container.RegisterSingleton<DataManager>();
             return container;
         }

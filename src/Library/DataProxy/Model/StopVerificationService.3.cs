@@ -1,16 +1,4 @@
-using Common.Enums;
-using Common.Interfaces.DataProxyService;
-using Common.Interfaces.Services;
 using Deedle;
-using Library.DataProxy.Parsing;
-using Library.DataProxy.Services;
-using Library.DataProxy.Utils;
-using Library.DataRepositoryShared.Parsing;
-using Library.DataRepositoryShared.Utils;
-using Library.Logic.Extensions;
-using Library.Logic.MSOfflineDataAccess;
-using Library.Logic.Repositories;
-using Library.Logic.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;

@@ -1,6 +1,5 @@
 using System;
 using ALNEVIO.RSProduction.Framework.Data.Model;
-using ALNEVIO.RSProduction.Framework.Data.Model.DataSets.MainSet;
 
 namespace Library.DataProxy.Model
 {

@@ -2,7 +2,6 @@ using System;
 using DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
 using ALNEVIO.RSProduction.Framework.Data.Model;
-using ALNEVIO.RSProduction.Framework.Data.Cache;
 
 namespace Library.DataProxy.Model
 {

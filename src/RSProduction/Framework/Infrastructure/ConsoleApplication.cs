@@ -61,6 +61,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 {
                     try
                     {
+                        Library.DataProxy.Model.StopVerificationService.Start(Container.Resolve<Data.Model.IDataModel>(), Container.Resolve<ILog>(), Container.Resolve<Event.IEventDispatcher>());
                         var index = new UserIndex(Container.Resolve<UI.Model.IEnvironment>());
                         index.SendDataToInflux(index.GetAllIndexData());
                     }

@@ -3,7 +3,6 @@
 using System;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Data.Client.Model;
-using ALNEVIO.RSProduction.Framework.Model.Dimension;
 
 #endregion
 

@@ -1,7 +1,5 @@
 using Deedle;
-using ALNEVIO.RSProduction.Data.Client.Data;
 using ALNEVIO.RSProduction.Framework.UI.Model;
-using ALNEVIO.RSProduction.Framework.Utility;
 using ALNEVIO.RSProduction.Framework.Collections;
 using System;
 using System.Collections.Generic;

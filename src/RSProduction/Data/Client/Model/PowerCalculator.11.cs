@@ -4,10 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using ALNEVIO.RSProduction.Framework.Collections;
 using Deedle;
-using Module.MESShared.Model;
 using ALNEVIO.RSProduction.Data;
 using DataRepositoryShared;
-using Module.MESShared.Base;
 namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator

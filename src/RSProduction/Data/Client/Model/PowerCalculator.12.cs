@@ -1,10 +1,6 @@
     using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALNEVIO.RSProduction.Data.Proxy;
-using ALNEVIO.RSProduction.Data.Proxy.Cache;
-using ALNEVIO.RSProduction.Data.Proxy.Models.Async;
-using ALNEVIO.RSProduction.Data.RepositoryShared;
 using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using Deedle;

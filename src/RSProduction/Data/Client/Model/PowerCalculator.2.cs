@@ -4,14 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Deedle;
-using ALNEVIO.RSProduction.Data.Client.Service;
-using ALNEVIO.RSProduction.Data.Client.ViewModel;
-using ALNEVIO.RSProduction.DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Collections;
-using ALNEVIO.RSProduction.Framework.Common;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Model;
-using ALNEVIO.RSProduction.Library.DataProxy.Model;
 
 namespace ALNEVIO.RSProduction.Data.Client.Model
 {
@@ -40,7 +35,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                 FillMissingEnergyType();
 
-                var validatedSources = ValidatePowerSources(environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.PowerSource, true));
+                IEnumerable<dynamic> validatedSources = ValidatePowerSources(environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.PowerSource, true));
 
                 // An empty filter set is treated the same as no filter.
                 if (powerSourceFilter != null && powerSourceFilter.Count > 0)

@@ -1,9 +1,7 @@
 using Deedle;
-using ALNEVIO.RSProduction.Data.Client.ViewModel.Energy.Settings.Emissions;
 using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
-using Library.WPF.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,29 +10,15 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using Library.DataProxy;
-using IDataLogResult = Library.DataProxy.IDataLogResult;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using DataRepositoryShared;
-using ALNEVIO.RSProduction.Framework.Logic.Custom;
 using Unity;
 using System.Windows;
-using ALNEVIO.RSProduction.Framework.Logic.DataLogs;
-using ALNEVIO.RSProduction.Services.Settings.Locations;
-using ALNEVIO.RSProduction.Services.Settings.Locations.ProcessingAssets;
-using ALNEVIO.RSProduction.Framework.Settings.Registered;
 
 namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {
-        private readonly IEnvironment environment;
-        private PowerResults data;
-        Dictionary<Guid, Series<DateTime, double>> co2efactorsSerie;
-        private readonly ILog log;
-        double lastEmissonBeforeWindow;
-        private int daysToLookBack;
-
-        public PowerResults Data => data;
 
         private void LoadEmissionData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod, IRSProxyItem energyType)
         {

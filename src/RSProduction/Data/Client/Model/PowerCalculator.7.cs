@@ -11,10 +11,6 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {
-        private readonly IEnvironment environment;
-        private ConcurrentBag<ProducingUnitPowerData> powerSourceData;
-        private readonly ILog log;
-        public PowerResults Data { get; }
         private void LoadLatestWattData(IEnumerable<IRSProxyItem> powerSources)
         {
             try

@@ -1,8 +1,6 @@
-using Microsoft.Practices.ObjectBuilder2;
+
 using Unity;
-using ALNEVIO.RSProduction.Data.Model;
 using ALNEVIO.RSProduction.Framework.Collections;
-using ALNEVIO.RSProduction.Framework.Common;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using System;
 using System.Collections;

@@ -1,10 +1,6 @@
-using ALNEVIO.RSProduction.Data.Shared;
 using ALNEVIO.RSProduction.Framework;
 using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.Data.Model;
-using ALNEVIO.RSProduction.Framework.Helpers;
-using ALNEVIO.RSProduction.Framework.Net;
-using ALNEVIO.RSProduction.Framework.Net.Plc;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace ALNEVIO.RSProduction.Framework.Data.Model
@@ -11,6 +10,5 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         void AddItem(IRSProxyItem item, bool update = false);
         void AddItems(List<IRSProxyItem> items);
         void RemoveItemDeferred(IRSProxyItem item);
-        IList<IRSProxyItem> GetItems(Guid entityTypeId);
     }
 }

@@ -98,7 +98,8 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         }
 
         /// <summary>
-        /// Reads the fields of the record; references are looked up in the model.
+        /// Reads the fields of the record (a field the record lacks takes the definition's
+        /// default); references are looked up in the model.
         /// </summary>
         public void InitializeFields(RSEntity entity, IDataModel model)
         {
@@ -121,7 +122,7 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
                             _values[field.Key] = ids.Count > 0 ? model.GetItem(ids[0]) : null;
                     }
                     else
-                        _values[field.Key] = ToFieldValue(data?.DataValue, field.Value);
+                        _values[field.Key] = ToFieldValue(data == null ? field.Value.DefaultValue : data.DataValue, field.Value);
                 }
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Unity;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 
@@ -8,7 +7,7 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
 {
     /// <summary>
     /// The records that reports read, by entity type. Removals are deferred: they are applied
-    /// before the next read or addition.
+    /// before the next addition.
     /// </summary>
     public class ReportModelCache : IReportModelCache
     {
@@ -45,15 +44,6 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         {
             lock (_items)
                 _removed.Add(item);
-        }
-
-        public IList<IRSProxyItem> GetItems(Guid entityTypeId)
-        {
-            lock (_items)
-            {
-                ApplyRemovals();
-                return _items.TryGetValue(entityTypeId, out var items) ? items.Values.ToList() : new List<IRSProxyItem>();
-            }
         }
 
         private void ApplyRemovals()

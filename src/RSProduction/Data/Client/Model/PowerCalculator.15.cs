@@ -4,11 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using Deedle;
-using ALNEVIO.JaldaVia.Framework.Data.Service;
-using ALNEVIO.JaldaVia.Framework.Server.DataProxy.ProductionData;
-using ALNEVIO.JaldaVia.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.UI.Model;
 
-namespace ALNEVIO.JaldaVia.Data.Client.Model
+namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {

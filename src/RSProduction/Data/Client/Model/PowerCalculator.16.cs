@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using ALNEVIO.JaldaVia.Common.Interfaces;
-using ALNEVIO.JaldaVia.Framework.Services;
+using ALNEVIO.RSProduction.Framework.Services;
 using Deedle;
-using ALNEVIO.JaldaVia.Framework.Collections;
+using ALNEVIO.RSProduction.Framework.Collections;
 
-namespace ALNEVIO.JaldaVia.Data.Client.Model
+namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {

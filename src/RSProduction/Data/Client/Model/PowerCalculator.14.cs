@@ -1,16 +1,13 @@
-using ALNEVIO.JaldaVia.Data.Client;
-using ALNEVIO.JaldaVia.Data.Client.Service;
-using ALNEVIO.JaldaVia.Data.Client.ViewModel;
-using ALNEVIO.JaldaVia.Framework.Collections;
-using ALNEVIO.JaldaVia.Framework.Data.Model;
-using ALNEVIO.JaldaVia.Framework.UI.Model;
+using ALNEVIO.RSProduction.Data.Client;
+using ALNEVIO.RSProduction.Framework.Collections;
+using ALNEVIO.RSProduction.Framework.Data.Model;
+using ALNEVIO.RSProduction.Framework.UI.Model;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static ALNEVIO.JaldaVia.Data.Client.Model.LevelLogCalculator;
 
-namespace ALNEVIO.JaldaVia.Data.Client.Model
+namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {
