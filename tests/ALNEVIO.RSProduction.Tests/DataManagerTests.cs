@@ -106,9 +106,11 @@ namespace ALNEVIO.RSProduction.Tests
             var other = SecondClient();
             Guid added = Guid.NewGuid(), early = Guid.NewGuid();
 
-            other.AddNewChangeDataItem(Change(Language(added, "nl-NL")));
+            var creation = Change(Language(added, "nl-NL"));
+            other.AddNewChangeDataItem(creation);
             Assert.True(SpinWait.SpinUntil(() => Model.GetItem(added) != null, 5000));
             Assert.Equal("nl-NL", ((dynamic)Model.GetItem(added)).Code);
+            Assert.True(SpinWait.SpinUntil(() => _program.Stubs.Hub.IsAcknowledged(creation.Id), 5000));
 
             other.AddNewChangeDataItem(Update(added, RSEntityTypes.RSLanguage, "Code", "nl-BE"));
             Assert.True(SpinWait.SpinUntil(() => ((dynamic)Model.GetItem(added)).Code == "nl-BE", 5000));
