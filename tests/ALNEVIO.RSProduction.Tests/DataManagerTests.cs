@@ -34,21 +34,6 @@ namespace ALNEVIO.RSProduction.Tests
         private IDataModel Model => _program.Model;
         private Dictionary<Guid, RSMetaEntity> Definitions => _program.Container.Resolve<DataManager>().EntityDefinitions;
 
-        /// <summary>
-        /// Another client of the same hub.
-        /// </summary>
-        private RSClient SecondClient(List<ChangeBase> received = null)
-        {
-            var client = new RSClient(new StoreSettings { KnownHubs = { new KnownHub { URL = new Uri(_program.Stubs.Url).Authority } } }, 1001, new RecordingLog());
-            client.GetCurrentDefinitions();
-            if (received != null)
-            {
-                client.ChangeRecievedEvent += (s, e) => { lock (received) received.Add(e.Change); };
-                client.GetCurrentModel(Guid.Empty);
-            }
-            return client;
-        }
-
         private Guid Field(Guid type, string caption)
         {
             return Definitions[type].Columns.Values.Single(c => c.Caption == caption).ID;
@@ -86,14 +71,9 @@ namespace ALNEVIO.RSProduction.Tests
                     first.Model.Save((IRSProxyItem)login);
                 }
 
-                var second = new ConsoleApplication(new[] { "--settings", first.SettingsFile });
-                var stop = new ManualResetEvent(false);
-                var run = Task.Run(() => second.Run(stop));
-                Assert.True(SpinWait.SpinUntil(() => second.Container != null && second.Container.Resolve<IEnvironment>().FrameworkInitialized, 30000));
-                var model = second.Container.Resolve<IDataModel>();
-                var logins = model.GetItems(LoginStatistics).Cast<dynamic>().ToList();
-                stop.Set();
-                run.Wait(10000);
+                List<dynamic> logins;
+                using (var second = new RunningProgram(first.SettingsFile))
+                    logins = second.Model.GetItems(LoginStatistics).Cast<dynamic>().ToList();
 
                 Assert.Equal(51, logins.Count);
                 Assert.DoesNotContain(logins, l => l.LoginStarted < new DateTime(2020, 1, 6));
@@ -103,7 +83,7 @@ namespace ALNEVIO.RSProduction.Tests
         [Fact]
         public void ChangesOfAnotherClientArriveAndMerge()
         {
-            var other = SecondClient();
+            var other = _program.OtherClient();
             Guid added = Guid.NewGuid(), early = Guid.NewGuid();
 
             var creation = Change(Language(added, "nl-NL"));
@@ -130,7 +110,7 @@ namespace ALNEVIO.RSProduction.Tests
         [Fact]
         public void AReferenceToARecordNotYetLoadedIsCompletedWhenItArrives()
         {
-            var other = SecondClient();
+            var other = _program.OtherClient();
             Guid user = Guid.NewGuid(), language = Guid.NewGuid();
             var entity = new RSEntity { Id = user, EntityTypeId = RSEntityTypes.RSUser, BaseTypeId = RSEntityTypes.RSDataProxyItem, CreateDate = DateTime.Now };
             entity.FieldData[Field(RSEntityTypes.RSUser, "Language")] = new RSField { FieldDefinitionId = Field(RSEntityTypes.RSUser, "Language"), DataValue = new List<Guid> { language }, IsReference = true };
@@ -149,7 +129,7 @@ namespace ALNEVIO.RSProduction.Tests
         public void CreatedSavedAndDeletedItemsReachTheHubAndAnotherClient()
         {
             var received = new List<ChangeBase>();
-            SecondClient(received);
+            _program.OtherClient(received);
             Thread.Sleep(500);
 
             dynamic language = Model.CreateNew(RSEntityTypes.RSLanguage);
@@ -223,15 +203,14 @@ namespace ALNEVIO.RSProduction.Tests
                 Thread.Sleep(1200);
                 int stopped = ticks;
 
-                var other = new RSClient(new StoreSettings { KnownHubs = { new KnownHub { URL = new Uri(program.Stubs.Url).Authority } } }, 1001, new RecordingLog());
-                other.GetCurrentDefinitions();
                 Guid id = Guid.NewGuid();
-                other.AddNewChangeDataItem(Change(Language(id, "et-EE")));
+                program.OtherClient().AddNewChangeDataItem(Change(Language(id, "et-EE")));
                 Thread.Sleep(2000);
 
                 Assert.True(program.Environment.ShuttingDown);
                 Assert.Equal(stopped, ticks);
                 Assert.Null(program.Model.GetItem(id));
+                Assert.NotEmpty(program.Stubs.Hub.Poll(program.Container.Resolve<IDataStore>().ID)["Changes"]);
             }
         }
     }

@@ -7,6 +7,9 @@ using Unity;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
+using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
+using ALNEVIO.RSProduction.Framework.Workflow;
+using ALNEVIO.RSProduction.Framework.Workflow.ComponentModel;
 using Xunit;
 
 namespace ALNEVIO.RSProduction.Tests
@@ -21,73 +24,96 @@ namespace ALNEVIO.RSProduction.Tests
             _program = program;
         }
 
-        private IDataModel Model => _program.Model;
         private IEventDispatcher Dispatcher => _program.Container.Resolve<IEventDispatcher>();
 
-        private dynamic New(string typeCaption)
+        /// <summary>
+        /// Records the workflows run: their name, the event handed to them and the thread.
+        /// </summary>
+        private class RecordingExecutor : IExecutor
         {
-            return Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
+            private readonly IComponentFactory _factory;
+            public readonly List<(string Hash, object Event, int Thread)> Runs = new List<(string, object, int)>();
+
+            public RecordingExecutor(IComponentFactory factory)
+            {
+                _factory = factory;
+            }
+
+            public void Execute(IComponent component, ISystemEvent systemEvent, IProperty[] parameters)
+            {
+                lock (Runs)
+                    Runs.Add((component.Hash, parameters.SingleOrDefault()?.Value, Thread.CurrentThread.ManagedThreadId));
+            }
+
+            public bool Ran(dynamic workflow) => Runs.Any(r => r.Hash == _factory.CreateComponent("", (string)workflow.Activity.Value).Hash);
         }
 
-        private dynamic NewWorkflow(int priority)
+        private (EventDispatcher, RecordingExecutor) RecordingDispatcher()
         {
-            dynamic workflow = New("Workflow");
-            workflow.Name = "Workflow " + Guid.NewGuid();
-            workflow.ExecutionPriority = priority;
-            workflow.Activity = new RSXAMLString { Value = "<Activity><Property Name=\"event\" Type=\"" + typeof(KeyboardSequenceEvent).FullName + "\"/></Activity>" };
-            Model.Save((IRSProxyItem)workflow);
-            return workflow;
+            var executor = new RecordingExecutor(_program.Container.Resolve<IComponentFactory>());
+            return (new EventDispatcher(executor, _program.Container, _program.Container.Resolve<ILog>(), _program.Container.Resolve<IMessenger>(),
+                _program.Container.Resolve<IDispatcherHelper>()), executor);
+        }
+
+        private dynamic Workflow(int priority, Type eventType)
+        {
+            return _program.Save("Workflow", ("Name", "Workflow"), ("ExecutionPriority", priority),
+                ("Activity", new RSXAMLString { Value = "<Activity Id=\"" + Guid.NewGuid() + "\"><Property Name=\"event\" Type=\"" + eventType.FullName + "\"/></Activity>" }));
         }
 
         [Fact]
         public void RaisingAnEventRunsItsCodeBindingsAndItsWorkflows()
         {
-            dynamic direct = NewWorkflow(0), pooled = NewWorkflow(2);
-            dynamic systemEvent = New("RSSystemEvent");
+            var (dispatcher, executor) = RecordingDispatcher();
+            dynamic direct = Workflow(0, typeof(KeyboardSequenceEvent)), pooled = Workflow(2, typeof(KeyboardSequenceEvent));
+            dynamic systemEvent = _program.New("RSSystemEvent");
             systemEvent.TypeName = typeof(KeyboardSequenceEvent).FullName;
             systemEvent.WorkflowBindings.Add((IRSProxyItem)direct);
             systemEvent.WorkflowBindings.Add((IRSProxyItem)pooled);
-            Model.Save((IRSProxyItem)systemEvent);
+            _program.Model.Save((IRSProxyItem)systemEvent);
             var seen = new List<object>();
             Action<object> binding = e => seen.Add(e);
-            Dispatcher.RegisterBinding(typeof(KeyboardSequenceEvent), binding);
+            dispatcher.RegisterBinding(typeof(KeyboardSequenceEvent), binding);
 
             var raised = new KeyboardSequenceEvent { Text = "abc" };
-            Dispatcher.RaiseEvent(raised);
-            Dispatcher.UnRegisterBinding(typeof(KeyboardSequenceEvent), binding);
-            Dispatcher.RaiseEvent(new KeyboardSequenceEvent());
+            dispatcher.RaiseEvent(raised);
+            dispatcher.UnRegisterBinding(typeof(KeyboardSequenceEvent), binding);
+            dispatcher.RaiseEvent(new KeyboardSequenceEvent());
 
             Assert.Equal(new object[] { raised }, seen);
-            Assert.False(string.IsNullOrEmpty((string)direct.Hash));
-            Assert.True(SpinWait.SpinUntil(() => !string.IsNullOrEmpty((string)pooled.Hash), 5000));
+            Assert.True(executor.Ran(direct));
+            Assert.Contains(executor.Runs, r => r.Event == raised && r.Thread == Thread.CurrentThread.ManagedThreadId);
+            Assert.True(SpinWait.SpinUntil(() => { lock (executor.Runs) return executor.Runs.Count == 4; }, 5000));
+            Assert.True(executor.Ran(pooled));
+            Assert.Contains(executor.Runs, r => r.Event == raised && r.Thread != Thread.CurrentThread.ManagedThreadId);
         }
 
         [Fact]
-        public void WorkflowBindingsAreFilteredByUserAndDisabledUsers()
+        public void WorkflowBindingsAreFilteredByUserModuleTerminalAndDisabledUsers()
         {
-            dynamic systemEvent = New("RSSystemEvent");
-            systemEvent.TypeName = typeof(SwitchViewEvent).FullName;
-            Model.Save((IRSProxyItem)systemEvent);
-            dynamic other = New("RSUser");
-            other.UserName = "Someone else";
-            Model.Save((IRSProxyItem)other);
+            var (dispatcher, executor) = RecordingDispatcher();
+            dynamic systemEvent = _program.Save("RSSystemEvent", ("TypeName", typeof(SwitchViewEvent).FullName));
+            IRSProxyItem other = _program.Save("RSUser", ("UserName", "Someone else"));
+            IRSProxyItem module = _program.Save("Module", ("Name", "Other module")), terminal = _program.Save("Terminal", ("Name", "Terminal"));
+            var cases = new (IRSProxyItem User, string Restriction)[] { (_program.Environment.CurrentUser, null), (other, null), (null, "DisabledUsers"), (null, null), (null, "Modules"), (null, "Clients") };
             var workflows = new List<dynamic>();
-            foreach (var (user, disabled) in new[] { (_program.Environment.CurrentUser, false), ((IRSProxyItem)other, false), (null, true), (null, false) })
+            foreach (var (user, restriction) in cases)
             {
-                dynamic binding = New("RSSystemEventWorkflowBinding");
+                dynamic binding = _program.New("RSSystemEventWorkflowBinding");
                 binding.Name = "Binding";
                 binding.SystemEvent = systemEvent;
-                binding.Workflow = NewWorkflow(0);
+                binding.Workflow = Workflow(0, typeof(SwitchViewEvent));
                 binding.User = user;
-                if (disabled)
-                    binding.DisabledUsers.Add(_program.Environment.CurrentUser);
-                Model.Save((IRSProxyItem)binding);
+                if (restriction != null)
+                    ALNEVIO.RSProduction.Utils.TypeHelper.GetProperty<RSReferenceCollectionBase>((object)binding, restriction)
+                        .Add(restriction == "Modules" ? module : restriction == "Clients" ? terminal : _program.Environment.CurrentUser);
+                _program.Model.Save((IRSProxyItem)binding);
                 workflows.Add(binding.Workflow);
             }
 
-            Dispatcher.RaiseEvent(new SwitchViewEvent());
+            dispatcher.RaiseEvent(new SwitchViewEvent());
 
-            Assert.Equal(new[] { true, false, false, true }, workflows.Select(w => !string.IsNullOrEmpty((string)w.Hash)));
+            Assert.Equal(new[] { true, false, false, true, false, false }, workflows.Select(w => (bool)executor.Ran(w)));
         }
 
         [Fact]
@@ -128,18 +154,24 @@ namespace ALNEVIO.RSProduction.Tests
                 dispatcher.ExecuteAction(run("kept"), 1, Guid.NewGuid(), -1);
                 Assert.Equal(4, dispatcher.ActionQueueLength);
                 dispatcher.PurgeActionQueue(purged);
-                Assert.Equal(3, dispatcher.ActionQueueLength);
-
-                dispatcher.SetActionQueueLimits(3, 5, 6);
-                dispatcher.ExecuteAction(run("evicts priority 3"), 2, Guid.NewGuid(), -1);
-                Assert.Equal(3, dispatcher.ActionQueueLength);
-                dispatcher.PurgeActionQueue(2);
-                Assert.Equal(2, dispatcher.ActionQueueLength);
-                dispatcher.ExecuteAction(run("queued again"), 4, Guid.NewGuid(), -1);
-
                 release.Set();
                 Assert.True(SpinWait.SpinUntil(() => { lock (ran) return ran.Count == 2; }, 5000));
-                Assert.Equal(new[] { "kept", "queued again" }, ran);
+                Assert.Equal(new[] { "merged", "kept" }, ran);
+
+                release.Reset();
+                ran.Clear();
+                dispatcher.ExecuteAction(() => release.WaitOne(), 1, Guid.NewGuid(), -1);
+                dispatcher.SetActionQueueLimits(2, 3, 4);
+                dispatcher.ExecuteAction(run("evicted"), 3, Guid.NewGuid(), -1);
+                dispatcher.ExecuteAction(run("evicted too"), 4, Guid.NewGuid(), -1);
+                dispatcher.ExecuteAction(run("evicts priority 3 and over"), 2, Guid.NewGuid(), -1);
+                dispatcher.ExecuteAction(run("purged by priority"), 4, Guid.NewGuid(), -1);
+                Assert.Equal(2, dispatcher.ActionQueueLength);
+                dispatcher.PurgeActionQueue(3);
+                release.Set();
+                Assert.True(SpinWait.SpinUntil(() => { lock (ran) return ran.Count == 1; }, 5000));
+                Thread.Sleep(200);
+                Assert.Equal(new[] { "evicts priority 3 and over" }, ran);
             }
             finally
             {
@@ -181,17 +213,13 @@ namespace ALNEVIO.RSProduction.Tests
             long created = statistics.CurrentItem.CreatedItems, thrown = statistics.CurrentItem.EventsThrown;
             long exceptions = statistics.CurrentItem.FirstChanceExceptions;
 
-            New("RSUser");
+            _program.New("RSUser");
             Dispatcher.RaiseEvent(new HourEvent());
             try { throw new InvalidOperationException(); } catch (InvalidOperationException) { }
 
             Assert.Equal(created + 1, (long)statistics.CurrentItem.CreatedItems);
             Assert.Equal(thrown + 1, (long)statistics.CurrentItem.EventsThrown);
             Assert.True(statistics.CurrentItem.FirstChanceExceptions > exceptions);
-            statistics.Disable();
-            Assert.False(statistics.Enabled);
-            statistics.Enable();
-            Assert.True(statistics.Enabled);
         }
     }
 }

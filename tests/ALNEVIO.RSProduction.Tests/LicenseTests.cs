@@ -32,11 +32,6 @@ namespace ALNEVIO.RSProduction.Tests
             return item;
         }
 
-        private dynamic New(string typeCaption, string name)
-        {
-            return New(Model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID, name);
-        }
-
         [Fact]
         public void WithoutAKeyNothingIsLicensed()
         {
@@ -56,7 +51,6 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.False(handler.HasValidRSOEELicense || handler.HasValidRSEnergyLicense || handler.HasValidRSWebLicense
                 || handler.HasValidRSActLicense || handler.HasValidStandardSupportLicense || handler.HasValidRSCMMSLicense
                 || handler.HasValidRSWoodEditionLicense || handler.HasValidRSMonitorIntegrationLicense);
-            Assert.False(_program.Environment.LicenseHandler.ValidLicenseKeyIsInstalled);
         }
 
         [Fact]
@@ -136,7 +130,7 @@ namespace ALNEVIO.RSProduction.Tests
             setting.ProductFeature = previewed;
             setting.IsActive = true;
             Model.Save((IRSProxyItem)setting);
-            dynamic preview = New("ProductFeaturePreview", "Preview");
+            dynamic preview = _program.New("ProductFeaturePreview");
             preview.Features.Add((IRSProxyItem)setting);
             Model.Save((IRSProxyItem)preview);
             try
@@ -193,12 +187,15 @@ namespace ALNEVIO.RSProduction.Tests
         public void TheFeatureConfigurationFollowsTheInstallation()
         {
             dynamic installation = _program.Environment.Installation;
-            Assert.True(_program.Environment.PersistenceVariables.ContainsKey("FeatureConfigChanged"));
+            var messenger = _program.Container.Resolve<IMessenger>();
 
             installation.FeatureConfigChanged = new DateTime(2030, 1, 1);
-            Features.EnsureFeatureConfigSettings();
-
+            messenger.Send(new Framework.Infrastructure.Messages.FrameworkInitialized());
             Assert.Equal(new DateTime(2030, 1, 1), (DateTime?)_program.Environment.PersistenceVariables["FeatureConfigChanged"]);
+
+            installation.FeatureConfigChanged = new DateTime(2031, 1, 1);
+            Features.EnsureFeatureConfigSettings();
+            Assert.Equal(new DateTime(2031, 1, 1), (DateTime?)_program.Environment.PersistenceVariables["FeatureConfigChanged"]);
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using DataRepositoryShared;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using Xunit;
@@ -18,15 +17,10 @@ namespace ALNEVIO.RSProduction.Tests
 
         private IDataModel Model => _program.Model;
 
-        private dynamic New(string typeCaption)
-        {
-            return Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
-        }
-
         [Fact]
         public void AnEntityMethodRunsItsPythonBodyWithTheItemAsSelf()
         {
-            dynamic recipient = New("Recipient");
+            dynamic recipient = _program.New("Recipient");
             recipient.Addresses = "a@example.com; b@example.com";
 
             IEnumerable<object> addresses = recipient.GetEmailAddresses();

@@ -26,11 +26,6 @@ namespace ALNEVIO.RSProduction.Tests
 
         private IDataModel Model => _program.Model;
 
-        private static dynamic New(IDataModel model, string typeCaption)
-        {
-            return model.CreateNew(model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
-        }
-
         [Fact]
         public void TheConfigurationChecksFailAndPassWithTheModel()
         {
@@ -42,11 +37,11 @@ namespace ALNEVIO.RSProduction.Tests
                 Assert.Equal(new[] { "No measure points", "", "", "No SNI" }, config.ValidateConfiguration(new ConfigurationSections[0]).Select(r => r.ResultDescription));
                 Assert.Equal(new[] { "No RSScheduleTemplates" }, config.ValidateConfiguration(scheduling).Select(r => r.ResultDescription));
 
-                dynamic unit = New(model, "RSProducingUnit");
+                dynamic unit = program.New("RSProducingUnit");
                 model.Save((IRSProxyItem)unit);
                 program.Environment.Installation.SNI = "12345";
                 program.Environment.Installation.Name = "";
-                model.Save((IRSProxyItem)New(model, "RSScheduleTemplate"));
+                model.Save((IRSProxyItem)program.New("RSScheduleTemplate"));
 
                 Assert.Equal(new[] { "", "Measure points without name", "No caption", "" }, config.ValidateConfiguration(new ConfigurationSections[0]).Select(r => r.ResultDescription));
                 Assert.Equal(new[] { "No caption", "" }, config.ValidateConfiguration(ConfigurationSections.Installation).Select(r => r.ResultDescription));
@@ -63,14 +58,14 @@ namespace ALNEVIO.RSProduction.Tests
         public void OperatorToolSettingsComeFromThePageTheStoreOrTheUnit()
         {
             var config = _program.Container.Resolve<IConfigService>();
-            dynamic shared = New(Model, "RSOperatorToolsConfiguration"), onPage = New(Model, "RSOperatorToolsConfiguration");
+            dynamic shared = _program.New("RSOperatorToolsConfiguration"), onPage = _program.New("RSOperatorToolsConfiguration");
             shared.Key = "Threshold";
             shared.Value = "10";
             Model.Save((IRSProxyItem)shared);
             onPage.Key = "Threshold";
             onPage.Value = "20";
             Model.Save((IRSProxyItem)onPage);
-            dynamic page = New(Model, "Page"), unit = New(Model, "RSProducingUnit"), overrides = New(Model, "ConfigOverride");
+            dynamic page = _program.New("Page"), unit = _program.New("RSProducingUnit"), overrides = _program.New("ConfigOverride");
             page.Configurations.Add((IRSProxyItem)onPage);
             Model.Save((IRSProxyItem)page);
             Model.Save((IRSProxyItem)unit);
@@ -94,7 +89,7 @@ namespace ALNEVIO.RSProduction.Tests
         public void AccessRightsFollowTheUsersGroupsAndFeatures()
         {
             var security = _program.Container.Resolve<ISecurityService>();
-            dynamic user = New(Model, "RSUser"), group = New(Model, "UserGroup");
+            dynamic user = _program.New("RSUser"), group = _program.New("UserGroup");
             Model.Save((IRSProxyItem)user);
             group.Users.Add((IRSProxyItem)user);
             Model.Save((IRSProxyItem)group);
@@ -106,14 +101,30 @@ namespace ALNEVIO.RSProduction.Tests
                 Model.Save((IRSProxyItem)menu);
                 return menu;
             }
-            IRSProxyItem open = Menu(null, null), byUser = Menu(user, null), byGroup = Menu(null, group), forOthers = Menu(_program.Environment.CurrentUser, null);
+            IRSProxyItem open = Menu(null, null), byUser = Menu(user, null), byGroup = Menu(null, group), forAdministrator = Menu(_program.Environment.CurrentUser, null);
 
-            Assert.True(security.GetUserRights(forOthers).CanRead);
+            Assert.True(security.GetUserRights(byUser).CanRead);
             Assert.True(security.GetUserRights(user, open).CanExecute);
             Assert.True(security.GetUserRights(user, byUser).CanWrite);
             Assert.True(security.GetUserRights(user, byGroup).CanRead);
-            Assert.False(security.GetUserRights(user, forOthers).CanRead);
+            Assert.False(security.GetUserRights(user, forAdministrator).CanRead);
             Assert.True(security.GetUserRights(user, _program.Environment.Installation).CanWrite);
+
+            var features = _program.Environment.ProductFeatureHandler;
+            IRSProxyItem feature = _program.Save("ProductFeature", ("Name", "Hidden")), part = _program.Save("RSPart");
+            dynamic hidden = Model.CreateNew(RSEntityTypes.RSMenuItem);
+            hidden.Parts.Add(part);
+            hidden.Features.Add(feature);
+            Model.Save((IRSProxyItem)hidden);
+            features.FeaturePreviewTest = ((IRSProxyItem)_program.Save("ProductFeaturePreview")).ID;
+            try
+            {
+                Assert.False(security.GetUserRights((IRSProxyItem)hidden).CanRead);
+            }
+            finally
+            {
+                features.FeaturePreviewTest = Guid.Empty;
+            }
         }
 
         [Fact]
@@ -171,9 +182,9 @@ namespace ALNEVIO.RSProduction.Tests
         public void TheMetricsClientPostsAndQueriesNothingWithoutAnEnergyLicence()
         {
             var metrics = _program.Container.Resolve<IIOMetricServiceClient>();
-            dynamic quantity = New(Model, "PhysicalQuantity");
+            dynamic quantity = _program.New("PhysicalQuantity");
             quantity.Name = "Power";
-            dynamic metric = New(Model, "IOMetric");
+            dynamic metric = _program.New("IOMetric");
             metric.PhysicalQuantity = quantity;
 
             metrics.AddMeasure((object)metric, DateTime.Now, 12.5);
@@ -197,19 +208,11 @@ namespace ALNEVIO.RSProduction.Tests
             refused.Score = 3;
             Model.Save((IRSProxyItem)refused);
 
-            var second = new ALNEVIO.RSProduction.Framework.Infrastructure.ConsoleApplication(new[] { "--settings", _program.SettingsFile });
-            var stop = new ManualResetEvent(false);
-            var run = Task.Run(() => second.Run(stop));
-            try
+            using (new RunningProgram(_program.SettingsFile))
             {
                 Assert.True(SpinWait.SpinUntil(() => (bool)answered.SentToServer, 20000));
                 Assert.Contains(_program.Stubs.Nps.Responses, r => r.Score == 9 && r.Comment == "Good");
                 Assert.False((bool)refused.SentToServer);
-            }
-            finally
-            {
-                stop.Set();
-                run.Wait(10000);
             }
         }
     }

@@ -1,10 +1,6 @@
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using ALNEVIO.RSProduction.Framework.Data.Model;
-using ALNEVIO.RSProduction.Framework.Infrastructure;
-using ALNEVIO.RSProduction.Framework.Infrastructure.Messages;
+using System;
 using DataRepositoryShared;
+using ALNEVIO.RSProduction.Framework.Data.Model;
 using Xunit;
 
 namespace ALNEVIO.RSProduction.Tests
@@ -12,8 +8,9 @@ namespace ALNEVIO.RSProduction.Tests
     public class StartTests
     {
         [Fact]
-        public void TheProgramLoadsTheInstallationFromTheHubAndStopsCleanly()
+        public void TheProgramLoadsTheInstallationLoadsTheLicenceAndStopsCleanly()
         {
+            int unlicensed = ProgramFixture.LogLines("[LoadLicenseEnvelope] The installation has no license.");
             using (var program = new ProgramFixture())
             {
                 Assert.Equal("Framework initialized.", program.Environment.FrameworkInitializedMessage.Message);
@@ -21,6 +18,27 @@ namespace ALNEVIO.RSProduction.Tests
                 Assert.Equal("Administrator", program.Environment.CurrentUser.Caption);
                 Assert.Equal(1001L, (long)program.Environment.Installation.InstallationID);
                 Assert.NotEmpty(program.Model.GetItems(RSEntityTypes.RSLanguage));
+                Assert.Equal(unlicensed + 1, ProgramFixture.LogLines("[LoadLicenseEnvelope] The installation has no license."));
+            }
+        }
+
+        [Fact]
+        public void ARefusedLicenceKeyIsLoggedAndTheStartGoesOn()
+        {
+            using (var program = new ProgramFixture())
+            {
+                IRSProxyItem installation = program.Environment.Installation;
+                string key = Convert.ToBase64String(new byte[] { 1, 2, 3 });
+                ((dynamic)installation).LicenseKey = key;
+                program.Model.Save(installation);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => program.Stubs.Hub.Record(installation.ID).ToString().Contains(key), 5000));
+                int refused = ProgramFixture.LogLines("[SendFrameworkInitializedmessage] Unhandled exception: The licence cipher is not available.");
+
+                using (var second = new RunningProgram(program.SettingsFile))
+                {
+                    Assert.Equal(refused + 1, ProgramFixture.LogLines("[SendFrameworkInitializedmessage] Unhandled exception: The licence cipher is not available."));
+                    Assert.False(second.Environment.LicenseHandler.ValidLicenseKeyIsInstalled);
+                }
             }
         }
 
@@ -29,24 +47,11 @@ namespace ALNEVIO.RSProduction.Tests
         {
             using (var program = new ProgramFixture())
             {
-                dynamic unit = program.Model.CreateNew(RSEntityTypes.RSProducingUnit);
-                program.Model.Save((IRSProxyItem)unit);
-                dynamic stop = program.Model.CreateNew(program.Model.EmptyTypes.Values.First(t => t.Caption == "RSCategorizedStop").ID);
-                stop.ProducingUnit = unit;
-                program.Model.Save((IRSProxyItem)stop);
+                var unit = program.Save("RSProducingUnit");
+                IRSProxyItem stop = program.Save("RSCategorizedStop", ("ProducingUnit", unit));
 
-                var second = new ConsoleApplication(new[] { "--settings", program.SettingsFile });
-                var stopRun = new ManualResetEvent(false);
-                var run = Task.Run(() => second.Run(stopRun));
-                try
-                {
-                    Assert.True(SpinWait.SpinUntil(() => program.Model.GetItem(((IRSProxyItem)stop).ID) == null, 20000));
-                }
-                finally
-                {
-                    stopRun.Set();
-                    run.Wait(10000);
-                }
+                using (new RunningProgram(program.SettingsFile))
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => program.Model.GetItem(stop.ID) == null, 20000));
             }
         }
     }

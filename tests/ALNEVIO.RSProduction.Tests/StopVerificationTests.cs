@@ -27,14 +27,7 @@ namespace ALNEVIO.RSProduction.Tests
 
         private IDataModel Model => _program.Model;
 
-        private dynamic Save(string typeCaption, params (string Field, object Value)[] values)
-        {
-            dynamic item = Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
-            foreach (var (field, value) in values)
-                ALNEVIO.RSProduction.Utils.TypeHelper.SetProperty((object)item, field, value);
-            Model.Save((IRSProxyItem)item);
-            return item;
-        }
+        private dynamic Save(string typeCaption, params (string Field, object Value)[] values) => _program.Save(typeCaption, values);
 
         private dynamic Stop(dynamic unit, DateTime? start, DateTime? end, dynamic reason = null)
         {
@@ -122,9 +115,7 @@ namespace ALNEVIO.RSProduction.Tests
             Model.Save((IRSProxyItem)stop);
             Assert.True(SpinWait.SpinUntil(() => stop.IntervalEnd == Day.AddHours(9), 5000));
 
-            var other = new RSClient(new StoreSettings { KnownHubs = { new KnownHub { URL = new Uri(_program.Stubs.Url).Authority } } }, 1001, new RecordingLog());
-            other.GetCurrentDefinitions();
-            other.AddNewChangeDataItem(new ChangeBase
+            _program.OtherClient().AddNewChangeDataItem(new ChangeBase
             {
                 Id = Guid.NewGuid(), ChangeDate = DateTime.Now, EntityInstanceID = ((IRSProxyItem)stop).ID, EntityTypeID = ((IRSProxyItem)stop).EntityTypeID,
                 FieldID = RSEntityTypes.RSCategorizedStop_IntervalStart, NewValue = Day.AddHours(11).ToString("o")

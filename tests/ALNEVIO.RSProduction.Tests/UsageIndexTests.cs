@@ -14,8 +14,9 @@ namespace ALNEVIO.RSProduction.Tests
 {
     /// <summary>
     /// An installation with one producing unit: shifts 08-16 on each of the last 35 days, and
-    /// yesterday a work time 08-12, six cycles in it and four after it, a categorized stop
-    /// 10:00-10:30 and an uncategorized one 14:00-15:00, a scrap and a work-time scrap; users with
+    /// yesterday a work time 08-12, six cycles in it, four after it and one at 18:00, a categorized
+    /// stop 10:00-10:30, an uncategorized one 14:00-15:00 and a one-minute micro stop at 15:30, a
+    /// scrap and a work-time scrap; users with
     /// menu history, e-mails, screens, diagnostics and IO interfaces.
     /// </summary>
     public class UsageIndexFixture : ProgramFixture
@@ -24,15 +25,17 @@ namespace ALNEVIO.RSProduction.Tests
 
         public UsageIndexFixture()
         {
-            Unit = Save("RSProducingUnit", ("Name", "Press 1"), ("MicroStopLimit", 0.0));
+            Unit = Save("RSProducingUnit", ("Name", "Press 1"), ("MicroStopLimit", 120.0));
             for (int day = 1; day <= 35; day++)
                 Save("RSShiftInstance", ("IntervalStart", DateTime.Today.AddDays(-day).AddHours(8)), ("IntervalEnd", DateTime.Today.AddDays(-day).AddHours(16)), ("ProducingUnit", Unit));
             WorkTime = Save("RSWorkTime", ("IntervalStart", Yesterday.AddHours(8)), ("IntervalEnd", Yesterday.AddHours(12)), ("ProducingUnit", Unit));
             for (int i = 0; i < 10; i++)
                 Save("RSCycle", ("TimeStamp", Yesterday.AddHours(i < 6 ? 9 : 13).AddMinutes(i)), ("Quantity", 1.0), ("ProducingUnit", Unit));
+            Save("RSCycle", ("TimeStamp", Yesterday.AddHours(18)), ("Quantity", 1.0), ("ProducingUnit", Unit));
             var reason = Save("StopReason", ("Name", "Tool change"));
             Save("RSCategorizedStop", ("IntervalStart", Yesterday.AddHours(10)), ("IntervalEnd", Yesterday.AddHours(10.5)), ("ProducingUnit", Unit), ("StopReason", reason));
             Save("RSCategorizedStop", ("IntervalStart", Yesterday.AddHours(14)), ("IntervalEnd", Yesterday.AddHours(15)), ("ProducingUnit", Unit));
+            Save("RSCategorizedStop", ("IntervalStart", Yesterday.AddHours(15.5)), ("IntervalEnd", Yesterday.AddHours(15.5).AddMinutes(1)), ("ProducingUnit", Unit));
             var scrapReason = Save("ScrapReason", ("Name", "Crack"), ("Color", "#FF0000"), ("Constant", 1.0), ("Factor", 0.5));
             Save("RSProducingUnitScrap", ("TimeStamp", Yesterday.AddHours(9.5)), ("Quantity", 2.0), ("ProducingUnit", Unit), ("ScrapReason", scrapReason), ("AddedBySignal", true));
             Save("WorkTimeScrap", ("TimeStamp", Yesterday.AddHours(11)), ("Quantity", 3.0), ("ProducingUnitWorkTime", WorkTime), ("ScrapReason", scrapReason));
@@ -72,20 +75,6 @@ namespace ALNEVIO.RSProduction.Tests
 
         public IRSProxyItem Unit { get; }
         public IRSProxyItem WorkTime { get; }
-
-        public dynamic New(string typeCaption)
-        {
-            return Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == typeCaption).ID);
-        }
-
-        public IRSProxyItem Save(string typeCaption, params (string Field, object Value)[] values)
-        {
-            dynamic item = New(typeCaption);
-            foreach (var (field, value) in values)
-                ALNEVIO.RSProduction.Utils.TypeHelper.SetProperty((object)item, field, value);
-            Model.Save((IRSProxyItem)item);
-            return item;
-        }
     }
 
     public class UsageIndexTests : IClassFixture<UsageIndexFixture>
@@ -123,7 +112,7 @@ namespace ALNEVIO.RSProduction.Tests
                 index.GetProductionDayIntervals(UsageIndexFixture.Yesterday, DateTime.Today, _program.Unit));
 
             Assert.Equal(4.0, (double)health.ProducedWithoutWorktime);
-            Assert.Equal(3600.0, (double)health.NoWorkTimeStopDuration);
+            Assert.Equal(3660.0, (double)health.NoWorkTimeStopDuration);
             Assert.Equal(0.0, (double)health.ProducedOutsideSchedule);
             Assert.Equal(3600.0, (double)health.UncategorizedStopTime);
             Assert.Equal(5400.0, (double)health.TotalStopTime);
@@ -133,6 +122,17 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.True(index.CalculateRedCell(3, 20));
             Assert.True(index.CalculateRedCell(10, 1));
             Assert.False(index.CalculateRedCell(11, 1));
+        }
+
+        [Fact]
+        public void ProductionIsSplitIntoInShiftWithoutWorkTimeAndOutsideTheSchedule()
+        {
+            var day = new ProductionDataInterval { ProducingUnit = (dynamic)_program.Unit, IntervalStart = UsageIndexFixture.Yesterday, IntervalEnd = DateTime.Today };
+
+            dynamic split = new UserIndex(_program.Environment).CalculateProductionOutsideOrderOnSchedule(new List<ProductionDataInterval> { day });
+
+            Assert.Equal(4.0, (double)split.ProducedWithoutWorktime);
+            Assert.Equal(1.0, (double)split.ProducedOutsideSchedule);
         }
 
         [Fact]
@@ -161,10 +161,10 @@ namespace ALNEVIO.RSProduction.Tests
             listener.Stop();
 
             Assert.Equal(4, bodies.Count);
-            Assert.StartsWith("Flag,installation=1001,bool=True ", bodies[0]);
-            Assert.StartsWith("Name,installation=1001 ", bodies[1]);
-            Assert.StartsWith("Empty,installation=1001 ", bodies[2]);
-            Assert.StartsWith("Count,installation=1001 ", bodies[3]);
+            Assert.StartsWith("Flag,installation=1001,bool=True Data=1 ", bodies[0]);
+            Assert.StartsWith("Name,installation=1001 Data=1 ", bodies[1]);
+            Assert.StartsWith("Empty,installation=1001 Data=0 ", bodies[2]);
+            Assert.StartsWith("Count,installation=1001 Data=2.5 ", bodies[3]);
         }
 
         [Fact]
@@ -173,12 +173,12 @@ namespace ALNEVIO.RSProduction.Tests
             var oee = RSOEEDataItem.GetRSOEEDataItem(_program.Unit, UsageIndexFixture.Yesterday, DateTime.Today, false, false);
 
             Assert.Equal(8 * 3600.0, oee.ScheduledDuration_data);
-            Assert.Equal(5400.0, oee.TotalStopTimeDuration_data);
+            Assert.Equal(5460.0, oee.TotalStopTimeDuration_data);
             Assert.Equal(5400.0, oee.StopDuration_data);
-            Assert.Equal(3600.0, oee.NoWorkTimeStopDuration_data);
-            Assert.Equal(10.0, oee.ProducedUnits_Total_data);
+            Assert.Equal(3660.0, oee.NoWorkTimeStopDuration_data);
+            Assert.Equal(11.0, oee.ProducedUnits_Total_data);
             Assert.Equal(2.0, oee.ScrappedUnits_Total_data);
-            Assert.Equal(8.0, oee.ApprovedUnits_Total_data);
+            Assert.Equal(9.0, oee.ApprovedUnits_Total_data);
             var workTime = oee.CalculatedWorkTimes.Single();
             Assert.Equal(4 * 3600.0 - 1800, workTime.ProductionTimeDuration_data);
             Assert.Equal(6.0, workTime.ProducedUnits_Total_data);

@@ -30,6 +30,8 @@ namespace DataRepositoryShared.Syncronization
         private Uri _baseUri;
         private bool _connected = true;
         private DateTime _lastServerTime = DateTime.MinValue;
+        private readonly ConcurrentQueue<ChangeBase> _unsent = new ConcurrentQueue<ChangeBase>();
+        private int _polling;
 
         public RSClient(StoreSettings settings, long installationId, ILog log)
         {
@@ -102,10 +104,14 @@ namespace DataRepositoryShared.Syncronization
                 PreInitLoadCompleteEvent?.Invoke(this, new PreInitLoadCompleteEventArgs { InitializeManyReferences = true });
                 PostInitLoadCompleteEvent?.Invoke(this, new PostInitLoadCompleteEventArgs());
 
-                Task.Run(Poll);
+                if (Interlocked.Exchange(ref _polling, 1) == 0)
+                    Task.Run(Poll);
             });
         }
 
+        /// <summary>
+        /// Sends a change; one the hub cannot be reached for is sent again once it answers.
+        /// </summary>
         public void AddNewChangeDataItem(ChangeBase change)
         {
             change.SourceClientID = ID;
@@ -117,7 +123,8 @@ namespace DataRepositoryShared.Syncronization
             }
             catch (Exception e)
             {
-                _log.Error("Could not send change " + change.Id, e, "AddNewChangeDataItem");
+                _log.Error("Could not send change " + change.Id + ", it is sent again when the hub answers", e, "AddNewChangeDataItem");
+                _unsent.Enqueue(change);
             }
         }
 
@@ -161,6 +168,11 @@ namespace DataRepositoryShared.Syncronization
                 {
                     var reply = Get<ChangePoll>(new Uri(_baseUri, "changes?client=" + ID));
                     SetConnected(true);
+                    while (_unsent.TryPeek(out ChangeBase unsent))
+                    {
+                        Post(new Uri(_baseUri, "changes"), unsent);
+                        _unsent.TryDequeue(out unsent);
+                    }
                     if (reply.UnknownClient)
                     {
                         DataModelResetEvent?.Invoke(this, new DataModelResetEventArgs());
@@ -173,6 +185,7 @@ namespace DataRepositoryShared.Syncronization
                     }
                     foreach (var change in reply.Changes)
                     {
+                        change.ChangeDate = change.ChangeDate.ToLocalTime();
                         if (change.NewEntity != null && change.NewEntity.Disabled)
                             DeletedItems[change.EntityInstanceID] = DateTime.Now;
                         ChangeRecievedEvent?.Invoke(this, new ChangeRecievedEventArgs { Change = change });

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -78,7 +79,7 @@ namespace ALNEVIO.RSProduction.Utils
         {
             if (item == null)
                 return false;
-            if (item is DynamicObject dynamicObject && dynamicObject.GetDynamicMemberNames().Contains(name))
+            if (item is IDynamicMetaObjectProvider provider && provider.GetMetaObject(Expression.Constant(item)).GetDynamicMemberNames().Contains(name))
                 return true;
             return item.GetType().GetProperty(name) != null;
         }

@@ -10,9 +10,9 @@ using ALNEVIO.RSProduction.Framework.Infrastructure.Event;
 namespace Library.DataProxy.Model
 {
     /// <summary>
-    /// Keeps the stops of the producing units valid. Started once, it runs the stop maintenance
-    /// over every producing unit, each with a budget of changes, and from then on reverts saved or
-    /// synced changes that leave a categorized stop invalid.
+    /// Keeps the stops of the producing units valid: the stop maintenance goes over every
+    /// producing unit, each with a budget of changes, and once started the service reverts saved
+    /// or synced changes that leave a categorized stop invalid.
     /// </summary>
     public partial class StopVerificationService
     {
@@ -29,8 +29,8 @@ namespace Library.DataProxy.Model
         }
 
         /// <summary>
-        /// Creates the one instance for the model, which watches the saved and synced stops, and
-        /// runs the stop maintenance; later calls for the same model return that instance.
+        /// Creates the one instance for the model, which from then on watches the saved and synced
+        /// stops; later calls for the same model return that instance.
         /// </summary>
         public static StopVerificationService Start(IDataModel dataModel, ILog log, IEventDispatcher eventDispatcher)
         {
@@ -39,7 +39,6 @@ namespace Library.DataProxy.Model
                 instance = new StopVerificationService(dataModel, log);
                 eventDispatcher.RegisterBinding(typeof(ItemSavedEvent), instance.StopChanged);
                 eventDispatcher.RegisterBinding(typeof(ItemSyncedEvent), instance.StopChanged);
-                instance.StopMaintenance(DefaultChangeBudget);
             }
             return instance;
         }

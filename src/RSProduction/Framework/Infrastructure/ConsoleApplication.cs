@@ -12,8 +12,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
     /// <summary>
     /// The console shell of the program: it builds the container, logs in as the user of the
     /// settings, starts the data manager (which loads the model), prints the framework's messages
-    /// one line each, and runs until it is told to stop. A restart builds everything anew; a
-    /// restart after a critical error ends the run with exit code 1.
+    /// one line each, and runs until it is told to stop. Once the framework is initialised it
+    /// sends the pending NPS answers, runs the stop maintenance and sends the usage index. A
+    /// restart builds everything anew; a restart after a critical error ends the run with exit
+    /// code 1.
     /// </summary>
     public class ConsoleApplication : IRSProductionApplication
     {
@@ -53,21 +55,25 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             var messenger = Container.Resolve<IMessenger>();
             messenger.Register<InformationMessage>(this, m => Console.WriteLine(m.Message));
             messenger.Register<ErrorMessage>(this, m => Console.WriteLine("Error: " + m.Message));
+            messenger.Register<RestartApplicationMessage>(this, m => RestartApplication(false, 0));
+            var stopVerification = Library.DataProxy.Model.StopVerificationService.Start(Container.Resolve<Data.Model.IDataModel>(), Container.Resolve<ILog>(), Container.Resolve<Event.IEventDispatcher>());
             messenger.Register<FrameworkInitialized>(this, m =>
             {
                 Console.WriteLine(m.Message);
+                if (m.Error != null)
+                    return;
                 Container.Resolve<INPSService>().SendNPSItemsToApi();
                 Task.Run(() =>
                 {
                     try
                     {
-                        Library.DataProxy.Model.StopVerificationService.Start(Container.Resolve<Data.Model.IDataModel>(), Container.Resolve<ILog>(), Container.Resolve<Event.IEventDispatcher>());
+                        stopVerification.StopMaintenance(Library.DataProxy.Model.StopVerificationService.DefaultChangeBudget);
                         var index = new UserIndex(Container.Resolve<UI.Model.IEnvironment>());
                         index.SendDataToInflux(index.GetAllIndexData());
                     }
                     catch (Exception e)
                     {
-                        Container.Resolve<ILog>().UnhandledException(e, "UserIndex");
+                        Container.Resolve<ILog>().UnhandledException(e, "ConsoleApplication");
                     }
                 });
             });

@@ -380,7 +380,8 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         }
 
         /// <summary>
-        /// A value as the type of the field: numbers and text converted, null as the type's default.
+        /// A value as the type of the field: numbers and text converted (text into an XAML or HTML
+        /// value), null as the type's default.
         /// </summary>
         private static object Coerce(object value, RSMetaField field)
         {
@@ -393,6 +394,10 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
                 return value;
             if (valueType == typeof(string))
                 return Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (valueType == typeof(RSXAMLString))
+                return new RSXAMLString { Value = Convert.ToString(value, CultureInfo.InvariantCulture) };
+            if (valueType == typeof(RSHTMLString))
+                return new RSHTMLString { Value = Convert.ToString(value, CultureInfo.InvariantCulture) };
             if (value is IConvertible)
                 return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
             return value;

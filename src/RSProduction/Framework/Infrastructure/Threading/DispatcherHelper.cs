@@ -23,10 +23,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Threading
 
         public void Invoke(Action action)
         {
-            if (Thread.CurrentThread == _thread)
-                Execute(action);
-            else
-                _actions.Add(action);
+            _actions.Add(action);
         }
 
         public void InvokeSynchronized(Action action, int timeoutMs = -1)
