@@ -68,7 +68,7 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Same(language, user.Language);
             Assert.Contains((IRSProxyItem)user, (IEnumerable<IRSProxyItem>)language.Users);
 
-            dynamic group = Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == "UserGroup").ID);
+            dynamic group = _program.New("UserGroup");
             group.Name = "Shift leaders";
             group.Users.Add((IRSProxyItem)user);
             Model.Save((IRSProxyItem)group);
@@ -120,7 +120,7 @@ namespace ALNEVIO.RSProduction.Tests
         public void LanguageStringsComeFromTheShippedTableTheModelOrTheKey()
         {
             var localization = _program.Container.Resolve<ILocalizationService>();
-            dynamic text = Model.CreateNew(Model.EmptyTypes.Values.First(t => t.Caption == "LanguageString").ID);
+            dynamic text = _program.New("LanguageString");
             text.Key = "greeting";
             text.Value = "Hello";
             text.Language = Model.GetItem(English);
