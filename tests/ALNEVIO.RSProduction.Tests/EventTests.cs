@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DataRepositoryShared;
+using DataRepositoryShared.Syncronization;
 using Unity;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
@@ -220,6 +221,10 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Equal(created + 1, (long)statistics.CurrentItem.CreatedItems);
             Assert.Equal(thrown + 1, (long)statistics.CurrentItem.EventsThrown);
             Assert.True(statistics.CurrentItem.FirstChanceExceptions > exceptions);
+
+            statistics.UpdateEnvironmentVariables();
+            Assert.Same(_program.Model.GetItem(_program.Environment.CurrentUserID), statistics.CurrentItem.CurrentUser);
+            Assert.Equal(_program.Container.Resolve<IDataStore>().ID.ToString(), (string)statistics.CurrentItem.SessionID);
         }
     }
 }

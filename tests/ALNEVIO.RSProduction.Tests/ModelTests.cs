@@ -13,6 +13,7 @@ using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Services;
 using ALNEVIO.RSProduction.Framework.UI;
+using ALNEVIO.RSProduction.OfficeTools.Model;
 using Xunit;
 
 namespace ALNEVIO.RSProduction.Tests
@@ -131,6 +132,26 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Equal("Hello", localization.GetLanguageString("GREETING:en-EN|Hi"));
             Assert.Equal("Hi", localization.GetLanguageString("FAREWELL:sv-SE|Hej|en-EN|Hi"));
             Assert.Equal("NOT_THERE", localization.GetLanguageString("not_there", true));
+        }
+
+        [Fact]
+        public void AClonedItemKeepsItsColumnsAndReferencesInListsOfItsOwn()
+        {
+            var item = new RSItem
+            {
+                ID = 7,
+                Columns = new List<RSColumn> { new RSColumn { ID = 1, DataValue = "Press 1" } },
+                References = new List<RSReference> { new RSReference { ID = 2, Caption = "ProducingUnit", ReferenceDataType = RSEntityTypes.RSProducingUnit, ReferenceRSItemID = new List<long> { 3 } } }
+            };
+
+            var clone = item.Clone();
+
+            Assert.Equal(7, clone.ID);
+            Assert.NotSame(item.Columns, clone.Columns);
+            Assert.Equal("Press 1", clone.Columns.Single().DataValue);
+            var reference = clone.References.Single();
+            Assert.NotSame(item.References.Single(), reference);
+            Assert.Equal(("ProducingUnit", RSEntityTypes.RSProducingUnit, 3L), (reference.Caption, reference.ReferenceDataType, reference.ReferenceRSItemID.Single()));
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Equal(new[] { 1.5, 2.0 }, day.Select(r => r.DataPoint));
             Assert.Equal(new[] { "Crack", "Crack" }, day.Select(r => r.GroupCaption));
             Assert.Equal(Yesterday.AddHours(11), day[1].Date);
-            Assert.Equal("1.5", day[0].DisplayPoint);
+            Assert.Equal(new[] { "1.5", "2" }, day.Select(r => r.DisplayPoint));
             Assert.Equal(2.0 * 5400 / 12600, late.Single().DataPoint, 6);
         }
 

@@ -51,6 +51,7 @@ namespace ALNEVIO.RSProduction.Tests
                 unit.Name = "Press 1";
                 program.Environment.Installation.Name = "Plant";
                 Assert.True(config.ConfigurationsAreValid());
+                Assert.False(config.MissingConfig());
             }
         }
 

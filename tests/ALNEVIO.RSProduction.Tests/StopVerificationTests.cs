@@ -114,13 +114,16 @@ namespace ALNEVIO.RSProduction.Tests
             stop.IntervalEnd = Day.AddHours(7);
             Model.Save((IRSProxyItem)stop);
             Assert.True(SpinWait.SpinUntil(() => stop.IntervalEnd == Day.AddHours(9), 5000));
+            Guid id = ((IRSProxyItem)stop).ID;
+            Assert.True(SpinWait.SpinUntil(() => (DateTime?)_program.Stubs.Hub.Record(id)["FieldData"][RSEntityTypes.RSCategorizedStop_IntervalEnd.ToString()]["DataValue"] == Day.AddHours(9), 5000));
 
             _program.OtherClient().AddNewChangeDataItem(new ChangeBase
             {
-                Id = Guid.NewGuid(), ChangeDate = DateTime.Now, EntityInstanceID = ((IRSProxyItem)stop).ID, EntityTypeID = ((IRSProxyItem)stop).EntityTypeID,
+                Id = Guid.NewGuid(), ChangeDate = DateTime.Now, EntityInstanceID = id, EntityTypeID = ((IRSProxyItem)stop).EntityTypeID,
                 FieldID = RSEntityTypes.RSCategorizedStop_IntervalStart, NewValue = Day.AddHours(11).ToString("o")
             });
             Assert.True(SpinWait.SpinUntil(() => (bool)stop.Disabled, 5000));
+            Assert.True(SpinWait.SpinUntil(() => _program.Stubs.Hub.Record(id) == null, 5000));
         }
     }
 }

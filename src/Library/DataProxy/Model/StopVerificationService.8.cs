@@ -36,9 +36,9 @@ namespace Library.DataProxy.Model
                 else if (modelEvent.Change.FieldID == RSEntityTypes.RSCategorizedStop_IntervalEnd)
                 {
                     Log(string.Format("Stop is invalid, reverting IntervalEnd to value before change {0}", stop.ID));
-                    // The old end may be null, so a stop can return to having no end time. This
-                    // path does not call Save, unlike the start path.
+                    // The old end may be null, so a stop can return to having no end time.
                     ChangeEndTime(stop, modelEvent.Change.OldValue as DateTime?);
+                    dataModel.Save(stop);
                     return true;
                 }
                 return false;
@@ -49,6 +49,7 @@ namespace Library.DataProxy.Model
             // Disables the stop through the event's item rather than the dynamic stop.
             var proxyItem = modelEvent.Item;
             proxyItem.Disabled = true;
+            dataModel.Save(stop);
             return true;
         }
 

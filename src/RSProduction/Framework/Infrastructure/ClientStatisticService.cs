@@ -138,6 +138,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
         public void UpdateEnvironmentVariables()
         {            
+            UpdateWithEnvironmentVariables(_currentItem);
+            LastUpdate();
         }
 
         public void EventThrown()

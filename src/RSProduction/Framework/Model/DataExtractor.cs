@@ -95,7 +95,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
 								GroupCaption = workTimeScrap.ScrapReason != null ? workTimeScrap.ScrapReason.Name : "",
 								Color = workTimeScrap.ScrapReason != null ? workTimeScrap.ScrapReason.Color : null,
 								Date = workTimeScrap.TimeStamp,
-								DisplayPoint = workTimeScrap.ProducingUnitWorkTime.ProducingUnit.DefaultUnitPrefix + workTimeScrap.Quantity + workTimeScrap.ProducingUnitWorkTime.ProducingUnit.DefaultUnitSuffix,
+								DisplayPoint = workTimeScrap.ProducingUnitWorkTime.ProducingUnit.DefaultUnitPrefix + quantity + workTimeScrap.ProducingUnitWorkTime.ProducingUnit.DefaultUnitSuffix,
 								DataPoint = quantity,
 								GroupSortKey = Convert.ToInt32(quantity),
 								Payload = workTimeScrap

@@ -56,7 +56,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
         public bool MissingConfig()
         {
-            return true;
+            return !this.ConfigurationsAreValid();
         }
 
         public string GetConfigValue(dynamic page, string key, dynamic producingUnit)

@@ -179,6 +179,7 @@ namespace ALNEVIO.RSProduction.OfficeTools.Model
                     ReferenceDataType = this.ReferenceDataType,
                     ReferenceRSItemID = this.ReferenceRSItemID,
                     ID = this.ID,
+                    Caption = this.Caption
                 };
         }
     }

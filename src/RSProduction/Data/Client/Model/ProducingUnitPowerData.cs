@@ -15,7 +15,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         public Guid PowerSource { get; set; }
         public Guid EnergyType { get; set; }
         public string Name { get; set; }
-        public List<DataLogValue> WattValues { get; set; }
+        public List<DataLogValue> WattValues { get; set; } = new List<DataLogValue>();
         public List<DataLogValue> KiloWattHourValues { get; set; } = new List<DataLogValue>();
         public List<DataLogValue> KiloWattHourValuesPerHour { get; set; }
         public double LastWatt { get; set; }
@@ -31,7 +31,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         public List<ProducingUnitPowerData> PowerSources { get; set; } = new List<ProducingUnitPowerData>();
         public ProducingUnitPowerData Parent { get; set; }
         public List<PreparedIntervalDataItem> OEEIntervals { get; set; }
-        public List<StopDataItem> StopData { get; set; }
+        public List<StopDataItem> StopData { get; set; } = new List<StopDataItem>();
         public List<ProductionStatusInterval> ProductionStatusIntervals { get; set; }
         public List<ArticleData> ArticleIntervals { get; set; }
         public List<ArticleData> ArticleData { get; set; }
