@@ -111,7 +111,13 @@ namespace ALNEVIO.RSProduction.Tests
         public void AReferenceToARecordNotYetLoadedIsCompletedWhenItArrives()
         {
             var other = _program.OtherClient();
-            Guid user = Guid.NewGuid(), language = Guid.NewGuid();
+            Guid user = Guid.NewGuid(), language = Guid.NewGuid(), group = Guid.NewGuid();
+            Guid groupType = Definitions.Values.Single(t => t.Caption == "UserGroup").ID;
+            var groupEntity = new RSEntity { Id = group, EntityTypeId = groupType, BaseTypeId = RSEntityTypes.RSDataProxyItem, CreateDate = DateTime.Now };
+            groupEntity.FieldData[Field(groupType, "Users")] = new RSField { FieldDefinitionId = Field(groupType, "Users"), DataValue = new List<Guid> { user }, IsReference = true };
+            other.AddNewChangeDataItem(Change(groupEntity));
+            Assert.True(SpinWait.SpinUntil(() => Model.GetItem(group) != null, 5000));
+
             var entity = new RSEntity { Id = user, EntityTypeId = RSEntityTypes.RSUser, BaseTypeId = RSEntityTypes.RSDataProxyItem, CreateDate = DateTime.Now };
             entity.FieldData[Field(RSEntityTypes.RSUser, "Language")] = new RSField { FieldDefinitionId = Field(RSEntityTypes.RSUser, "Language"), DataValue = new List<Guid> { language }, IsReference = true };
 
@@ -123,6 +129,8 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.True(SpinWait.SpinUntil(() => ((dynamic)Model.GetItem(user)).Language != null, 5000));
             Assert.Same(Model.GetItem(language), ((dynamic)Model.GetItem(user)).Language);
             Assert.Contains(Model.GetItem(user), (IEnumerable<IRSProxyItem>)((dynamic)Model.GetItem(language)).Users);
+            Assert.Contains(Model.GetItem(user), (IEnumerable<IRSProxyItem>)((dynamic)Model.GetItem(group)).Users);
+            Assert.Contains(Model.GetItem(group), (IEnumerable<IRSProxyItem>)((dynamic)Model.GetItem(user)).Groups);
         }
 
         [Fact]

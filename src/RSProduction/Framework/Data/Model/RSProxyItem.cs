@@ -321,7 +321,7 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         /// Removes this item from the back reference of the item no longer referenced and adds it
         /// to the back reference of the newly referenced one.
         /// </summary>
-        private void Relink(RSMetaField field, IRSProxyItem removed, IRSProxyItem added)
+        internal void Relink(RSMetaField field, IRSProxyItem removed, IRSProxyItem added)
         {
             if (MetaEntities == null || !MetaEntities.TryGetValue(field.DataType, out RSMetaEntity target)
                 || !target.Columns.TryGetValue(field.ReferenceEndpointID, out RSMetaField endpoint))

@@ -7,8 +7,9 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
 {
     /// <summary>
     /// The items of a many reference. Add and Remove are changes of the owning item, recorded for
-    /// the model to send; InternalAdd and PrimitiveAdd only link the item (during loading and
-    /// for back references). An item is held once.
+    /// the model to send; PrimitiveAdd only links the item (during loading and for back
+    /// references), InternalAdd also links its back reference. Neither records a change. An item
+    /// is held once.
     /// </summary>
     public class RSReferenceCollectionBase : IEnumerable<IRSProxyItem>
     {
@@ -46,7 +47,8 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
 
         public void InternalAdd(IRSProxyItem item)
         {
-            PrimitiveAdd(item);
+            if (PrimitiveAdd(item))
+                Owner?.Relink(Field, null, item);
         }
 
         public bool PrimitiveAdd(IRSProxyItem item)
