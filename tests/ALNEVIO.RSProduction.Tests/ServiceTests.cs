@@ -138,12 +138,12 @@ namespace ALNEVIO.RSProduction.Tests
             var requests = new List<string>();
             var serve = Task.Run(() =>
             {
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < 3; i++)
                 {
                     var context = listener.GetContext();
                     using (var reader = new StreamReader(context.Request.InputStream))
                         requests.Add(context.Request.Url.PathAndQuery + "\n" + context.Request.Headers["Authorization"] + "\n" + reader.ReadToEnd());
-                    context.Response.StatusCode = 204;
+                    context.Response.StatusCode = i < 2 ? 204 : 500;
                     context.Response.Close();
                 }
             });
@@ -152,6 +152,7 @@ namespace ALNEVIO.RSProduction.Tests
 
             influx.AddValue(time, 1.5, "Usage", "installation", "1001", "bool", "True");
             influx.AddValues(new[] { new DataLogValue(time, 2), new DataLogValue(time.AddSeconds(1), 3) }, "Devices");
+            Assert.Throws<Exception>(() => influx.AddValue(time, 4, "Refused"));
             serve.Wait(5000);
             listener.Stop();
 
@@ -177,6 +178,32 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Empty(series.GetEmptyDataLogResults("press").Single().Values);
             Assert.Empty(series.GetEmptyDataLogResults(time.AddHours(1), time.AddHours(2), "press"));
             Assert.Equal(new[] { 9.0 }, series.GetDataLogValues(time.AddMinutes(-1), DateTime.Now, logs[0].Hash).Values.Select(v => v.Value));
+        }
+
+        [Fact]
+        public void TimeSeriesCallsFailWhileTheHubIsDownAndValuesAddedMeanwhileArriveLater()
+        {
+            using (var program = new ProgramFixture())
+            {
+                var series = program.Container.Resolve<ITimeSeriesService>();
+                var time = DateTime.Now.AddMinutes(-5);
+                int failedSends = ProgramFixture.LogLines("[AddValues]");
+                program.Stubs.Stop();
+                series.AddValue(time, 4.5, "kiln", "power");
+
+                Assert.Throws<WebException>(() => series.GetValues(time.AddMinutes(-1), DateTime.Now, "kiln", "power"));
+                Assert.True(SpinWait.SpinUntil(() => ProgramFixture.LogLines("[AddValues]") > failedSends, 10000));
+                var restarted = Stubs.Servers.StubHost.Start(program.Stubs.Url, Path.Combine(AppContext.BaseDirectory, "installation.json"));
+                restarted.Hub.Model(((DataRepositoryShared.Syncronization.RSClient)program.Container.Resolve<DataRepositoryShared.Syncronization.IDataStore>()).ID);
+                try
+                {
+                    Assert.True(SpinWait.SpinUntil(() => series.GetValues(time.AddMinutes(-1), DateTime.Now, "kiln", "power").Count() == 1, 10000));
+                }
+                finally
+                {
+                    restarted.Stop();
+                }
+            }
         }
 
         [Fact]

@@ -236,11 +236,11 @@ namespace ALNEVIO.RSProduction.Framework.Services
             // function name is inserted unescaped as a Flux identifier.
             if (!string.IsNullOrEmpty(aggregatorFunction) && aggregateWindow.HasValue)
             {
-                // For example, a 15-minute window gives "every: 15m", and a 90-second window gives
-                // "every: 1.5m".
-                double windowMinutes = aggregateWindow.Value.TotalMinutes;
+                // For example, a 15-minute window gives "every: 900s", and a 90-second window gives
+                // "every: 90s".
+                long windowSeconds = (long)aggregateWindow.Value.TotalSeconds;
 
-                influxQuery.AppendLine($"  |> aggregateWindow(every: {windowMinutes}m, fn: {aggregatorFunction}, createEmpty: {createEmpty.ToString().ToLowerInvariant()})");
+                influxQuery.AppendLine($"  |> aggregateWindow(every: {windowSeconds}s, fn: {aggregatorFunction}, createEmpty: {createEmpty.ToString().ToLowerInvariant()})");
             }
 
             if (!String.IsNullOrEmpty(extraFlux))

@@ -25,6 +25,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         private string apiToken;
         private string organization;
         private readonly char[] ColumnSeparators = { ',' };
+        private HttpClient client;
 
         public InfluxDBTimeSeriesService(string apiUrl, string apiToken, string bucket, string orgranization)
         {
@@ -38,12 +39,15 @@ namespace ALNEVIO.RSProduction.Framework.Services
         }
 
         /// <summary>
-        /// Each call creates a new client carrying the token, and no caller disposes it.
+        /// The first call creates the client carrying the token; later calls reuse it.
         /// </summary>
         private HttpClient GetHTTPClient()
         {
-            HttpClient client = new HttpClient();
-            client.DefaultRequestHeaders.Add("Authorization", "Token " + apiToken);
+            if (client == null)
+            {
+                client = new HttpClient();
+                client.DefaultRequestHeaders.Add("Authorization", "Token " + apiToken);
+            }
             return client;
         }
 
@@ -72,9 +76,8 @@ namespace ALNEVIO.RSProduction.Framework.Services
         {
             HttpClient client = GetHTTPClient();
             StringContent body = new StringContent(bodyData);
-            // precision=ns, so EpochAsString must produce nanoseconds. The query values are not
-            // URL-encoded.
-            return client.PostAsync(apiUrl + "/api/v2/write?org=" + organization + "&bucket=" + bucket + "&precision=ns", body);
+            // precision=ns, so EpochAsString must produce nanoseconds.
+            return client.PostAsync(apiUrl + "/api/v2/write?org=" + Uri.EscapeDataString(organization) + "&bucket=" + Uri.EscapeDataString(bucket) + "&precision=ns", body);
         }
 
 
@@ -122,8 +125,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         }
 
         /// <summary>
-        /// Any failure, including an HTTP error raised by HandleResult, is caught and swallowed, so
-        /// callers never see a write fail.
+        /// Any failure, including an HTTP error raised by HandleResult, reaches the caller.
         /// </summary>
         public void AddValues(IEnumerable<DataLogValue> dataPoints, params string[] dimensions)
         {
@@ -135,11 +137,12 @@ namespace ALNEVIO.RSProduction.Framework.Services
             }
             catch(Exception)
             {
+                throw;
             }
         }
 
         /// <summary>
-        /// Same swallowing behavior as AddValues, for a single point.
+        /// Same as AddValues, for a single point.
         /// </summary>
         public void AddValue(DateTime timestamp, double value, params string[] dimensions)
         {
@@ -155,6 +158,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -209,7 +213,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 HttpClient client = GetHTTPClient();
                 StringContent body = new StringContent(query ?? "");
                 body.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.flux");
-                var response = client.PostAsync(apiUrl + "/api/v2/query?org=" + organization, body);
+                var response = client.PostAsync(apiUrl + "/api/v2/query?org=" + Uri.EscapeDataString(organization), body);
                 response.Wait();
                 HandleResult(response);
 
@@ -255,7 +259,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                         for (int i = 0; i < fieldNames.Length; i++)
                         {
                             double valueParsed;
-                            if (double.TryParse(tokens[i+1], out valueParsed) ) {
+                            if (double.TryParse(tokens[i+1], NumberStyles.Float, CultureInfo.InvariantCulture, out valueParsed) ) {
                                 dataPoint.Fields.Add(fieldNames[i],valueParsed);
                             }
                             else
@@ -340,9 +344,8 @@ namespace ALNEVIO.RSProduction.Framework.Services
                             };
                             for (int i = 0; i < fieldNames.Length; i++)
                             {
-                                // double.Parse uses the current culture and throws on non-numeric
-                                // tokens.
-                                dataPoint.Fields.Add(fieldNames[i], double.Parse(tokens[i + 1]));
+                                // double.Parse throws on non-numeric tokens.
+                                dataPoint.Fields.Add(fieldNames[i], double.Parse(tokens[i + 1], CultureInfo.InvariantCulture));
                             }
                             data.DataPoints.Add(dataPoint);
                         }
@@ -392,9 +395,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             var sb = new StringBuilder();
             sb.Append("SELECT \"Data\" as Data FROM \"" + prefix + "\"");
             sb.Append(" WHERE ");
-            // The times are formatted with the current culture's DateTime.ToString, not as RFC3339
-            // or epoch values.
-            sb.Append(string.Format("time >= {0} AND time <= {1}", startUtc, endUtc));
+            sb.Append(string.Format(CultureInfo.InvariantCulture, "time >= '{0:yyyy-MM-ddTHH:mm:ss.fffZ}' AND time <= '{1:yyyy-MM-ddTHH:mm:ss.fffZ}'", startUtc, endUtc));
             BuildWhereTagClause(sb, dimensions);
             
             return null;
@@ -404,8 +405,8 @@ namespace ALNEVIO.RSProduction.Framework.Services
         
 
         /// <summary>
-        /// Uses the same odd-count rule as AppendLineProtocolLine. Successive pairs are appended
-        /// without AND between them.
+        /// Uses the same odd-count rule as AppendLineProtocolLine. Successive pairs are joined
+        /// with AND.
         /// </summary>
         private void BuildWhereTagClause(StringBuilder query, params string[] dimensions)
         {
@@ -414,7 +415,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             {
                 query.Append(" AND ");
                 for (int i = 1; i < dimensions.Length; i+=2)
-                    query.Append("\"" + dimensions[i] + "\"='" + dimensions[i + 1] + "'");
+                    query.Append((i > 1 ? " AND " : "") + "\"" + dimensions[i] + "\"='" + dimensions[i + 1] + "'");
             }
         }
     }

@@ -140,9 +140,11 @@ namespace ALNEVIO.RSProduction.Framework.Services
             var localizationFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localization");
             var localizationArchivePath = System.IO.Path.Combine(localizationFolder, "Localization.zip");
             IList<ZipArchiveEntry> archiveEntries = null;
+            ZipArchive archive = null;
             if (File.Exists(localizationArchivePath))
             {
-                archiveEntries = ZipFile.OpenRead(localizationArchivePath).Entries;
+                archive = ZipFile.OpenRead(localizationArchivePath);
+                archiveEntries = archive.Entries;
             }
 
             // Every code in codeKey gets an empty table before loading. That way an archive file
@@ -190,6 +192,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             {
                 log.Error("Failed to read langugage strings from Localization.zip","LocalizationService");
             }
+            archive?.Dispose();
 
 
             // get the rest of the language codes
@@ -423,7 +426,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 if (splitted[i].StartsWith(currentLanguage))
                 {
                     var brokenString = splitted[i].Split('|');
-                    if (brokenString.Length > 1 && brokenString[1] != null && brokenString[1] != null)
+                    if (brokenString.Length > 1 && brokenString[1] != null && brokenString[1] != "")
                     {
                         solvedSplit = brokenString[1];
                         break;

@@ -108,6 +108,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                         }
 
                         waitUntilSent.WaitOne();
+                        waitUntilSent.Dispose();
                     }
 
                     Thread.Sleep(_sleepTime);
@@ -137,7 +138,17 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 var value = string.Join("§", value_strings);
 
                 var body = BuildBody(@"086ffd33-f508-48fc-b921-ad3d1aadac20", Tuple.Create("values", value));
-                DoWebCall(body, _addvalueLock);
+                var result = DoWebCall(body, _addvalueLock);
+                if (result.Error != null)
+                {
+                    // The values go back in the queue, to be sent with a later batch.
+                    lock (_addvalueLock)
+                    {
+                        foreach (var queued in values)
+                            _queuedValues.Enqueue(queued);
+                    }
+                    throw result.Error;
+                }
             }
             catch (Exception exp)
             {
@@ -396,10 +407,12 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 finally
                 {
                     client.UploadStringCompleted -= client_UploadStringCompleted;
+                    client.Dispose();
                 }
             });
 
-            task.Wait(10 * 1000);
+            if (!task.Wait(10 * 1000))
+                result.Error = new WebException("The hub did not answer in time", WebExceptionStatus.Timeout);
 
             return result;
         }
@@ -409,7 +422,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             try
             {
                 var result = (WebResult)e.UserState;
-                result.Result = e.Result;
+                result.Result = e.Error == null ? e.Result : null;
                 result.Error = e.Error;
                 result.ReadyFlag.Set();
             }
