@@ -247,9 +247,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 					var totalCo2e = (co2efactorsSerie[powerSourceData.EnergyType] * series).Sum();
 					var totalCost = (priceSerie[powerSourceData.EnergyType] * series).Sum();
 
-					stopData.kWh = sum == double.NaN ? 0D : sum;
-					stopData.Emisson = totalCo2e == double.NaN ? 0D : totalCo2e;
-					stopData.Cost = totalCost == double.NaN ? 0D : totalCost;
+					stopData.kWh = double.IsNaN(sum) ? 0D : sum;
+					stopData.Emisson = double.IsNaN(totalCo2e) ? 0D : totalCo2e;
+					stopData.Cost = double.IsNaN(totalCost) ? 0D : totalCost;
 
 					totalPowerSourceKWh += stopData.kWh;
 					totalPowerSourceCO2e += stopData.Emisson;

@@ -45,21 +45,20 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             // With no sample inside the interval, the last value before the start
                             // is stretched over the interval length in minutes. For example, 2.0
                             // with a 90-second interval gives 2.0 * 90 / 60 = 3.0. If no sample
-                            // lies before the start, LastKey throws.
-                            if (interval.IsEmpty)
+                            // lies before the start, the interval stays empty.
+                            if (interval.IsEmpty && !timeSerie.Before(item.IntervalStart).IsEmpty)
                             {
                                 //Take value before the start and use it!
                                 var lastMinuteBefore = timeSerie.Before(item.IntervalStart).LastKey();
                                 var converted = timeSerie[lastMinuteBefore] * (item.IntervalEnd - item.IntervalStart).TotalSeconds / 60.0;
                                 interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted) });
 
-                                // The CO2 factor and price are also taken at lastMinuteBefore and
-                                // scaled by the same minutes, so their products with the energy
-                                // series line up on one shared key.
-                                var converted2 = co2efactorsSerie[producingUnitData.EnergyType][lastMinuteBefore] * (item.IntervalEnd - item.IntervalStart).TotalSeconds / 60.0;
+                                // The CO2 factor and price are also taken at lastMinuteBefore, unscaled,
+                                // so their products with the energy series line up on one shared key.
+                                var converted2 = co2efactorsSerie[producingUnitData.EnergyType][lastMinuteBefore];
                                 co2interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted2) });
 
-                                var converted3 = priceSerie[producingUnitData.EnergyType][lastMinuteBefore] * (item.IntervalEnd - item.IntervalStart).TotalSeconds / 60.0;
+                                var converted3 = priceSerie[producingUnitData.EnergyType][lastMinuteBefore];
                                 priceInterval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted3) });
 
                             }

@@ -5,6 +5,7 @@ using ALNEVIO.RSProduction.Framework.UI.Model;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace ALNEVIO.RSProduction.Data.Client.Model
@@ -31,7 +32,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // seconds, so the factor is 3600000 / 900 = 4000. A 15-minute integral gives the
                 // window's average watts, and average watts × 0.25 h / 1000 is the same as watts /
                 // 4000.
-                int secondstimeFactor = 3600000 / groupAmountSeconds;
+                decimal secondstimeFactor = 3600000m / groupAmountSeconds;
 
                 string flux =
                     string.Format("from(bucket: \"{0}\")\n", ((dynamic)environment.Installation).InstallationID) +
@@ -42,7 +43,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     string.Format("|> aggregateWindow(every: {0}m, fn: (tables=<-, column) =>\n", groupAmountMinutes) +
                     "tables\n" +
                     string.Format("|> integral(unit: {0}m)\n", groupAmountMinutes) +
-                    string.Format("|> map(fn: (r) => ({{ r with _value: r._value / {0}.0}})))\n", secondstimeFactor);
+                    string.Format("|> map(fn: (r) => ({{ r with _value: r._value / {0}}})))\n", secondstimeFactor.ToString("0.0###############", CultureInfo.InvariantCulture));
 
                 var results = LoadAndDeserializeData(flux);
 

@@ -72,21 +72,21 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         // Get a value range for the price in the interva range...
                         var intervalPriceTimeSerie = priceSerie[producingUnitData.EnergyType].Between(item.IntervalStart, item.IntervalEnd);
                         // If there is no kw/h values inside this interval, then we must fetch the last previous kw\h numbers, so we can caluclate costs...
-                        if (intervalTimeSerie.IsEmpty)
+                        if (intervalTimeSerie.IsEmpty && !timeSerie.Before(item.IntervalStart).IsEmpty)
                         {
                             // get last previous key..
                             var lastValueBeforeIntervalStart = timeSerie.Before(item.IntervalStart).LastKey();
                             // When no kWh sample falls inside the interval, the last earlier
                             // sample is scaled by the interval length in minutes. For example, a
                             // 15-minute interval is 900 s, and a sample of 2 gives 2 * 900 / 60 =
-                            // 30. LastKey throws if the series has no key before IntervalStart.
+                            // 30. With no key before IntervalStart the interval stays empty.
                             var value = (timeSerie[lastValueBeforeIntervalStart] * (item.IntervalEnd - item.IntervalStart).TotalSeconds) / 60;
                             intervalTimeSerie = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastValueBeforeIntervalStart, value) });
-                            // The CO2e factor and the price are scaled the same way. They are all
-                            // keyed on the same earlier timestamp, so the multiplications below
-                            // still line up.
-                            intervalCO2TimeSerie = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastValueBeforeIntervalStart, (co2efactorsSerie[producingUnitData.EnergyType][lastValueBeforeIntervalStart] * (item.IntervalEnd - item.IntervalStart).TotalSeconds) / 60) });
-                            intervalPriceTimeSerie = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastValueBeforeIntervalStart, (priceSerie[producingUnitData.EnergyType][lastValueBeforeIntervalStart] * (item.IntervalEnd - item.IntervalStart).TotalSeconds) / 60) });
+                            // The CO2e factor and the price are taken unscaled. They are all keyed
+                            // on the same earlier timestamp, so the multiplications below still
+                            // line up.
+                            intervalCO2TimeSerie = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastValueBeforeIntervalStart, co2efactorsSerie[producingUnitData.EnergyType][lastValueBeforeIntervalStart]) });
+                            intervalPriceTimeSerie = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastValueBeforeIntervalStart, priceSerie[producingUnitData.EnergyType][lastValueBeforeIntervalStart]) });
                         }
 
 
@@ -109,7 +109,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                         // End is moved back 1 ms so that adjacent status intervals never share an
                         // instant. A NaN sum, for example from an empty series, is stored as 0
-                        // here but kept as it is in the stop item below.
+                        // here and in the stop item below.
                         var newProductionStatusInterval = new ProductionStatusInterval
                         {
                             StatusColor = statusBrush,
@@ -136,9 +136,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                                 Duration = (item.IntervalEnd - item.IntervalStart).TotalSeconds,
                                 StopCodeColor = stopCode != null ? stopCode.Color : Colors.Red,
                                 StopCodeName = stopCode != null ? stopCode.Caption : environment.GetLanguageString("GENERAL_UNCATEGORIZED", true),
-                                kWh = kWh,
-                                Cost = cost,
-                                Emisson = emisson
+                                kWh = double.IsNaN(kWh) ? 0 : kWh,
+                                Cost = double.IsNaN(cost) ? 0 : cost,
+                                Emisson = double.IsNaN(emisson) ? 0 : emisson
                             });
                         }
                         else
@@ -172,8 +172,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         .OrderBy(x => x.Start)
                         .ToList();
 
-                    // The unit's waste is the sum over its stops, so NaN values carried in the
-                    // stop items spread into these totals.
+                    // The unit's waste is the sum over its stops.
                     producingUnitData.WasteTotalkWh = producingUnitData.StopData.Sum(x => x.kWh);
                     producingUnitData.WasteTotalCost = producingUnitData.StopData.Sum(x => x.Cost);
                     producingUnitData.WasteTotalCO2e = producingUnitData.StopData.Sum(x => x.Emisson);

@@ -23,11 +23,11 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                 powerSourceData = new ConcurrentBag<ProducingUnitPowerData>();
 
-                co2efactorsSerie = new Dictionary<Guid, Series<DateTime, double>>();
+                co2efactorsSerie = new ConcurrentDictionary<Guid, Series<DateTime, double>>();
                 data.AverageCO2eFactor = 0;
                 data.EmissonValues = new List<DataLogValue>();
                 
-                priceSerie = new Dictionary<Guid, Series<DateTime, double>>();
+                priceSerie = new ConcurrentDictionary<Guid, Series<DateTime, double>>();
                 data.AverageCost = 0;
                 data.CostValues = new List<DataLogValue>();
 

@@ -38,7 +38,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // type while fixed prices are enabled, keeps the stored prices alone.
                 if (environment.Settings.EnergySettings.UseFixedPrice || energyType.ID != new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                 {
-                    priceSerie.Add(energyType.ID, pricList);
+                    priceSerie.TryAdd(energyType.ID, pricList);
                     if (energyType.ID == new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                     {
                         data.AverageCost = priceSerie[energyType.ID].Mean();

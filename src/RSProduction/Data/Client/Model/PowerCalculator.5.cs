@@ -30,9 +30,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // stored items, even when there are none.
                 if (emissionData.Count() > 0 || energyType.ID != new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                 {
-                    // Add throws if this energy type ID is already in the dictionary; the outer
-                    // catch logs it.
-                    co2efactorsSerie.Add(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(CropListToStartAndEnd(startDate, endDate, emissionData)), groupByPeriod, Lookup.ExactOrGreater));
+                    // TryAdd keeps an entry already there for this energy type ID.
+                    co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(CropListToStartAndEnd(startDate, endDate, emissionData)), groupByPeriod, Lookup.ExactOrGreater));
                     // Average and emission values are set only for this energy type.
                     if (energyType.ID == new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                     {
@@ -73,13 +72,13 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         {
                             List<DataLogValue> values = new List<DataLogValue>(data[0].Values);
                             values.Add(new DataLogValue(endDate, data[0].Values.Last().Value));
-                            co2efactorsSerie.Add(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(values), groupByPeriod, Lookup.ExactOrGreater));
+                            co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(values), groupByPeriod, Lookup.ExactOrGreater));
                         }
                         else
-                            co2efactorsSerie.Add(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(data[0].Values), groupByPeriod, Lookup.ExactOrGreater));
+                            co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(data[0].Values), groupByPeriod, Lookup.ExactOrGreater));
                     }
                     else
-                        co2efactorsSerie.Add(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(CreateEmptyList(startDate, endDate)), groupByPeriod, Lookup.ExactOrGreater));
+                        co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(CreateEmptyList(startDate, endDate)), groupByPeriod, Lookup.ExactOrGreater));
 
                     // Scaling by 1000 is applied only on the database path; stored factors are
                     // used unscaled.

@@ -37,8 +37,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
         private List<ProducingUnitPowerData> producingUnitPowerSourceData;
         private PowerResults data;
         public PowerResults Data { get { return data; } }
-        private Dictionary<Guid, Series<DateTime, double>> priceSerie;
-        private Dictionary<Guid, Series<DateTime, double>> co2efactorsSerie;
+        private ConcurrentDictionary<Guid, Series<DateTime, double>> priceSerie;
+        private ConcurrentDictionary<Guid, Series<DateTime, double>> co2efactorsSerie;
         private Series<DateTime, double> fixedCO2eSerie;
         private Brush stopStatusBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D12429"));
         private Brush productionStatusBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#008000"));
