@@ -133,10 +133,14 @@ namespace ALNEVIO.RSProduction.Tests
             dynamic preview = _program.New("ProductFeaturePreview");
             preview.Features.Add((IRSProxyItem)setting);
             Model.Save((IRSProxyItem)preview);
+            var messenger = _program.Container.Resolve<IMessenger>();
+            var validWhenTold = new List<bool>();
+            messenger.Register<ProductFeatureConfigurationChangedMessage>(validWhenTold, m => validWhenTold.Add(Features.IsValid(shown[0])));
             try
             {
                 Features.FeaturePreviewTest = ((IRSProxyItem)preview).ID;
 
+                Assert.True(validWhenTold.Last());
                 Assert.All(shown.Append(plain), e => Assert.True(Features.IsValid(e)));
                 Assert.All(hidden, e => Assert.False(Features.IsValid(e)));
                 Assert.Equal(shown.Append(plain), Features.Filter(shown.Concat(hidden).Append(plain)));
@@ -148,6 +152,7 @@ namespace ALNEVIO.RSProduction.Tests
             finally
             {
                 Features.FeaturePreviewTest = Guid.Empty;
+                messenger.Unregister(validWhenTold);
             }
             Assert.True(Features.IsValid(hidden[0]));
             Assert.False(Features.IsValid(null));

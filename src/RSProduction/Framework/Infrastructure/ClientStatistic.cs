@@ -244,7 +244,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         /// Does nothing without subscribers or a dispatcher; otherwise the event is raised via the
         /// dispatcher's Invoke rather than on the calling thread.
         /// </summary>
-        internal void NotifyPropertyChanged(string propName) { if (PropertyChanged != null && _dispatcher != null) { _dispatcher.Invoke(() => PropertyChanged(this, new PropertyChangedEventArgs(propName))); } }
+        internal void NotifyPropertyChanged(string propName) { var handler = PropertyChanged; if (handler != null && _dispatcher != null) { _dispatcher.Invoke(() => handler(this, new PropertyChangedEventArgs(propName))); } }
 
         /// <summary>
         /// Read-only; these counts are changed only through their fields by the exception handlers

@@ -110,7 +110,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     Error = ex
                 };
 
-                _dispatcherHelper.Invoke(() => _messenger.Send((FrameworkInitialized)_environment.FrameworkInitializedMessage));
+                _dispatcherHelper.Invoke(() => _messenger?.Send((FrameworkInitialized)_environment.FrameworkInitializedMessage));
                 NotifyParentProcess(); // Child-worker process. (We must tell our parent, that we're done initializing)
             }
         }

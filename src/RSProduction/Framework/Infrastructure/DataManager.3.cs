@@ -19,9 +19,9 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                 var env = _container.Resolve<IEnvironment>();
                 var log = env.Statistics.CurrentItem;
                 log.PostInitFinished = RSDateTime.Now;
-                // The cast truncates toward zero, so 12.9 seconds between LoginStarted and
-                // PostInitFinished becomes 12.
-                int totalStartupDuration = (int)(log.PostInitFinished - log.LoginStarted).TotalSeconds;
+                // Milliseconds between LoginStarted and PostInitFinished; the cast truncates toward
+                // zero.
+                int totalStartupDuration = (int)(log.PostInitFinished - log.LoginStarted).TotalMilliseconds;
                 // Any failure while writing statistics is only logged. The framework-ready signal
                 // and the opened event below still run.
                 try
@@ -115,7 +115,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                         if (_environment != null && _eventDispatcher != null)
                         {
                             dynamic rsApplicationOpenedEvent = _environment.Model.CreateNew(RSEntityTypes.RSApplicationOpenedEvent);
-                            rsApplicationOpenedEvent.MillisecondsToOpen = totalStartupDuration * 1000;
+                            rsApplicationOpenedEvent.MillisecondsToOpen = totalStartupDuration;
                             _eventDispatcher.RaiseEvent(rsApplicationOpenedEvent);
                         }
                     }

@@ -38,9 +38,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
             DateTime start = DateTime.Now;
 
-            // Inner joins: a proxy without a matching entity, or whose EntityTypeID has no
-            // definition, is left out and is never initialized or added to the report model.
-            var preInitSytemProxies = proxies.Join(entities, p => p.ID, e => e.Id, (p, e) => new { p, e })
+            // Inner joins: a null proxy, a proxy without a matching entity, or one whose
+            // EntityTypeID has no definition, is left out and is never initialized or added to the
+            // report model.
+            var preInitSytemProxies = proxies.Where(p => p != null).Join(entities, p => p.ID, e => e.Id, (p, e) => new { p, e })
                 .Join(_entityDefinitions.Values, a => a.p.EntityTypeID, m => m.ID, (a, m) => new { proxy = a.p, entity  = a.e, metaEntity = m }).ToList();
 
             var proxyCount = preInitSytemProxies.Count;

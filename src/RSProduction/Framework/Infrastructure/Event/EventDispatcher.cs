@@ -415,9 +415,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
 
                 string stack = "\n- Snapshot of running events stack:\n";
 
-                // Copies the list with ToList so it can be enumerated while workers change the
+                // Copies the list under the lock so it can be enumerated while workers change the
                 // original list.
-                foreach (var a in _runningActions.ToList())
+                List<ActionQueueItem> running;
+                lock (threadSafeLock)
+                    running = _runningActions.ToList();
+                foreach (var a in running)
                 {
                     try
                     {
@@ -516,11 +519,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                         CancellationToken token = source.Token;
                         
                         //Note: We can't actually cancel the task if it's an infinite loop or similar..
+                        Action action = currentAction.Action;
                         Task t = Task.Run(() =>
                         {
                             try
                             {
-                                currentAction.Action.Invoke();
+                                action.Invoke();
                             }
                             catch (Exception e)
                             {
@@ -597,8 +601,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         
         public void RegisterBinding(Type type, Action<object> action)
         {
-            // _eventBindings has no lock, so registering while an event is being dispatched can
-            // fail in the foreach in HandleActionEvent.
+            // _eventBindings is locked, and HandleActionEvent runs a copy of the list, so
+            // registering while an event is being dispatched is safe.
+            lock (_eventBindings)
+            {
             if (_eventBindings.ContainsKey(type))
             {
                 _eventBindings[type].Add(action);
@@ -609,10 +615,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
             bindings.Add(action);
 
            _eventBindings.Add(type, bindings);
+            }
         }
 
         public void UnRegisterBinding(Type type, Action<object> action)
         { 
+            lock (_eventBindings)
             if(_eventBindings.ContainsKey(type))
                 _eventBindings[type].Remove(action);
         }
@@ -708,9 +716,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         private void HandleActionEvent(ISystemEvent systemEvent)
         {
             var eventType = systemEvent.GetType();
-            if (_eventBindings.ContainsKey(eventType))
+            List<Action<object>> actions = null;
+            lock (_eventBindings)
+                if (_eventBindings.ContainsKey(eventType))
+                    actions = _eventBindings[eventType].ToList();
+            if (actions != null)
             {
-                var actions = _eventBindings[eventType];
                 foreach (var action in actions)
                 {
                     try
@@ -1025,17 +1036,19 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         public void Dispose()
         {
             // Queued items are purged first so no new actions start while shutdown is under way.
-            // The loop threads are cancelled but not waited for.
+            // The loop threads are cancelled and woken but not waited for.
             PurgeActionQueue();
 
             _tokenSource.Cancel();
+            _sleep.Set();
             var ids = _continuousTasks.Keys.ToList();
             foreach (var id in ids)
             {
                 this.UnregisterContinuousGuiTask(id);
             }
             _tokenSource.Dispose();
-            _eventBindings.Clear();
+            lock (_eventBindings)
+                _eventBindings.Clear();
             _messenger.Unregister(this);
         }
 

@@ -216,9 +216,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License {
                 }
             }
 
-            // The change message goes out before the new cache is swapped in, so a handler that
-            // calls IsValid straight away still sees the previous cache.
-            messenger.Send(new ProductFeatureConfigurationChangedMessage());
             // The whole dictionary is replaced under the write lock rather than edited in place,
             // so readers see either the old or the new cache, never a half-built one.
             locker.EnterWriteLock();
@@ -227,6 +224,9 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.License {
             } finally {
                 locker.ExitWriteLock();
             }
+            // The change message goes out after the new cache is swapped in, so a handler that
+            // calls IsValid straight away sees the new cache.
+            messenger.Send(new ProductFeatureConfigurationChangedMessage());
         }
 
         public IEnumerable<IRSProxyItem> Filter(IEnumerable<IRSProxyItem> items) => items.Where(x => IsValid(x));
