@@ -41,6 +41,12 @@ namespace ALNEVIO.RSProduction.Tests
             Assert.Equal("Crack", all.Single().GroupCaption);
             Assert.Equal(4, all.Single().GroupSortKey);
             Assert.Equal(1.5, bySignal.Single().DataPoint);
+
+            var unit = _program.Save("RSProducingUnit", ("Name", "Press 2"));
+            _program.Save("RSProducingUnitScrap", ("TimeStamp", Yesterday.AddHours(9)), ("Quantity", 4.0), ("ProducingUnit", unit));
+            var withoutReason = Extractor.GetScrapsByCategory((object)unit, Yesterday, DateTime.Today, _program.Model).Single();
+            Assert.Null(withoutReason.GroupCaption);
+            Assert.Equal(4.0, withoutReason.DataPoint);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace ALNEVIO.RSProduction.Tests
     /// yesterday a work time 08-12, six cycles in it, four after it and one at 18:00, a categorized
     /// stop 10:00-10:30, an uncategorized one 14:00-15:00 and a one-minute micro stop at 15:30, a
     /// scrap and a work-time scrap; users with
-    /// menu history, e-mails, screens, diagnostics and IO interfaces.
+    /// menu history, report uses in the last four weeks, e-mails, screens, diagnostics and IO interfaces.
     /// </summary>
     public class UsageIndexFixture : ProgramFixture
     {
@@ -57,8 +57,11 @@ namespace ALNEVIO.RSProduction.Tests
             Save("MenuEvent", ("TimeStamp", RSDateTime.Now.AddDays(-2)), ("Menu", form), ("User", anna));
             Save("MenuEvent", ("TimeStamp", RSDateTime.Now.AddDays(-30)), ("Menu", form), ("User", bo));
             Save("MenuEvent", ("TimeStamp", RSDateTime.Now.AddDays(-1)), ("Menu", report), ("User", excluded));
-            foreach (int day in new[] { 3, 10, 17, 24 })
-                Save("MenuEvent", ("TimeStamp", RSDateTime.Now.AddDays(-day)), ("Menu", report));
+            // The report is used on Thursday of each of the last four weeks, the shared menu in two of them.
+            foreach (int week in new[] { 1, 2, 3, 4 })
+                Save("MenuEvent", ("TimeStamp", DateTime.Today.AddDays(4 - (int)DateTime.Today.DayOfWeek - 7 * week).AddHours(12)), ("Menu", report));
+            foreach (int week in new[] { 1, 3 })
+                Save("MenuEvent", ("TimeStamp", DateTime.Today.AddDays(4 - (int)DateTime.Today.DayOfWeek - 7 * week).AddHours(12)), ("Menu", (IRSProxyItem)shared));
 
             Save("AutoEmail", ("Recipient", Save("Recipient", ("Addresses", "a@example.com;b@example.com"))));
             Save("AutoEmail", ("Recipient", Save("Recipient", ("Addresses", "b@example.com;c@example.com"))));
@@ -133,6 +136,8 @@ namespace ALNEVIO.RSProduction.Tests
 
             Assert.Equal(4.0, (double)split.ProducedWithoutWorktime);
             Assert.Equal(1.0, (double)split.ProducedOutsideSchedule);
+            var evening = new ProductionDataInterval { ProducingUnit = (dynamic)_program.Unit, IntervalStart = UsageIndexFixture.Yesterday.AddHours(17), IntervalEnd = UsageIndexFixture.Yesterday.AddHours(19) };
+            Assert.Equal(1.0, (double)new UserIndex(_program.Environment).CalculateProductionOutsideOrderOnSchedule(new List<ProductionDataInterval> { evening }).ProducedOutsideSchedule);
         }
 
         [Fact]

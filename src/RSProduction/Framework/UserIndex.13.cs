@@ -34,8 +34,7 @@ namespace ALNEVIO.RSProduction.Framework
                 List<dynamic> shifts = (interval.ProducingUnit.Shifts as IEnumerable<dynamic>).Where(x => x.IntervalStart != null && x.IntervalEnd != null
                     && x.IntervalStart < x.IntervalEnd && x.IntervalStart < interval.IntervalEnd && x.IntervalEnd > interval.IntervalStart).OrderBy(x => x.IntervalStart).ToList();
 
-                // A unit with no overlapping shift adds nothing to either list, so its whole
-                // interval is left out of both results.
+                // With no overlapping shift the whole interval lies outside the schedule.
                 if (shifts.Count > 0)
                 {
                     // Set the itervals for every section.
@@ -94,6 +93,10 @@ namespace ALNEVIO.RSProduction.Framework
                         notFilteredInterval.IntervalEnd = interval.IntervalEnd;
                         notFilteredIntervals.Add(notFilteredInterval);
                     }
+                }
+                else
+                {
+                    notFilteredIntervals.Add(interval);
                 }
             }
 

@@ -35,8 +35,8 @@ namespace ALNEVIO.RSProduction.Framework {
                     }
                     // Each menu is added at most once per week through Distinct, so one week can
                     // never count twice. For example, on a Wednesday (DayOfWeek 3) with weeks 0,
-                    // the window runs from Today-9 to Today+4.
-                    foreach (var menu in menuEvents.Cast<dynamic>().Where(x => x.TimeStamp >= DateTime.Today.AddDays((weeks + 1) * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.TimeStamp <= DateTime.Today.AddDays(weeks * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 7) && x.Menu != null && x.Menu.Page != null && x.Menu.Page.PageType == 11).Select(x => x.Menu).Distinct()) {
+                    // the window runs from Today-9 up to Today-2, the Monday that ends it.
+                    foreach (var menu in menuEvents.Cast<dynamic>().Where(x => x.TimeStamp >= DateTime.Today.AddDays((weeks + 1) * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.TimeStamp < DateTime.Today.AddDays(weeks * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.Menu != null && x.Menu.Page != null && x.Menu.Page.PageType == 11).Select(x => x.Menu).Distinct()) {
                         shiftWeeksSum.Add(menu);
                     }
                     weeks++;

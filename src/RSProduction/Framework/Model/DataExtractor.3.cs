@@ -24,9 +24,9 @@ namespace ALNEVIO.RSProduction.Framework.Model
             {
                 var groupedScrap = new ReportDataItem();
                 // Each group holds at least one payload, so FirstOrDefault always returns an item
-                // here.
-                groupedScrap.GroupCaption = g.FirstOrDefault().ScrapReason.Name;
-                groupedScrap.Color = g.FirstOrDefault().ScrapReason.Color;
+                // here. The group of scraps without a reason has no caption or colour.
+                groupedScrap.GroupCaption = g.FirstOrDefault().ScrapReason?.Name;
+                groupedScrap.Color = g.FirstOrDefault().ScrapReason?.Color;
                 groupedScrap.DisplayPoint = producingUnit.DefaultUnitPrefix + g.Sum((x) => 
                     {
                         // Each payload counts as (Quantity + Constant) * Factor, with a zero
