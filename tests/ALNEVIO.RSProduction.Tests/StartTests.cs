@@ -32,11 +32,11 @@ namespace ALNEVIO.RSProduction.Tests
                 ((dynamic)installation).LicenseKey = key;
                 program.Model.Save(installation);
                 Assert.True(System.Threading.SpinWait.SpinUntil(() => program.Stubs.Hub.Record(installation.ID).ToString().Contains(key), 5000));
-                int refused = ProgramFixture.LogLines("[SendFrameworkInitializedmessage] Unhandled exception: The licence cipher is not available.");
+                int refused = ProgramFixture.LogLines("[SendFrameworkInitializedMessage] Unhandled exception: The licence cipher is not available.");
 
                 using (var second = new RunningProgram(program.SettingsFile))
                 {
-                    Assert.Equal(refused + 1, ProgramFixture.LogLines("[SendFrameworkInitializedmessage] Unhandled exception: The licence cipher is not available."));
+                    Assert.Equal(refused + 1, ProgramFixture.LogLines("[SendFrameworkInitializedMessage] Unhandled exception: The licence cipher is not available."));
                     Assert.False(second.Environment.LicenseHandler.ValidLicenseKeyIsInstalled);
                 }
             }

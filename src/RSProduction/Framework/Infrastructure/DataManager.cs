@@ -38,7 +38,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         public int MergeChangeAmount { get; set; } = 10000;
         private ThreadsafeChangeBaseList PendingChanges = new ThreadsafeChangeBaseList();
         private Dictionary<Guid, List<LostReference>> LostReferenceList = new Dictionary<Guid, List<LostReference>>();
-        private ManualResetEvent bed = new ManualResetEvent(false);
+        private ManualResetEvent mergeChangeWait = new ManualResetEvent(false);
         private int _numberOfExecutions = 0;
         public ThreadsafeGenericGuidDictionary<List<ChangeBase>> ChangesOnHold = new ThreadsafeGenericGuidDictionary<List<ChangeBase>>();
 
@@ -107,7 +107,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             if (e.Change.SourceClientID != _store.ID) PendingChanges.AddItem(e.Change);
         }
 
-        private void MergeChange(ChangeBase Change)
+        private void MergeChange(ChangeBase change)
         {
             Interlocked.Increment(ref _receivedTotal);
 
@@ -116,8 +116,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             {
                 _log.Debug($"Recieved changes status message: Total: {_receivedTotal}, Change: {_receivedChange}, New: {_receivedNewItem}, Removed: {_receivedRemoveItem}", "MergeChange");
             }
-
-            var change = Change;
 
             if (change.NewEntity != null && !change.NewEntity.Disabled)
             {
@@ -148,7 +146,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     }
 
                     //Log MergeChangeSuccess to DataEvents
-                    _store.ChangeMergedInModel(Change.Id);
+                    _store.ChangeMergedInModel(change.Id);
 
                 }
                 else
@@ -157,9 +155,9 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     // is reported once and not by every client.
                     if (_store.IsMainHub)
                     {
-                        _store.ReportSavedChanges(new List<Guid>() { Change.Id });
+                        _store.ReportSavedChanges(new List<Guid>() { change.Id });
                     }
-                    _log.Warning("ChangeRecievedEvent: Trying to add a new item which is already in the model! InstanceID= " + Change.NewEntity.Id.ToString() + " entityTypeID= " + Change.NewEntity.EntityTypeId.ToString(), "MergeChange");
+                    _log.Warning("ChangeRecievedEvent: Trying to add a new item which is already in the model! InstanceID= " + change.NewEntity.Id.ToString() + " entityTypeID= " + change.NewEntity.EntityTypeId.ToString(), "MergeChange");
                 }
             }
             else if (change.NewEntity != null && change.NewEntity.Disabled)
@@ -177,16 +175,16 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     _dispatcherHelper.InvokeSynchronized(() => _model.RemoveItemFromModel(existing));
 
                     //Log MergeChangeSuccess to DataEvents
-                    _store.ChangeMergedInModel(Change.Id);
+                    _store.ChangeMergedInModel(change.Id);
 
                 }
                 else
                 {
                     if (_store.IsMainHub)
                     {
-                        _store.ReportSavedChanges(new List<Guid>() { Change.Id });
+                        _store.ReportSavedChanges(new List<Guid>() { change.Id });
                     }
-                    _log.Warning("ChangeRecievedEvent: Trying to remove an item which is not present in the model! InstanceID= " + Change.NewEntity.Id.ToString() + " entityTypeID= " + Change.NewEntity.EntityTypeId.ToString(), "MergeChange");
+                    _log.Warning("ChangeRecievedEvent: Trying to remove an item which is not present in the model! InstanceID= " + change.NewEntity.Id.ToString() + " entityTypeID= " + change.NewEntity.EntityTypeId.ToString(), "MergeChange");
                 }
             }
             else
@@ -197,24 +195,24 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 if (isMergeDone)
                 {
                     //Log MergeChangeSuccess to DataEvents
-                    _store.ChangeMergedInModel(Change.Id);
+                    _store.ChangeMergedInModel(change.Id);
                 }
                 else
                 {
                     // The update could not be applied. Updates for items the store lists as
                     // deleted are acknowledged and discarded, while all other updates wait on hold
                     // for the item to appear.
-                    if (_store.DeletedItems.ContainsKey(Change.EntityInstanceID))
+                    if (_store.DeletedItems.ContainsKey(change.EntityInstanceID))
                     {
                         //Dont report deleted items concurrent
                         if (_store.IsMainHub)
                         {
-                            _store.ReportSavedChanges(new List<Guid>() { Change.Id });
+                            _store.ReportSavedChanges(new List<Guid>() { change.Id });
                         }
                         return;
                     }
 
-                    AddChangeToOnholdCollection(Change);
+                    AddChangeToOnholdCollection(change);
 
                 }
             }
@@ -268,8 +266,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         {
             try
             {
-                var copyEntities = proxy.MetaEntity.Columns.Where(x => x.Value.IsReference && !x.Value.IsCalculated).ToList();
-                foreach (var refProp in copyEntities)
+                var referenceColumns = proxy.MetaEntity.Columns.Where(x => x.Value.IsReference && !x.Value.IsCalculated).ToList();
+                foreach (var refProp in referenceColumns)
                 {
                     var field = rSEntity.FieldData.Values.FirstOrDefault(x => x.FieldDefinitionId == refProp.Key);
                     var refPropValue = TypeHelper.GetProperty(proxy, TypeHelper.RemoveIllegalChars(refProp.Value.Caption));
@@ -379,7 +377,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                             {
                                 MergeChange(change);
                             }
-                            else if (((RSClient)_store).DeletedItems.ContainsKey(change.EntityInstanceID))
+                            else if (_store.DeletedItems.ContainsKey(change.EntityInstanceID))
                             {
                                 //Dont report deleted items concurrent
                                 if (_store.IsMainHub)
@@ -411,17 +409,17 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 // 500 ms wait this check runs roughly every eight minutes or more.
                 if (_numberOfExecutions % 1000 == 0)
                 {
-                    var ChangesOnHoldColletion = ChangesOnHold.GetList();
-                    foreach (List<ChangeBase> onholdlist in ChangesOnHoldColletion)
+                    var onHoldLists = ChangesOnHold.GetList();
+                    foreach (List<ChangeBase> onholdlist in onHoldLists)
                     {
                         var change = onholdlist.OrderByDescending(x => x.ChangeDate).FirstOrDefault();
                         if (change == null || change.ChangeDate < RSDateTime.Now.AddHours(-1)) ChangesOnHold.RemoveItem(change.EntityInstanceID);
                     }
                 }
 
-                // The wait handle bed is never set in this code, so WaitOne simply pauses the loop
-                // for MergeChangeSleeptime milliseconds between passes.
-                bed.WaitOne(MergeChangeSleeptime);
+                // The wait handle mergeChangeWait is never set in this code, so WaitOne simply pauses
+                // the loop for MergeChangeSleeptime milliseconds between passes.
+                mergeChangeWait.WaitOne(MergeChangeSleeptime);
                 _numberOfExecutions++;
             }
         }

@@ -98,11 +98,9 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             ProgressMessenger initIndication = new ProgressMessenger(count, "Initializing entities", _messenger);
             try
             {
-                int i = 0;
                 foreach (var item in joined)
                 {
                     errors += InitializeProxyInstance(item.proxy, item.metaEntity, item.entity, _serializeHelper, _dispatcherHelper);
-                    i++;
                     initIndication.IncreaseProgress();
                 }
             }

@@ -78,7 +78,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             deleteChange.Id = Guid.NewGuid();
             deleteChange.NewEntity = entityToDelete;
 
-            SendChangeToserver(deleteChange);
+            SendChangeToServer(deleteChange);
             item.Disabled = true; // set to disabled immediately, as to prevent the user modifying this item while we send it to the server. When/If the delete request comes back approved, this item will be deleted for real.
             // The item is removed from the local model right away, on the UI thread with a
             // 60-second timeout, and does not wait for the server to approve.
@@ -104,7 +104,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 // The item is looked up before sending; a change for an item not in the model is
                 // still sent, but no saved event is raised and no statistics are counted.
                 IRSProxyItem item = _environment.Model.GetItem(change.EntityInstanceID);
-                SendChangeToserver(change);
+                SendChangeToServer(change);
                 if (item != null)
                 {
                     _eventDispatcher.RaiseEvent(new ItemSavedEvent() { Item = item, Change = change});
@@ -207,13 +207,13 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 entity.FieldData.Add(property.FieldDefinitionId, property);
             }
 
-            SendChangeToserver(change);
+            SendChangeToServer(change);
             if (item.EntityTypeID != DataRepositoryShared.RSEntityTypes.ClientStatistics)
                 _statistics.NewItemSaved();
 
         }
 
-        private void SendChangeToserver(ChangeBase change)
+        private void SendChangeToServer(ChangeBase change)
         {
             // When DisableSave is set, changes are silently dropped, but callers still update the
             // local model and the statistics.
@@ -229,7 +229,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 // Startup only finishes here when the store initializes on pre-init data;
                 // otherwise this callback does nothing on success.
                 if (_store.InitializeOnPreInit)
-                    SendFrameworkInitializedmessage();
+                    SendFrameworkInitializedMessage();
             }
             else
             {
@@ -259,7 +259,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             }
         }
 
-        private void SendFrameworkInitializedmessage()
+        private void SendFrameworkInitializedMessage()
         {
             SendAndLogInformationMessage("Initializing after pre-init data loaded");
             InitializeApplicationAfterDataLoaded();
@@ -278,11 +278,11 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             }
             catch (LicenseException)
             {
-                _log.Warning("The installation does not have a valid license installed", "SendFrameworkInitializedmessage");
+                _log.Warning("The installation does not have a valid license installed", "SendFrameworkInitializedMessage");
             }
             catch (Exception e)
             {
-                _log.UnhandledException(e, "SendFrameworkInitializedmessage");
+                _log.UnhandledException(e, "SendFrameworkInitializedMessage");
             }
            
 
@@ -302,15 +302,15 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         {
             var args = Library.Utils.ParameterHolder.Parameters;
             // The handle name is the first startup argument that contains "FrameworkInitialized".
-            // If no event by that name exists, TryOpenExisting leaves x null and nothing is
-            // signalled.
+            // If no event by that name exists, TryOpenExisting leaves initializedEvent null and
+            // nothing is signalled.
             var handle =
                 args?.Where(x => x.Contains("FrameworkInitialized")).FirstOrDefault();
             if (!string.IsNullOrEmpty(handle))
             {
-                EventWaitHandle x;
-                EventWaitHandle.TryOpenExisting(handle, out x);
-                x?.Set();
+                EventWaitHandle initializedEvent;
+                EventWaitHandle.TryOpenExisting(handle, out initializedEvent);
+                initializedEvent?.Set();
             }
         }
 
@@ -341,12 +341,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
         private void _store_ServerTimeUpdateEvent(object sender, ServerTimeUpdateEventArgs e)
         {
-            var T = RSDateTime.SyncDifference;
+            var previousDifference = RSDateTime.SyncDifference;
             // SyncDifference is the server time minus the local time, in seconds; for example, a
             // server 2.5 s ahead gives 2.5. The log line shows how much it moved from the previous
             // value.
             RSDateTime.SyncDifference = (e.ServerTime - DateTime.Now).TotalSeconds;
-            _log.Debug("Updated clock-syncronization to new value " + RSDateTime.SyncDifference + "s difference from old value = " + (RSDateTime.SyncDifference-T) + " Number of corrections " + RSDateTime.NumberOfCorrections + " Last correction amount " +RSDateTime.LastCorrection + " Last correction done " +RSDateTime.LastCorrectionDate, "_store_ServerTimeUpdateEvent");
+            _log.Debug("Updated clock-syncronization to new value " + RSDateTime.SyncDifference + "s difference from old value = " + (RSDateTime.SyncDifference-previousDifference) + " Number of corrections " + RSDateTime.NumberOfCorrections + " Last correction amount " +RSDateTime.LastCorrection + " Last correction done " +RSDateTime.LastCorrectionDate, "_store_ServerTimeUpdateEvent");
         }
 
         private void InitializeEventHandlers()
@@ -471,7 +471,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             try
             {
                 var definitions = _container.Resolve<DataManager>().EntityDefinitions;
-                var heads = _model.GetItems(DataRepositoryShared.RSEntityTypes.RSUser, true);
+                var users = _model.GetItems(DataRepositoryShared.RSEntityTypes.RSUser, true);
                 var converter = new DataConverter(definitions, _container.Resolve<Library.DataProxy.Helpers.ISerializeHelper>());
                 updateForm("1/5 Converting data", 10, "");
                 ObservableCollection<RSEntity> boxed = converter.UnBoxItems(entities);
@@ -490,7 +490,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 using (var usersFile = File.OpenWrite(Path.Combine(tempDirectory, "users")))
                 {
-                    SerializeEntities(usersFile, converter.UnBoxItems(heads).Cast<IXmlSerializable>().ToList(), "RSEntities", 2);
+                    SerializeEntities(usersFile, converter.UnBoxItems(users).Cast<IXmlSerializable>().ToList(), "RSEntities", 2);
                 }
 
                 updateForm("2/5 Exporting definitions", 20, "");
@@ -502,9 +502,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 IEnumerable<IGrouping<Guid, RSEntity>> grouped = boxed.GroupBy(x => x.EntityTypeId);
 
-                var groupCount = grouped.Count();
-                var groupCountFloat = groupCount + 0f;
-                var groupcounter = 0f;
+                float groupCount = grouped.Count();
+                var groupCounter = 0f;
 
                 foreach (var group in grouped)
                 {
@@ -514,10 +513,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     {
                         SerializeEntities(file, group.Cast<IXmlSerializable>().ToList(), "RSEntities", 2);
                     }
-                    groupcounter++;
+                    groupCounter++;
                     // Progress for this step runs from 20 to 90: with 4 type groups, after the
                     // second group percentDone is 0.5, giving 20 + 35 = 55 and the text "50%".
-                    var percentDone = groupcounter/groupCountFloat;
+                    var percentDone = groupCounter/groupCount;
                     updateForm($"3/5 Exporting data: {Math.Round(percentDone * 100)}%", 20+(int)(percentDone * 70), "");
                     
                 }

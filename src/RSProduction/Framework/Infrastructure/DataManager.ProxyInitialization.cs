@@ -34,17 +34,17 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 if (proxy != null)
                     _model.AddItem(proxy);
 
-            long totalCount =0;
+            long errors = 0;
 
             DateTime start = DateTime.Now;
 
             // Inner joins: a null proxy, a proxy without a matching entity, or one whose
             // EntityTypeID has no definition, is left out and is never initialized or added to the
             // report model.
-            var preInitSytemProxies = proxies.Where(p => p != null).Join(entities, p => p.ID, e => e.Id, (p, e) => new { p, e })
+            var preInitSystemProxies = proxies.Where(p => p != null).Join(entities, p => p.ID, e => e.Id, (p, e) => new { p, e })
                 .Join(_entityDefinitions.Values, a => a.p.EntityTypeID, m => m.ID, (a, m) => new { proxy = a.p, entity  = a.e, metaEntity = m }).ToList();
 
-            var proxyCount = preInitSytemProxies.Count;
+            var proxyCount = preInitSystemProxies.Count;
 
             TimeSpan initializeFieldTime = new TimeSpan(0);
             // Never increased here, so the logged report-model time is always zero.
@@ -55,15 +55,15 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 for (int idx = 0; idx < proxyCount; idx++)
                 {
-                    var item = preInitSytemProxies[idx];
+                    var item = preInitSystemProxies[idx];
 
                     if (!item.proxy.Initialized)
                     {
                         DateTime initFieldsStart = DateTime.Now;
 
-                        // Each call returns 1 on a caught failure and 0 otherwise, so totalCount
+                        // Each call returns 1 on a caught failure and 0 otherwise, so errors
                         // counts failed proxies, not fields.
-                        totalCount += InitializeProxyInstance(item.proxy, item.metaEntity, item.entity, _serializeHelper, _dispatcherHelper);
+                        errors += InitializeProxyInstance(item.proxy, item.metaEntity, item.entity, _serializeHelper, _dispatcherHelper);
 
                         initializeFieldTime += DateTime.Now - initFieldsStart;
                     }
@@ -71,7 +71,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 // Runs after the loop; an exception escaping the loop skips this and every
                 // remaining proxy.
-                _model.ReportModel.AddItems(preInitSytemProxies.Select(x => x.proxy).ToList());
+                _model.ReportModel.AddItems(preInitSystemProxies.Select(x => x.proxy).ToList());
 
             }
             catch (Exception ex)
@@ -79,7 +79,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 _log.UnhandledException(ex, "InitializePreInitProxyInstances");
             }
 
-            _log.Information($"Total error during model initialization: {totalCount}  Total time: {(DateTime.Now - start).FormatTimeSpan(asSeconds:true, shortForm:false)}, init-proxy time: {initializeFieldTime.FormatTimeSpan(asSeconds: true, shortForm: false)} add to reportModel: {addToreportModelTime.FormatTimeSpan(asSeconds:true, shortForm:false)}", "InitializePreInitProxyInstances");
+            _log.Information($"Total error during model initialization: {errors}  Total time: {(DateTime.Now - start).FormatTimeSpan(asSeconds:true, shortForm:false)}, init-proxy time: {initializeFieldTime.FormatTimeSpan(asSeconds: true, shortForm: false)} add to reportModel: {addToreportModelTime.FormatTimeSpan(asSeconds:true, shortForm:false)}", "InitializePreInitProxyInstances");
         }
 
         void SendProgressMessage(ProgressMessage msg)
@@ -169,13 +169,11 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 SaveNewItem(item);
                 _eventDispatcher.RaiseEvent(new ItemAddedEvent() { Item = item });
 
-                var createScriptId = item.CreateScript;
-
                 // The script runs only after the item is saved and ItemAddedEvent is raised. A
                 // script failure is logged and does not undo the save.
                 if (item.CreateScript != Guid.Empty)
                 {
-                    dynamic scriptItem = _model.GetItem(Guid.Empty, createScriptId);
+                    dynamic scriptItem = _model.GetItem(Guid.Empty, item.CreateScript);
 
                     if (scriptItem != null && !string.IsNullOrEmpty(scriptItem.Script.Value))
                     {

@@ -39,8 +39,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                     // ones already disabled, because GetItems includes disabled items. The new
                     // record is saved only after this, so it is never among the records pruned
                     // here.
-                    var dataType = userEvents.Except(latestEvents);
-                    foreach (var d in dataType)
+                    var olderEvents = userEvents.Except(latestEvents);
+                    foreach (var d in olderEvents)
                     {
                         d.Disabled = true;
                         _environment.Model.Save(d);
@@ -102,7 +102,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure {
                     // ready message is never sent before it.
                     if (CurrentInit != null)
                         CurrentInit.Wait();
-                    SendFrameworkInitializedmessage();
+                    SendFrameworkInitializedMessage();
                 }
 
                 // Runs in the background so raising the event does not delay this handler. Errors

@@ -25,8 +25,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         {
             if (PreInitIsActive)
             {
-                dynamic env = _container.Resolve<IEnvironment>().Statistics.CurrentItem;
-                env.PreInitPackageCount++;                
+                dynamic statistics = _container.Resolve<IEnvironment>().Statistics.CurrentItem;
+                statistics.PreInitPackageCount++;                
                 // PacketNumber is zero-based, so one is added. For example, package 2 of 4 reports
                 // (2 + 1) / 4 = 0.75. A NoOfPackets of zero is not guarded here, unlike the
                 // percentage in InitializeInstancePackage.
@@ -35,8 +35,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
             }
             else
             {
-                dynamic env = _container.Resolve<IEnvironment>().Statistics.CurrentItem;
-                env.PostInitPackageCount++;             
+                dynamic statistics = _container.Resolve<IEnvironment>().Statistics.CurrentItem;
+                statistics.PostInitPackageCount++;             
                 // The call blocks this handler until the previous package's task finishes. Only
                 // then does it start the next one, so packages are processed one at a time and in
                 // arrival order.
@@ -64,19 +64,18 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         {
             // This starts as an empty list so that a failure inside CreateProxyInstances leaves
             // nothing to link.
-            IEnumerable<IRSProxyItem> temp = new List<IRSProxyItem>();
-            var t1 = DateTime.Now;
+            IEnumerable<IRSProxyItem> proxies = new List<IRSProxyItem>();
             try
             {
-                temp = CreateProxyInstances(list);
+                proxies = CreateProxyInstances(list);
                 // References can only be linked after initialisation, because UpdateReferences
                 // skips any proxy that is not yet Initialized.
-                InitializeProxyInstances(temp, list);
-                foreach (var i in temp)
+                InitializeProxyInstances(proxies, list);
+                foreach (var proxy in proxies)
                 {
                     // This passes initializing = true, so collections are filled with PrimitiveAdd
                     // and single references are written to backing fields, not through properties.
-                    UpdateReferences(i, true, false);
+                    UpdateReferences(proxy, true, false);
                 }
             }
             catch (Exception e)
@@ -84,7 +83,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                 _log.UnhandledException(e, "InitializeInstancePackage");
             }
 
-            double t = (DateTime.Now - t1).TotalSeconds;
             try
             {
                 string message = ALNEVIO.RSProduction.Framework.UI.Model.Environment.Current.GetLanguageString("SYSTEM_POSTINIT_LOAD:sv-SE|Laddar in datapaket|en-EN|Loading datapackage", false);
@@ -165,16 +163,16 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                                         {
                                             // A null collection is skipped silently, with no
                                             // warning.
-                                            RSReferenceCollectionBase it = refItem.GetProperty<RSReferenceCollectionBase>(captionName);                                          
-                                            if (it != null)
+                                            RSReferenceCollectionBase collection = refItem.GetProperty<RSReferenceCollectionBase>(captionName);                                          
+                                            if (collection != null)
                                             {
                                                 // While initialising, PrimitiveAdd is used. After
                                                 // initialisation, InternalAdd is used for the same
                                                 // insertion.
                                                 if (initializing)
-                                                    it.PrimitiveAdd(proxy);
+                                                    collection.PrimitiveAdd(proxy);
                                                 else
-                                                    it.InternalAdd(proxy);
+                                                    collection.InternalAdd(proxy);
                                             }
                                         }
                                         catch (Exception e)
@@ -219,13 +217,13 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                                     {
                                         if (column.ManyReference)
                                         {
-                                            RSReferenceCollectionBase it = refInfo.Item.GetProperty<RSReferenceCollectionBase>(captionName);
-                                            if (it != null)
+                                            RSReferenceCollectionBase collection = refInfo.Item.GetProperty<RSReferenceCollectionBase>(captionName);
+                                            if (collection != null)
                                             {
                                                 if (initializing)
-                                                    it.PrimitiveAdd(proxy);
+                                                    collection.PrimitiveAdd(proxy);
                                                 else
-                                                    it.InternalAdd(proxy);
+                                                    collection.InternalAdd(proxy);
                                             }
                                         }
                                         else
@@ -273,13 +271,13 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                                 {
                                     if (column.ManyReference)
                                     {
-                                        RSReferenceCollectionBase it = refInfo.Item.GetProperty<RSReferenceCollectionBase>(captionName);
-                                        if (it != null)
+                                        RSReferenceCollectionBase collection = refInfo.Item.GetProperty<RSReferenceCollectionBase>(captionName);
+                                        if (collection != null)
                                         {
                                             if (initializing)
-                                                it.PrimitiveAdd(proxy);
+                                                collection.PrimitiveAdd(proxy);
                                             else
-                                                it.InternalAdd(proxy);
+                                                collection.InternalAdd(proxy);
                                         }
                                     }
                                     else

@@ -35,10 +35,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 statistics.PreInitFinished = RSDateTime.Now;
 
-                var _currentTime = RSDateTime.Now;
+                var stepStarted = RSDateTime.Now;
                 InjectMethodDefinitions();
 
-                _log.Debug("InjectMethodDefinitions " + (RSDateTime.Now - _currentTime), "_store_PreInitLoadCompleteEvent");
+                _log.Debug("InjectMethodDefinitions " + (RSDateTime.Now - stepStarted), "_store_PreInitLoadCompleteEvent");
 
                 statistics.BuildTypeCacheStarted = RSDateTime.Now;
 
@@ -60,12 +60,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                 try
                 {
-                    _currentTime = RSDateTime.Now;
+                    stepStarted = RSDateTime.Now;
 
                     proxyEntities = CreateProxyInstances(this.entityList.GetList());
 
 
-                    _log.Debug("CreateProxyInstances " + (RSDateTime.Now - _currentTime), "_store_PreInitLoadCompleteEvent");
+                    _log.Debug("CreateProxyInstances " + (RSDateTime.Now - stepStarted), "_store_PreInitLoadCompleteEvent");
 
 
                     statistics.InitProxyInstancesStarted = RSDateTime.Now;
@@ -86,7 +86,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     error = ex;
                 }
 
-                _currentTime = RSDateTime.Now;
+                stepStarted = RSDateTime.Now;
                 foreach (var item in proxyEntities)
                 {
                     // References are resolved only after every proxy is initialised, so each
@@ -94,7 +94,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                     // asks for them not to be initialised.
                     UpdateReferences(item, true, !e.InitializeManyReferences);
                 }
-                _log.Debug("UpdateReferences " + (RSDateTime.Now - _currentTime), "_store_PreInitLoadCompleteEvent");
+                _log.Debug("UpdateReferences " + (RSDateTime.Now - stepStarted), "_store_PreInitLoadCompleteEvent");
 
                 LoadCallback(proxyEntities, error);
                 // The preload list is cleared only after the callback, so its entities stay

@@ -46,7 +46,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                             bool.TryParse(method.FieldData[RSEntityTypes.RSMethodDefinition_GenerateCommand].DataValue.ToString(), out generateCommand);
 
 
-                        RSMetaMethod methodDefintion = new RSMetaMethod
+                        RSMetaMethod methodDefinition = new RSMetaMethod
                         {
                             EntityTypeID = definitionType,
                             Caption = TypeHelper.RemoveIllegalChars(method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue.ToString().Trim()),
@@ -59,23 +59,23 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                         // A caption that is empty after trimming and removing illegal chars cannot
                         // be used as a name. The exception is caught below, so the method is only
                         // logged and skipped.
-                        if (string.IsNullOrEmpty(methodDefintion.Caption))
+                        if (string.IsNullOrEmpty(methodDefinition.Caption))
                         {
                             throw new ArgumentException("Method with illegal name", method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue.ToString());
                         }
                         // The stored caption is compared untrimmed, so stray spaces alone are
                         // enough to trigger this warning.
-                        if (method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue.ToString() != methodDefintion.Caption)
+                        if (method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue.ToString() != methodDefinition.Caption)
                         {
-                            _log.Warning(String.Format("Found method with illegal name, changed it from {0} to {1}", ((object)method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue).ToString(), (string)methodDefintion.Caption), "InjectMethodDefinitions");
+                            _log.Warning(String.Format("Found method with illegal name, changed it from {0} to {1}", method.FieldData[RSEntityTypes.RSMethodDefinition_Caption].DataValue.ToString(), methodDefinition.Caption), "InjectMethodDefinitions");
                         }
 
-                        methodDefintion.Parameters = new Dictionary<Guid, RSMetaMethodParameter>();
+                        methodDefinition.Parameters = new Dictionary<Guid, RSMetaMethodParameter>();
 
                         // Fallback position is the parameter's index in repository order. For
                         // example, the third matching parameter with no Position gets 2.
                         int autoPosition = 0;
-                        List<RSEntity> parameters = methodParameters.Where(p => ((List<Guid>)p.FieldData[RSEntityTypes.RSMethodParameterDefinition_MethodDefinition].DataValue).FirstOrDefault() == methodDefintion.ID).ToList();
+                        List<RSEntity> parameters = methodParameters.Where(p => ((List<Guid>)p.FieldData[RSEntityTypes.RSMethodParameterDefinition_MethodDefinition].DataValue).FirstOrDefault() == methodDefinition.ID).ToList();
                         foreach (RSEntity parameter in parameters)
                         {
                             Guid dataType = ((List<Guid>)parameter.FieldData[RSEntityTypes.RSMethodParameterDefinition_DataType].DataValue).FirstOrDefault();
@@ -97,22 +97,22 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
                             // Add throws on a duplicate parameter id. That drops the whole method
                             // through the catch below.
-                            methodDefintion.Parameters.Add(parameter.Id, param);
+                            methodDefinition.Parameters.Add(parameter.Id, param);
 
                             autoPosition++;
                         }
 
-                        if (_entityDefinitions[methodDefintion.EntityTypeID].Methods == null)
-                            _entityDefinitions[methodDefintion.EntityTypeID].Methods = new Dictionary<Guid, RSMetaMethod>();
+                        if (_entityDefinitions[methodDefinition.EntityTypeID].Methods == null)
+                            _entityDefinitions[methodDefinition.EntityTypeID].Methods = new Dictionary<Guid, RSMetaMethod>();
                         // A method id already present is replaced, so the later record wins and
                         // the change is reported.
-                        if (!_entityDefinitions[methodDefintion.EntityTypeID].Methods.ContainsKey(methodDefintion.ID))
-                            _entityDefinitions[methodDefintion.EntityTypeID].Methods.Add(methodDefintion.ID, methodDefintion);
+                        if (!_entityDefinitions[methodDefinition.EntityTypeID].Methods.ContainsKey(methodDefinition.ID))
+                            _entityDefinitions[methodDefinition.EntityTypeID].Methods.Add(methodDefinition.ID, methodDefinition);
                         else
                         {
-                            _entityDefinitions[methodDefintion.EntityTypeID].Methods.Remove(methodDefintion.ID);
-                            _entityDefinitions[methodDefintion.EntityTypeID].Methods.Add(methodDefintion.ID, methodDefintion);
-                            SendAndLogInformationMessage(string.Format("Method: {0} was already added to: {1}", methodDefintion.Caption, _entityDefinitions[methodDefintion.EntityTypeID].Caption));
+                            _entityDefinitions[methodDefinition.EntityTypeID].Methods.Remove(methodDefinition.ID);
+                            _entityDefinitions[methodDefinition.EntityTypeID].Methods.Add(methodDefinition.ID, methodDefinition);
+                            SendAndLogInformationMessage(string.Format("Method: {0} was already added to: {1}", methodDefinition.Caption, _entityDefinitions[methodDefinition.EntityTypeID].Caption));
                         }
 
                     }
