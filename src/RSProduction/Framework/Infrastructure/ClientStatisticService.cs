@@ -129,11 +129,11 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
 
         void LastUpdate()
         {
-            dynamic t = this.CurrentItem;
+            dynamic item = this.CurrentItem;
 
             // Uses RSDateTime rather than DateTime.Now so the timestamp follows the application's
             // own clock source.
-            t.LastTimeStamp = (RSDateTime.Now);
+            item.LastTimeStamp = RSDateTime.Now;
         }
 
         public void UpdateEnvironmentVariables()

@@ -124,7 +124,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
         [Obsolete]
         private void SaveNewItemMessageAction(SaveNewItemMessage message)
         {
-            SaveNewItem(message.Items, message.callback);
+            SaveNewItem(message.Items, message.Callback);
         }
 
         public int FailedLoadModelAttempts { get; set; }

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using UI = ALNEVIO.RSProduction.Framework.UI.Model;
 
 namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
 {
@@ -112,7 +111,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         Dictionary<Guid, UpdateGUIContinuousTask> _continuousTasks = new Dictionary<Guid, UpdateGUIContinuousTask>();
         private readonly object _dictLock = new object();
         private readonly object _lock = new object();
-        private readonly object _updateActivityWithHash = new object();
+        private readonly object _workflowCacheLock = new object();
 
         // A workflow is only executed once at a time per type of event. Further dispatches of the same workflow for that
         // type of event are skipped until the already running one is finished..
@@ -358,7 +357,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 // Between the low and medium cutoffs, incoming priority 0 to 2 work evicts every
                 // queued item with priority 3 or higher to make room. An incoming priority 3 item
                 // in this range is dropped silently.
-                var remd = _actionQueue.RemoveAll(x => x.Priority > 2);
+                var removed = _actionQueue.RemoveAll(x => x.Priority > 2);
 
                 _actionQueue.Add(new ActionQueueItem()
                 {
@@ -370,14 +369,14 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 });
 
                 LogEventQueueIssue("Queued " + id.ToString() + " (P" + priority.ToString() + "): But there are dark skies on the horizon," +
-                    " the queue can't take priority 3 stuff! Removed " + remd.ToString() + " prio >= 3 tasks", LogItemType.Warning);
+                    " the queue can't take priority 3 stuff! Removed " + removed.ToString() + " prio >= 3 tasks", LogItemType.Warning);
             }
             else if (_actionQueue.Count < _action_queue_limit && priority < 2)
             {
                 // Between the medium cutoff and the limit, only priority 0 and 1 are accepted, and
                 // all queued priority 2 and higher items are evicted. Other priorities fall
                 // through with nothing queued and nothing logged.
-                var remd = _actionQueue.RemoveAll(x => x.Priority > 1);
+                var removed = _actionQueue.RemoveAll(x => x.Priority > 1);
 
                 _actionQueue.Add(new ActionQueueItem()
                 {
@@ -389,7 +388,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 });
 
                 LogEventQueueIssue("Queued " + id.ToString() + " (P" + priority.ToString() + "): But the action queue can't take priority 2 items any longer! " +
-                    "Removed " + remd.ToString() + " prio >= 2 tasks", LogItemType.Warning);
+                    "Removed " + removed.ToString() + " prio >= 2 tasks", LogItemType.Warning);
             }
             else if (_actionQueue.Count >= _action_queue_limit)
             {
@@ -404,7 +403,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         void LogEventQueueIssue(string message, LogItemType severity, bool printStack = true)
         {
-            string m = message;
+            string text = message;
 
             // The running-actions snapshot is added at most once every 30 seconds, so queue
             // warnings do not flood the log with stacks. The first check fails only if the clock
@@ -434,10 +433,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                     }
                 }
 
-                m = message + stack;
+                text = message + stack;
             }
 
-            _log.Write(severity, m, "EventDispatcher");
+            _log.Write(severity, text, "EventDispatcher");
         }
         
         public void ExecuteAction(Action actionToExecute, int priority, Guid id, int timeoutMs)
@@ -590,10 +589,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 // not sorted by priority. Priority only decides what gets evicted.
                 if (_actionQueue.Count > 0)
                 {
-                    var res = _actionQueue[0];
+                    var nextAction = _actionQueue[0];
                     _actionQueue.RemoveAt(0);
-                    _runningActions.Add(res);
-                    return res;
+                    _runningActions.Add(nextAction);
+                    return nextAction;
                 }
                 else return null;
             }
@@ -689,12 +688,12 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
 
         #region Methods
 
-        public void RaiseEvent(ISystemEvent eventType)
+        public void RaiseEvent(ISystemEvent systemEvent)
         {
             if(Statistics != null)
                 Statistics.EventThrown();
 
-            HandleEvent(eventType);   
+            HandleEvent(systemEvent);   
         }
         
         #endregion
@@ -813,7 +812,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 if (_workflowCache.ContainsKey(id))
                 {
                     string currentHash = (string)workflow.Hash;
-                    // This replacement runs outside _updateActivityWithHash, so two threads may
+                    // This replacement runs outside _workflowCacheLock, so two threads may
                     // both rebuild the component, and the last write wins.
                     if (currentHash != _workflowCache[id].Hash)
                     {
@@ -822,7 +821,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 }
                 else
                 {
-                    lock (_updateActivityWithHash)
+                    lock (_workflowCacheLock)
                     {
                         // Double-checked inside the lock so only one thread builds and saves a
                         // missing workflow. Hashes that were missing are computed and saved back
@@ -830,8 +829,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                         if (!_workflowCache.ContainsKey(id))
                         {
                             var component = _componentFactory.CreateComponent(name, workflowXml);
-                            object hashobj = workflow.Hash;
-                            if (string.IsNullOrEmpty((string)hashobj) || string.IsNullOrEmpty(component.Hash))
+                            if (string.IsNullOrEmpty((string)workflow.Hash) || string.IsNullOrEmpty(component.Hash))
                             {
                                 component.UpdateHash();
                                 workflow.Hash = component.Hash;
@@ -873,7 +871,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                     if (!_executingWorkFlows[type].Contains(id))
                     {
                         allowExecution = true;
-                        _executingWorkFlows[type].Add((Guid)id);
+                        _executingWorkFlows[type].Add(id);
                     }
                 }
 
@@ -904,7 +902,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                         // cannot block all later dispatches.
                         lock (_executingWorkflowLock)
                         {
-                            _executingWorkFlows[type].Remove((Guid)id);
+                            _executingWorkFlows[type].Remove(id);
                         }
                     }
                 }
@@ -940,7 +938,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
             {
                 // Indexing [0] throws when there are no binding items. The catch then logs the
                 // error and leaves the unfiltered query in place.
-                if (TypeHelper.PropertyExists((object)Model.GetItems(RSEntityTypes.RSSystemEventWorkflowBinding, true)[0], "Modules"))
+                if (TypeHelper.PropertyExists(Model.GetItems(RSEntityTypes.RSSystemEventWorkflowBinding, true)[0], "Modules"))
                 {
                     var module = Model.GetItem(Environment.StartupModuleID);
                     var terminal = Environment.Terminal;
@@ -961,7 +959,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
 
             // The query is deferred and only runs here, so errors in the dynamic members surface
             // from ToList and not inside the try above.
-            var res2 = bindings.Select(x => new EventBinding
+            var bindingList = bindings.Select(x => new EventBinding
             {
                 Name = x.Name,
                 SystemEventBinding = x,
@@ -974,7 +972,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
             }).ToList();
 
             // Returns null instead of an empty list, which the cache treats as no bindings.
-            return res2.Count > 0 ? res2 : null;
+            return bindingList.Count > 0 ? bindingList : null;
         }
 
         private List<EventBinding> GetConnectedWorkflows(string typeName)

@@ -13,7 +13,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
         int NumberOfRunningWorkers { get; }
         int MaxWorkerThreads { get; }
 
-        void RaiseEvent(ISystemEvent eventType);
+        void RaiseEvent(ISystemEvent systemEvent);
         void StartEventThreads();
         void StopEventThreads();
         void RegisterBinding(Type type, Action<object> action);

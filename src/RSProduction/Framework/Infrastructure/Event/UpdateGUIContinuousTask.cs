@@ -95,10 +95,10 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                     {
                         result = this.CalculationAction.Invoke(this.Parameter);
                     }
-                    catch (Exception tmpException)
+                    catch (Exception calculationException)
                     {
                         noException = false;
-                        HandleException(tmpException);
+                        HandleException(calculationException);
                     }
                 }
 
@@ -135,14 +135,14 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
             }
         }
 
-        private void UpdateGUI(IContinuousTaskResult res, CancellationToken token)
+        private void UpdateGUI(IContinuousTaskResult result, CancellationToken token)
         {
             try
             {
                 if (token.IsCancellationRequested || !enabled) return;
                 if (previousStep != 1) throw new InvalidOperationException("Abnormal execution order!");
                 previousStep = 2;
-                this.updateGUIAction(res);
+                this.updateGUIAction(result);
                 lastExecutionTime = (DateTime.Now - lastExecution).TotalMilliseconds;
                 // Running mean over all started runs, e.g. a mean of 100 ms over 3 runs plus a run
                 // of 200 ms gives (100*2+200)/3 = 133.3 ms.
@@ -167,8 +167,7 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Event
                 if (enabled)
                 {
                     if (previousStep != 2) throw new InvalidOperationException("Abnormal execution order!");
-                    // Nothing in the shown code sets this event, so each wait lasts the full
-                    // Interval in milliseconds.
+                    // Nothing sets this event, so each wait lasts the full Interval in milliseconds.
                     sleep.WaitOne(Interval);
                 }
             }

@@ -82,6 +82,6 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure.Messages
     public class SaveNewItemMessage
     {
         public IEnumerable<IRSProxyItem> Items { get; set; }
-        public Action<IEnumerable<IRSProxyItem>, Exception> callback { get; set; }
+        public Action<IEnumerable<IRSProxyItem>, Exception> Callback { get; set; }
     }
 }
