@@ -90,13 +90,13 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 {
                     // We have a producing unit setting. Search
 
-                    dynamic o2 =
+                    dynamic unitOverride =
                             ((IRSProxyItem)item).GetReferenceInfo("Overrides").Items.Cast<dynamic>()
                                 .FirstOrDefault(o => o.ProducingUnit != null && o.ProducingUnit.ID == producingUnit.ID);
 
-                    if (o2 != null)
+                    if (unitOverride != null)
                     {
-                        return o2.Value;
+                        return unitOverride.Value;
                     }
                 }
 

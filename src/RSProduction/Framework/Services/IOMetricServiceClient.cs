@@ -183,14 +183,14 @@ namespace ALNEVIO.RSProduction.Framework.Services
             {
                 try
                 {
-                    dynamic metricInfo = metric.PhysicalQuantity.Name;
+                    dynamic measurement = metric.PhysicalQuantity.Name;
                     dynamic tags = new Dictionary<string, string>();
                     tags.Add("Metric", metric.ID.ToString());
                     tags.Add("InstallationID", installationId);
 
-                    dynamic value1 = new List<SingleMetricValue>();
-                    value1.Add(new SingleMetricValue(typeof(SingleMetricValue), time, value, metricInfo, tags));
-                    EnqueueItems(value1);
+                    dynamic measures = new List<SingleMetricValue>();
+                    measures.Add(new SingleMetricValue(typeof(SingleMetricValue), time, value, measurement, tags));
+                    EnqueueItems(measures);
                 }
                 catch (Exception ex)
                 {
@@ -472,7 +472,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                         {
                             using (StreamReader responseReader = new StreamReader(responseDataStream))
                             {
-                                return responseReader.ReadToEnd().ToString();
+                                return responseReader.ReadToEnd();
                             }
                         }
                     }
@@ -516,16 +516,16 @@ namespace ALNEVIO.RSProduction.Framework.Services
             // batch size of 5000, 120 are taken. Items added during the loop wait for the next
             // batch.
             numberOfItems = Math.Min(numberOfItems, queue.Count);
-            List<SingleMetricValue> dequeue = new List<SingleMetricValue>();
+            List<SingleMetricValue> batch = new List<SingleMetricValue>();
             for (int i = 0; i < numberOfItems; i++)
             {
                 // A failed TryDequeue just yields a shorter batch rather than blocking.
                 if (queue.TryDequeue(out SingleMetricValue dequeueItem))
                 {
-                    dequeue.Add(dequeueItem);
+                    batch.Add(dequeueItem);
                 }
             }
-            return dequeue;
+            return batch;
         }
     }
 

@@ -27,12 +27,12 @@ namespace ALNEVIO.RSProduction.Framework.Services
         private readonly char[] ColumnSeparators = { ',' };
         private HttpClient client;
 
-        public InfluxDBTimeSeriesService(string apiUrl, string apiToken, string bucket, string orgranization)
+        public InfluxDBTimeSeriesService(string apiUrl, string apiToken, string bucket, string organization)
         {
             this.apiUrl = apiUrl;
             this.bucket = bucket;
             this.apiToken = apiToken;
-            this.organization = orgranization;
+            this.organization = organization;
             // This sets the protocol process-wide, so it affects every other HTTP connection in
             // the application too.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -113,8 +113,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                     bodyData.AppendLine();
                 }
 
-                Task<HttpResponseMessage> response = WriteLineProtocolAsync(bodyData.ToString());
-                return response;
+                return WriteLineProtocolAsync(bodyData.ToString());
 
             }
             catch (Exception e)
@@ -182,9 +181,9 @@ namespace ALNEVIO.RSProduction.Framework.Services
         /// </summary>
         public IEnumerable<DataLogResult> GetDataLogResults(DateTime start, DateTime end, params string[] dimensions)
         {
-            var values = new List<DataLogResult>();
-            values.Add(new DataLogResult(dimensions, -1, GetValues(start, end, dimensions)));
-            return values;
+            var results = new List<DataLogResult>();
+            results.Add(new DataLogResult(dimensions, -1, GetValues(start, end, dimensions)));
+            return results;
         }
 
         public DataLogResult GetDataLogValues(DateTime start, DateTime end, long hash)
@@ -389,11 +388,11 @@ namespace ALNEVIO.RSProduction.Framework.Services
         /// </summary>
         public IEnumerable<DataLogValue> GetValues(DateTime start, DateTime end, params string[] dimensions)
         {
-            var prefix = dimensions[0];
+            var measurement = dimensions[0];
             var startUtc = start.ToUniversalTime();
             var endUtc = end.ToUniversalTime();
             var sb = new StringBuilder();
-            sb.Append("SELECT \"Data\" as Data FROM \"" + prefix + "\"");
+            sb.Append("SELECT \"Data\" as Data FROM \"" + measurement + "\"");
             sb.Append(" WHERE ");
             sb.Append(string.Format(CultureInfo.InvariantCulture, "time >= '{0:yyyy-MM-ddTHH:mm:ss.fffZ}' AND time <= '{1:yyyy-MM-ddTHH:mm:ss.fffZ}'", startUtc, endUtc));
             BuildWhereTagClause(sb, dimensions);

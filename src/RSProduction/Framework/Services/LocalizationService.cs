@@ -24,7 +24,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         /// against language codes. An archive entry "de.json" therefore loads into the "de" ID,
         /// while "DE.json" is reported as not found.
         /// </summary>
-        private Dictionary<string, Guid> codeKey = new Dictionary<string, Guid>
+        private Dictionary<string, Guid> languageIdsByCode = new Dictionary<string, Guid>
         {
             { "debug", new Guid("5f1aa1fd-7ac6-4990-8ff0-e476d942acb6") },
             { "lt", new Guid("0181d4b1-86c4-40eb-b1a8-e15b79a91aee") },
@@ -147,9 +147,9 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 archiveEntries = archive.Entries;
             }
 
-            // Every code in codeKey gets an empty table before loading. That way an archive file
-            // can replace it and the ContainsKey check below accepts it.
-            foreach (var codeId in codeKey.Values)
+            // Every code in languageIdsByCode gets an empty table before loading. That way an archive
+            // file can replace it and the ContainsKey check below accepts it.
+            foreach (var codeId in languageIdsByCode.Values)
             {
                 if (!languageDictionary.ContainsKey(codeId))
                 {
@@ -165,16 +165,16 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 
                     var fileName = Path.GetFileNameWithoutExtension(entry.Name);
                     Guid languageId;
-                    // When the file name is not in codeKey, TryGetValue leaves languageId as
-                    // Guid.Empty, and the entry is logged and skipped.
-                    codeKey.TryGetValue(fileName, out languageId);
+                    // When the file name is not in languageIdsByCode, TryGetValue leaves languageId
+                    // as Guid.Empty, and the entry is logged and skipped.
+                    languageIdsByCode.TryGetValue(fileName, out languageId);
 
                     if (languageId != Guid.Empty && languageDictionary.ContainsKey(languageId))
                     {
                         using (StreamReader sr = new StreamReader(entry.Open()))
                         {
-                            var read = sr.ReadToEnd();
-                            var localizationDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(read);
+                            var json = sr.ReadToEnd();
+                            var localizationDictionary = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                             // The archive table replaces the whole table for that language. Its
                             // keys are stored as written, but every lookup upper-cases the key, so
                             // archive keys are only found if they are already upper case.
@@ -230,17 +230,17 @@ namespace ALNEVIO.RSProduction.Framework.Services
         public string GetFieldTranslation(IRSMetaField metaField, Guid? dataType = null)
         {
             bool endpoint = false;
-            var type = model.GetItem(metaField.ID);
-            if (type == null)
+            var fieldDefinition = model.GetItem(metaField.ID);
+            if (fieldDefinition == null)
             {
-                type = model.GetItem(metaField.ReferenceEndpointID);
+                fieldDefinition = model.GetItem(metaField.ReferenceEndpointID);
                 endpoint = true;
             }
 
             // A leading "*" marks a caption with no field definition in the model, so missing
             // translations stand out in the UI.
-            if (type == null) return "*" + metaField.Caption;
-            else return GetFieldTranslation(type, endpoint, dataType);
+            if (fieldDefinition == null) return "*" + metaField.Caption;
+            else return GetFieldTranslation(fieldDefinition, endpoint, dataType);
         }
 
         public string GetFieldTranslation(dynamic fieldDefinition, bool endpoint = false, Guid? dataType = null)
@@ -300,7 +300,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         public string GetLanguageString(string parameter, bool addIfNew = false)
         {
             string code = "en-EN";
-            string defaultText = "en-EN";
+            string fallbackCode = "en-EN";
 
             if (CurrentLanguage != null)
             {
@@ -316,17 +316,17 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
             if (fallbackLanguage != null)
             {
-                defaultText = FallbackLanguage.Code;
+                fallbackCode = FallbackLanguage.Code;
             }
             if (!string.IsNullOrEmpty(parameter))
             {
 
-                string[] splitted = null;
+                string[] parts = null;
                 string key;
                 if (parameter.Contains(":"))
                 {
-                    splitted = parameter.Split(':');
-                    key = splitted[0];
+                    parts = parameter.Split(':');
+                    key = parts[0];
                 }
                 else
                 {
@@ -341,54 +341,54 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 //if no language strings in the current languages or if language string is the same as key
                 if (currentLanguageString == key.ToUpper() || string.IsNullOrEmpty(currentLanguageString))
                 {
-                    if (splitted != null && splitted.Count() > 0)
+                    if (parts != null && parts.Count() > 0)
                     {
                         try
                         {
-                            string tempstr = "";
+                            string inlineTexts = "";
                             // This rejoins everything after the first colon, so inline texts may
                             // themselves contain colons. "K:en-EN|a:b" gives "en-EN|a:b".
-                            for (int i = 1; i < splitted.Count(); i++)
+                            for (int i = 1; i < parts.Count(); i++)
                             {
                                 if (i > 1)
                                 {
-                                    tempstr = tempstr + ":";
+                                    inlineTexts = inlineTexts + ":";
                                 }
-                                tempstr = tempstr + splitted[i];
+                                inlineTexts = inlineTexts + parts[i];
                             }
 
-                            var list = tempstr.Split('|');
+                            var list = inlineTexts.Split('|');
 
-                            string temp = null;
+                            string matchedText = null;
                             // The list is read as code|text pairs. An exact current-language match
                             // wins at once. A fallback match is kept but can still be replaced by
                             // a later current-language match. An odd number of parts makes list[i
                             // + 1] throw, which the catch logs before falling through to the key.
                             for (int i = 0; i < list.Length; i = i + 2)
                             {
-                                if (list[i] == code || list[i] == defaultText)
+                                if (list[i] == code || list[i] == fallbackCode)
                                 {
-                                    var sth = list[i + 1];
+                                    var text = list[i + 1];
                                     if (list[i + 1].Contains("{}"))
                                     {
                                         // Splitting on the characters '{' and '}' keeps only the
                                         // text before the first brace. "Hi {}name" becomes "Hi ".
-                                        sth = list[i + 1].Split("{}".ToCharArray())[0];
+                                        text = list[i + 1].Split("{}".ToCharArray())[0];
                                     }
                                     if (list[i] == code)
                                     {
-                                        temp = sth;
+                                        matchedText = text;
                                         break;
                                     }
-                                    else if (list[i] == defaultText)
+                                    else if (list[i] == fallbackCode)
                                     {
-                                        temp = sth;
+                                        matchedText = text;
                                     }
                                 }
                             }
-                            if (temp != null)
+                            if (matchedText != null)
                             {
-                                return temp;
+                                return matchedText;
                             }
                         }
                         catch (Exception ex)
@@ -416,38 +416,38 @@ namespace ALNEVIO.RSProduction.Framework.Services
         {
             // A value with neither separator is treated as plain text and returned unchanged.
             if (!value.Contains('§') && !value.Contains('|')) return value;
-            var splitted = value.Split('§');
-            string solvedSplit = null;
-            var currentLanguage = ALNEVIO.RSProduction.Framework.UI.Model.Environment.Current.LanguageCode;
-            for (int i = 0; i < splitted.Length; i++)
+            var entries = value.Split('§');
+            string resolvedText = null;
+            var currentLanguageCode = ALNEVIO.RSProduction.Framework.UI.Model.Environment.Current.LanguageCode;
+            for (int i = 0; i < entries.Length; i++)
             {
                 // Matching is by prefix, so a current code of "de" also matches an entry starting
                 // "de-AT". The first current-language entry that has text ends the search.
-                if (splitted[i].StartsWith(currentLanguage))
+                if (entries[i].StartsWith(currentLanguageCode))
                 {
-                    var brokenString = splitted[i].Split('|');
-                    if (brokenString.Length > 1 && brokenString[1] != null && brokenString[1] != "")
+                    var codeAndText = entries[i].Split('|');
+                    if (codeAndText.Length > 1 && codeAndText[1] != null && codeAndText[1] != "")
                     {
-                        solvedSplit = brokenString[1];
+                        resolvedText = codeAndText[1];
                         break;
                     }
                 }
-                else if (splitted[i].StartsWith("en-EN"))
+                else if (entries[i].StartsWith("en-EN"))
                 {
-                    var brokenString = splitted[i].Split('|');
-                    if (brokenString.Length > 1) solvedSplit = brokenString[1];
-                    else solvedSplit = "*";
+                    var codeAndText = entries[i].Split('|');
+                    if (codeAndText.Length > 1) resolvedText = codeAndText[1];
+                    else resolvedText = "*";
                 }
-                else if (solvedSplit == null)
+                else if (resolvedText == null)
                 {
-                    var brokenString = splitted[i].Split('|');
-                    if (brokenString.Length > 1) solvedSplit = brokenString[1];
-                    else solvedSplit = "*";
+                    var codeAndText = entries[i].Split('|');
+                    if (codeAndText.Length > 1) resolvedText = codeAndText[1];
+                    else resolvedText = "*";
                 }
             }
             // This is reached only for an empty input split, since every other path sets a value.
-            if (solvedSplit == null) return "";
-            return solvedSplit;
+            if (resolvedText == null) return "";
+            return resolvedText;
 
 
         }
@@ -527,7 +527,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
             // An unknown code leaves languageId as Guid.Empty. No table has that ID, so the lookup
             // drops to the fallback language.
-            codeKey.TryGetValue(code, out languageId);
+            languageIdsByCode.TryGetValue(code, out languageId);
 
             if (languageDictionary.ContainsKey(languageId) && languageDictionary[languageId].ContainsKey(key))
                 return languageDictionary[languageId][key];

@@ -19,8 +19,8 @@ namespace ALNEVIO.RSProduction.Framework.Services
         {
             // Units are fetched as RSProducingUnit, which is what this validator treats as measure
             // points.
-            var measurePonitsWithoutName = Model.GetItems(RSEntityTypes.RSProducingUnit, true).Where(x => string.IsNullOrEmpty(x.Caption)).Any();
-            if (measurePonitsWithoutName)
+            var anyMeasurePointWithoutName = Model.GetItems(RSEntityTypes.RSProducingUnit, true).Where(x => string.IsNullOrEmpty(x.Caption)).Any();
+            if (anyMeasurePointWithoutName)
                 return new ValidatorResult(false, "Measure points without name");
 
             return new ValidatorResult(true, "");

@@ -62,12 +62,12 @@ namespace ALNEVIO.RSProduction.Framework.Services
         {
             _messenger.Unregister(this);
 
-            var ds = _container.Resolve<DS.IDataStore>();
-            var hub = ds.CurrentSettings.KnownHubs.FirstOrDefault();
+            var dataStore = _container.Resolve<DS.IDataStore>();
+            var hub = dataStore.CurrentSettings.KnownHubs.FirstOrDefault();
 
             if (hub != null)
             {
-                var installationId = ds.InstallationID.ToString();
+                var installationId = dataStore.InstallationID.ToString();
                 _baseUrl = new Uri(string.Format("http://{0}/{1}/", hub.URL, installationId));
                 _webhookUri = new Uri(_baseUrl, "api/webhook/");
 
@@ -120,22 +120,22 @@ namespace ALNEVIO.RSProduction.Framework.Services
             }
         }
 
-        private void AddValues(QueuedValue[] values, ManualResetEvent finshed)
+        private void AddValues(QueuedValue[] values, ManualResetEvent finished)
         {
             try
             {
-                string[] value_strings = new string[values.Length];
+                string[] valueStrings = new string[values.Length];
 
                 for (int i = 0; i < values.Length; i++)
                 {
-                    value_strings[i] = string.Format("{0}|{1}|{2}",
+                    valueStrings[i] = string.Format("{0}|{1}|{2}",
                         JsonService.DateTimeToUniversalTimeString(values[i].Value.Time),
                         values[i].Value.Value.ToString(CultureInfo.InvariantCulture),
                         string.Join(",", values[i].Dimensions)
                     );
                 }
 
-                var value = string.Join("§", value_strings);
+                var value = string.Join("§", valueStrings);
 
                 var body = BuildBody(@"086ffd33-f508-48fc-b921-ad3d1aadac20", Tuple.Create("values", value));
                 var result = DoWebCall(body, _addvalueLock);
@@ -156,7 +156,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
             }
             finally
             {
-                finshed.Set();
+                finished.Set();
             }
         }
         #endregion
@@ -191,11 +191,11 @@ namespace ALNEVIO.RSProduction.Framework.Services
             List<DataLogResult> returnValue = new List<DataLogResult>();
 
             dynamic js = JsonConvert.DeserializeObject(result);
-            var rdata = js["Result"] as JArray;
+            var results = js["Result"] as JArray;
 
-            foreach(var rd in rdata)
+            foreach(var resultItem in results)
             {
-                returnValue.Add(ParseDataLog((object)rd));
+                returnValue.Add(ParseDataLog(resultItem));
             }
             
             return returnValue;
@@ -243,9 +243,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 }
             }
 
-            var returnValue = new DataLogResult(dimensions, (long)hash, values);
-
-            return returnValue;
+            return new DataLogResult(dimensions, (long)hash, values);
         }
 
         public void AddValue(DateTime time, double value, params string[] dimensions)

@@ -14,8 +14,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         /// </summary>
         public override IValidatorResult IsValid()
         {
-            // The Cast to object lets Any run over whatever sequence type GetItems returns.
-            if(!Model.GetItems(RSEntityTypes.RSScheduleTemplate, true).Cast<object>().Any())
+            if(!Model.GetItems(RSEntityTypes.RSScheduleTemplate, true).Any())
                 return new ValidatorResult(false, "No RSScheduleTemplates");
             return new ValidatorResult(true, "");
 

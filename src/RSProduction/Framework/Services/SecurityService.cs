@@ -16,7 +16,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
         private readonly IEnvironment environment;
 
         private IRSProxyItem systemUser = null;
-        private IRSProxyItem SystemUser
+        private IRSProxyItem CurrentUser
         {
             get { return environment.CurrentUser; }
         }
@@ -30,7 +30,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
         public SecurityToken GetUserRights(IRSProxyItem item)
         {
-            return GetUserRights((object)SystemUser, item);
+            return GetUserRights(CurrentUser, item);
         }
 
         public SecurityToken GetUserRights(dynamic user, IRSProxyItem item)
@@ -55,27 +55,27 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
         private static SecurityToken HandleMenuItem(dynamic user, IRSProxyItem item)
         {
-            dynamic itm = item;
-            if (itm.Users != null)
+            dynamic menuItem = item;
+            if (menuItem.Users != null)
             {
-                if (itm.Users.Count <= 0 && (!TypeHelper.PropertyExists(itm, "UserGroups") || ((RSReferenceCollectionBase)itm.UserGroups).Count == 0))
+                if (menuItem.Users.Count <= 0 && (!TypeHelper.PropertyExists(menuItem, "UserGroups") || ((RSReferenceCollectionBase)menuItem.UserGroups).Count == 0))
                     return new SecurityToken(true);
             }
             else
                 return new SecurityToken(true);
 
            
-            foreach (var c in itm.Users)
+            foreach (var menuUser in menuItem.Users)
             {
-                if (c.ID == user.ID)
+                if (menuUser.ID == user.ID)
                     return new SecurityToken(true);
             }
 
-            if (TypeHelper.PropertyExists(itm, "UserGroups"))
+            if (TypeHelper.PropertyExists(menuItem, "UserGroups"))
             {
-                foreach (var ug in itm.UserGroups)
+                foreach (var userGroup in menuItem.UserGroups)
                 {
-                    foreach (var u in ug.Users)
+                    foreach (var u in userGroup.Users)
                     {
                         if (u.ID == user.ID)
                             return new SecurityToken(true);

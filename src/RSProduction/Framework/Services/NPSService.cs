@@ -34,27 +34,27 @@ public class NPSService : INPSService
                 // Only items not yet marked as sent are picked up, so an item that failed on an
                 // earlier run is retried on the next run.
                 foreach (dynamic npsItem in model.GetItems(DataRepositoryShared.RSEntityTypes.RSNpsItem, true).Where(x => !((dynamic)x).SentToServer)) {
-                    Dictionary<string, string> userDict = new Dictionary<string, string>();
-                    userDict.Add("email", npsItem.Email);
+                    Dictionary<string, string> personFields = new Dictionary<string, string>();
+                    personFields.Add("email", npsItem.Email);
                     // The person is registered with "send" set to false, so the service records
                     // them without sending its own survey.
-                    userDict.Add("send", "false");
-                    var content = new FormUrlEncodedContent(userDict);
-                    var response = await client.PostAsync(apiAddress + "people.json", content);
+                    personFields.Add("send", "false");
+                    var personContent = new FormUrlEncodedContent(personFields);
+                    var response = await client.PostAsync(apiAddress + "people.json", personContent);
 
                     // The answer is posted only when registration returns 200; any other status
                     // skips this item for now.
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        var createResponse = await response.Content.ReadAsAsync<createNPSUser>();
+                        var createResponse = await response.Content.ReadAsAsync<CreateNPSUserResponse>();
                         
-                        Dictionary<string, string> userDict2 = new Dictionary<string, string>();
-                        userDict2.Add("person", createResponse.ID);
-                        userDict2.Add("score", npsItem.Score.ToString());
-                        userDict2.Add("comment", npsItem.Comment);
+                        Dictionary<string, string> answerFields = new Dictionary<string, string>();
+                        answerFields.Add("person", createResponse.ID);
+                        answerFields.Add("score", npsItem.Score.ToString());
+                        answerFields.Add("comment", npsItem.Comment);
 
-                        var stringContent = new FormUrlEncodedContent(userDict2);
-                        response = await client.PostAsync(apiAddress + "survey_responses.json", stringContent);
+                        var answerContent = new FormUrlEncodedContent(answerFields);
+                        response = await client.PostAsync(apiAddress + "survey_responses.json", answerContent);
                                                 
                         // The item is flagged and saved only on 201, so a rejected answer stays
                         // unsent and is tried again.
