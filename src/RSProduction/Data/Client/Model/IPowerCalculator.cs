@@ -9,7 +9,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
     public interface IPowerCalculator
     {
         PowerResults Data { get; }
-        void LoadData(DateTime startDate, DateTime endDate, TimeSpan timeSpan, bool calculateDetails, Action<IPowerCalculator> callback);
+        void LoadData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod, bool calculateDetails, Action<IPowerCalculator> callback);
         void LoadEnergyData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod, bool calculateDetails, HashSet<Guid> producingUnitFilter = null, HashSet<Guid> powerSourceFilter = null);
     }
 }

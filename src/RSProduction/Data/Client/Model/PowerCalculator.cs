@@ -47,19 +47,19 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
         private readonly IIOMetricServiceClient ioMetricClient;
         private readonly ILog log;
         
-        public PowerCalculator(IEnvironment environement, IUnityContainer container, IIOMetricServiceClient ioMetricClient, ILog log)
+        public PowerCalculator(IEnvironment environment, IUnityContainer container, IIOMetricServiceClient ioMetricClient, ILog log)
         {
-            this.environment = environement;
+            this.environment = environment;
             this.container = container;
             this.ioMetricClient = ioMetricClient;
             this.log = log;
         }
 
-        public void LoadData(DateTime startDate, DateTime endDate, TimeSpan timeSpan, bool calculateDetails, Action<IPowerCalculator> callback)
+        public void LoadData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod, bool calculateDetails, Action<IPowerCalculator> callback)
         {
             // The callback runs synchronously on the calling thread, after loading, with Data
             // already filled. If loading throws, the callback is never called.
-            LoadEnergyData(startDate, endDate, timeSpan, calculateDetails, null, null);
+            LoadEnergyData(startDate, endDate, groupByPeriod, calculateDetails, null, null);
             callback(this);
         }
 
@@ -70,7 +70,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
 
         IEnumerable<IRSProxyItem> ValidatePowerSources(IList<IRSProxyItem> powerSources)
         {
-            List<IRSProxyItem> fixedPowerSources = new List<IRSProxyItem>();
+            List<IRSProxyItem> validPowerSources = new List<IRSProxyItem>();
             try
             {
                 // Members are resolved at run time, so an item lacking one of these members throws
@@ -81,7 +81,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
                     // A unit is kept only with a producing unit, at least one of the two series,
                     // and a share above zero. A zero or negative share drops it.
                     if (p.ProducingUnit != null && (p.WattHourSerie != null || p.WattSerie != null) && p.Distribution > 0)
-                        fixedPowerSources.Add(p);
+                        validPowerSources.Add(p);
                 }
             }
             catch(Exception e)
@@ -91,7 +91,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
             }
             // Empty input gives an empty list. Null input throws in the foreach, is logged, and
             // also gives an empty list.
-            return fixedPowerSources;
+            return validPowerSources;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
             try
             {
                 // Only the calendar date is kept, so any time of day on a stored price is dropped.
-                var serie = environment.Model.GetItems(RSEntityTypes.ElectricityPrice, true).Cast<dynamic>()
+                var storedPrices = environment.Model.GetItems(RSEntityTypes.ElectricityPrice, true).Cast<dynamic>()
                     .Where(x => x.EnergyType.ID == energyType.ID)
                     .Select(x => new DataLogValue(x.Date.Date, x.Price))
                     .OrderBy(x => x.Time)
@@ -28,17 +28,17 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                 // ExactOrSmaller carries the latest stored price forward, so a price dated to a
                 // day covers every step until the next price.
-                var pricList = ResampleToTimePeriod(CreateTimeSerie(CropListToStartAndEnd(startDate, endDate, serie)), groupByPeriod, Lookup.ExactOrSmaller);
+                var storedPriceSerie = ResampleToTimePeriod(CreateTimeSerie(CropListToStartAndEnd(startDate, endDate, storedPrices)), groupByPeriod, Lookup.ExactOrSmaller);
 
                 // Last() throws when no stored price falls in the look-back window; the outer
                 // catch then logs it and leaves priceSerie and data unchanged.
-                var priceBeforeStartDate = CropListToStartAndEnd(startDate.Date.AddDays(-daysToLookBack), startDate.Date, serie).Last().Value;
+                var priceBeforeStartDate = CropListToStartAndEnd(startDate.Date.AddDays(-daysToLookBack), startDate.Date, storedPrices).Last().Value;
 
                 // Only the energy type with this ID can use spot prices. Every other type, or any
                 // type while fixed prices are enabled, keeps the stored prices alone.
                 if (environment.Settings.EnergySettings.UseFixedPrice || energyType.ID != new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                 {
-                    priceSerie.TryAdd(energyType.ID, pricList);
+                    priceSerie.TryAdd(energyType.ID, storedPriceSerie);
                     if (energyType.ID == new Guid("c8752320-5917-4710-be3b-2f70b551e33c"))
                     {
                         data.AverageCost = priceSerie[energyType.ID].Mean();
@@ -81,7 +81,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         // The indexer replaces any earlier entry for this ID. Deedle adds the two
                         // series key by key, so a step present in only one of them becomes missing
                         // and Mean skips it.
-                        priceSerie[energyType.ID] = spotPriceSerie + pricList;
+                        priceSerie[energyType.ID] = spotPriceSerie + storedPriceSerie;
                         data.AverageCost = priceSerie[energyType.ID].Mean();
                         data.CostValues = ConvertToDataLogList(priceSerie[energyType.ID]);
                     }

@@ -9,7 +9,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
     {
         private void FillMissingEnergyType()
         {
-            IRSProxyItem instanceElectricCO2e = environment.Model.GetItem(new Guid("c8752320-5917-4710-be3b-2f70b551e33c"));
+            IRSProxyItem electricityEnergyType = environment.Model.GetItem(new Guid("c8752320-5917-4710-be3b-2f70b551e33c"));
             // Every match is gathered into this list before any assignment, so each filter runs to
             // completion before EnergyType values start changing.
             List<IRSProxyItem> items = new List<IRSProxyItem>();
@@ -23,7 +23,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
             // The dynamic binding is resolved at run time; an item without a settable EnergyType
             // throws here.
             foreach (dynamic item in items)
-                item.EnergyType = instanceElectricCO2e;
+                item.EnergyType = electricityEnergyType;
         }
     }
 }

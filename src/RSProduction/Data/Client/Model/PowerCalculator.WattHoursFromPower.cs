@@ -22,7 +22,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                 // One equality test per source's watt series ID, joined with "or", so a single
                 // query covers every source.
-                string all = string.Join(" or ", ((IEnumerable<dynamic>)powerSources).Select(x => string.Format("r.Metric == \"{0}\"\n", x.WattSerie.ID.ToString())));
+                string filter = string.Join(" or ", ((IEnumerable<dynamic>)powerSources).Select(x => string.Format("r.Metric == \"{0}\"\n", x.WattSerie.ID.ToString())));
 
                 // Minutes are truncated to a whole number, so a period under one minute gives zero
                 // and the division below throws; the catch then logs it and nothing is added.
@@ -32,27 +32,27 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // seconds, so the factor is 3600000 / 900 = 4000. A 15-minute integral gives the
                 // window's average watts, and average watts × 0.25 h / 1000 is the same as watts /
                 // 4000.
-                decimal secondstimeFactor = 3600000m / groupAmountSeconds;
+                decimal kWhDivisor = 3600000m / groupAmountSeconds;
 
                 string flux =
-                    string.Format("from(bucket: \"{0}\")\n", ((dynamic)environment.Installation).InstallationID) +
+                    string.Format("from(bucket: \"{0}\")\n", environment.Installation.InstallationID) +
                     "|> range(start: " + GetUTCString(startDate) + ", stop: " + GetUTCString(endDate) + ")\n" +
                     "|> filter(fn: (r) => r._measurement == \"Power\")\n" +
                     "|> filter(fn: (r) => r._field == \"Data\")\n" +
-                    "|> filter(fn: (r) => " + all + ")\n" +
+                    "|> filter(fn: (r) => " + filter + ")\n" +
                     string.Format("|> aggregateWindow(every: {0}m, fn: (tables=<-, column) =>\n", groupAmountMinutes) +
                     "tables\n" +
                     string.Format("|> integral(unit: {0}m)\n", groupAmountMinutes) +
-                    string.Format("|> map(fn: (r) => ({{ r with _value: r._value / {0}}})))\n", secondstimeFactor.ToString("0.0###############", CultureInfo.InvariantCulture));
+                    string.Format("|> map(fn: (r) => ({{ r with _value: r._value / {0}}})))\n", kWhDivisor.ToString("0.0###############", CultureInfo.InvariantCulture));
 
                 var results = LoadAndDeserializeData(flux);
 
                 foreach (dynamic powerSource in powerSources)
                 {
-                    var iometric = powerSource.WattSerie;
+                    var wattSerie = powerSource.WattSerie;
                     // Rows are matched to a source only by their "Metric" tag, which must equal
                     // that source's watt series ID.
-                    IEnumerable<DataLogResult> powerSourceResults = results.Where(x => (bool)(x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == iometric.ID.ToString()));
+                    IEnumerable<DataLogResult> powerSourceResults = results.Where(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == wattSerie.ID.ToString());
 
                     foreach (var res in powerSourceResults)
                     {

@@ -33,7 +33,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     {
                         if (item.HasWorkTime)
                         {
-                            double power;
+                            double energy;
                             // Every work time in the interval gets an equal share of the energy,
                             // e.g. 3 work times give each a third of the interval's kWh, cost and
                             // emissions.
@@ -50,26 +50,26 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             {
                                 //Take value before the start and use it!
                                 var lastMinuteBefore = timeSerie.Before(item.IntervalStart).LastKey();
-                                var converted = timeSerie[lastMinuteBefore] * (item.IntervalEnd - item.IntervalStart).TotalSeconds / 60.0;
-                                interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted) });
+                                var fallbackKWh = timeSerie[lastMinuteBefore] * (item.IntervalEnd - item.IntervalStart).TotalSeconds / 60.0;
+                                interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, fallbackKWh) });
 
                                 // The CO2 factor and price are also taken at lastMinuteBefore, unscaled,
                                 // so their products with the energy series line up on one shared key.
-                                var converted2 = co2efactorsSerie[producingUnitData.EnergyType][lastMinuteBefore];
-                                co2interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted2) });
+                                var fallbackCO2eFactor = co2efactorsSerie[producingUnitData.EnergyType][lastMinuteBefore];
+                                co2interval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, fallbackCO2eFactor) });
 
-                                var converted3 = priceSerie[producingUnitData.EnergyType][lastMinuteBefore];
-                                priceInterval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, converted3) });
+                                var fallbackPrice = priceSerie[producingUnitData.EnergyType][lastMinuteBefore];
+                                priceInterval = new Series<DateTime, double>(new[] { new KeyValuePair<DateTime, double>(lastMinuteBefore, fallbackPrice) });
 
                             }
 
                             double wastekWh = 0;
-                            double wasteGbp = 0;
+                            double wasteCost = 0;
                             double wasteCo2 = 0;
 
-                            power = interval.Sum() * multiplier;
+                            energy = interval.Sum() * multiplier;
                             //Emission
-                            var emmission = (co2interval * interval).Sum() * multiplier;
+                            var emission = (co2interval * interval).Sum() * multiplier;
                             //Cost
                             var cost = (priceInterval * interval).Sum() * multiplier;
 
@@ -79,38 +79,38 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             if (item.Category != null)
                             {
                                 //It is an unnecessary consumption
-                                wastekWh = power;
-                                wasteGbp = cost;
-                                wasteCo2 = emmission;
+                                wastekWh = energy;
+                                wasteCost = cost;
+                                wasteCo2 = emission;
                             }
 
                             foreach (var workTime in item.WorkTimes)
                             {
                                 // Article usages carry the article directly; other work times
                                 // reach it through their order, which must be set.
-                                var order = workTime.EntityTypeID == DataRepositoryShared.RSEntityTypes.RSArticleUsage ? workTime.Article : workTime.Order.Article;
+                                var article = workTime.EntityTypeID == DataRepositoryShared.RSEntityTypes.RSArticleUsage ? workTime.Article : workTime.Order.Article;
 
                                 // Quantities come from the whole interval for the unit and are not
                                 // divided by the number of work times, so an interval with several
                                 // work times adds its full count to each article.
-                                var rsItem = RSOEEDataItem.GetRSOEEDataItem(producingUnitData.ProducingUnit, item.IntervalStart, item.IntervalEnd, false, false);
+                                var oeeItem = RSOEEDataItem.GetRSOEEDataItem(producingUnitData.ProducingUnit, item.IntervalStart, item.IntervalEnd, false, false);
                                 articleIntervalDataList.Add(new ArticleData
                                 {
-                                    ID = order.ID,
+                                    ID = article.ID,
                                     Start = item.IntervalStart,
                                     End = item.IntervalEnd,
-                                    ArticleName = order.Name,
-                                    ArticleNumber = order.ArticleNumber,
-                                    TotalkWh = power,
+                                    ArticleName = article.Name,
+                                    ArticleNumber = article.ArticleNumber,
+                                    TotalkWh = energy,
                                     TotalCostkWh = cost,
-                                    TotalEmissionkWh = emmission,
+                                    TotalEmissionkWh = emission,
                                     WasteTotalkWh = wastekWh,
-                                    WasteTotalCostkWh = wasteGbp,
+                                    WasteTotalCostkWh = wasteCost,
                                     WasteTotalEmissionkWh = wasteCo2,
-                                    Approved = rsItem.ApprovedUnits_Total_data,
-                                    Produced = rsItem.ProducedUnits_Total_data,
-                                    Scrapped = rsItem.ScrappedUnits_Total_data,
-                                    Reworked = rsItem.ReworkedUnits_Total_data
+                                    Approved = oeeItem.ApprovedUnits_Total_data,
+                                    Produced = oeeItem.ProducedUnits_Total_data,
+                                    Scrapped = oeeItem.ScrappedUnits_Total_data,
+                                    Reworked = oeeItem.ReworkedUnits_Total_data
                                 });
                             }
                         }
@@ -192,7 +192,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
             return series.Between(firstKeyOfSample, lastKeyOfSample);
         }
 
-        private Series<DateTime, double> ResampleToTimePeriod2(Series<DateTime, double> series, TimeSpan period, Lookup lookup)
+        private Series<DateTime, double> SumPerPeriod(Series<DateTime, double> series, TimeSpan period, Lookup lookup)
         {
             if (series == null)
                 return null;
@@ -204,9 +204,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
             {
                 return chunk.Sum();
             },
-             (k2, chunk) =>
+             (key, chunk) =>
              {
-                 return k2.Add(period);
+                 return key.Add(period);
              });
         }
 
@@ -238,9 +238,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
             //Time diff between the nearest time stamp.
             var nearestDiff = values.Select(x => Math.Abs((date - x.Time).Ticks)).Min();
             // When two samples are equally near, the first in sequence order wins.
-            var nearest = values.Where(x => Math.Abs((date - x.Time).Ticks) == nearestDiff).FirstOrDefault();
-
-            return nearest;
+            return values.Where(x => Math.Abs((date - x.Time).Ticks) == nearestDiff).FirstOrDefault();
         }
     }
 }

@@ -37,24 +37,24 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     var wattSerie = powerSource.WattSerie;
                     // A series is matched to a source only by its Metric tag equalling the watt
                     // series ID as text; untagged series are skipped.
-                    var wattResult = result.Where(x => x.Tags.ContainsKey("Metric") && (string) x.Tags["Metric"] == wattSerie.ID.ToString());
+                    var wattResult = result.Where(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == wattSerie.ID.ToString());
                     foreach (var serie in wattResult)
                     {
                         // Scales by the source's share and converts to kilowatts, e.g.
                         // Distribution 0.5 turns 2000 W into 1 kW.
-                        double wattFacor = powerSource.Distribution / 1000;
-                        var data = new ProducingUnitPowerData {ProducingUnit = powerSource.ProducingUnit, PowerSource = powerSource.ID};
+                        double wattFactor = powerSource.Distribution / 1000;
+                        var powerData = new ProducingUnitPowerData {ProducingUnit = powerSource.ProducingUnit, PowerSource = powerSource.ID};
                         foreach (var value in serie.Values)
-                            data.WattValues.Add(new DataLogValue(value.Time, value.Value * wattFacor));
-                        if (data.WattValues.Any())
+                            powerData.WattValues.Add(new DataLogValue(value.Time, value.Value * wattFactor));
+                        if (powerData.WattValues.Any())
                         {
                             // Sorts by time so LastWatt is the newest reading regardless of the
                             // order the store returned them.
-                            data.LastWatt = data.WattValues.OrderBy(v => v.Time).Last().Value;
+                            powerData.LastWatt = powerData.WattValues.OrderBy(v => v.Time).Last().Value;
                         }
-                        data.WattThreshold = powerSource.WattThreshold;
-                        data.EnergyType = powerSource.EnergyType?.ID;
-                        powerSourceData.Add(data);
+                        powerData.WattThreshold = powerSource.WattThreshold;
+                        powerData.EnergyType = powerSource.EnergyType?.ID;
+                        powerSourceData.Add(powerData);
                     }
                 }
             }

@@ -59,10 +59,10 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
 				//Fill out missing data with 0.0
 				var kiloWattFrame = Frame.FromColumns(kiloWattHourValuesList).FillMissing(0D);
-				var WattFrame = Frame.FromColumns(wattValuesList).FillMissing(0D);
+				var wattFrame = Frame.FromColumns(wattValuesList).FillMissing(0D);
 				//Sum all columns to one prognosis serie
 				var kiloWattHourValues = SumColumns(kiloWattFrame);
-				var wattValues = SumColumns(WattFrame);
+				var wattValues = SumColumns(wattFrame);
 
 				var costFrame = Frame.CreateEmpty<DateTime, int>();
 				Series<DateTime, double> cost = new Series<DateTime, double>(new DateTime[] { }, new double[] { });
@@ -95,7 +95,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 				var producingUnitPowerData = new ProducingUnitPowerData
 				{
 					ProducingUnit = producingUnitData.First().ProducingUnit,
-					KiloWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(kiloWattHourValues, TimeSpan.FromHours(1), Lookup.Exact)),
+					KiloWattHourValuesPerHour = ConvertToDataLogList(SumPerPeriod(kiloWattHourValues, TimeSpan.FromHours(1), Lookup.Exact)),
 					WattHourThreshold = kiloWattHourThreshold, WattThreshold = wattThreshold,
 					MaxWatt = Math.Round(wattValues.Max(), 2),
 					LastWatt = Math.Round(wattValues.Where(x => x.Key <= RSDateTime.Now).SortByKey().LastValue(), 2)
@@ -115,25 +115,25 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
 					// The unit row was created by the unit pass; the null-conditional add
 					// tolerates a missing row, but the totals just below still assume it exists.
-					var producingUnition = data.ProducingUnitData.Where(x => x.ProducingUnit == producingUnitData.First().ProducingUnit).FirstOrDefault();
+					var unitRow = data.ProducingUnitData.Where(x => x.ProducingUnit == producingUnitData.First().ProducingUnit).FirstOrDefault();
 
-					producingUnition?.PowerSources.Add(producingUnitPowerData);
+					unitRow?.PowerSources.Add(producingUnitPowerData);
 
-					producingUnitPowerData.Parent = producingUnition;
+					producingUnitPowerData.Parent = unitRow;
 
-					producingUnition.TotalCost += producingUnitPowerData.TotalCost;
-					producingUnition.TotalCO2e += producingUnitPowerData.TotalCO2e;
-					producingUnition.TotalkWh += producingUnitPowerData.TotalkWh;
+					unitRow.TotalCost += producingUnitPowerData.TotalCost;
+					unitRow.TotalCO2e += producingUnitPowerData.TotalCO2e;
+					unitRow.TotalkWh += producingUnitPowerData.TotalkWh;
 
 					// The first source for a unit copies its values; later sources are added point
 					// by point on the unit's existing times, and times the unit list lacks are not
 					// added.
-					if (producingUnition.WattValues.Count() > 0)
+					if (unitRow.WattValues.Count() > 0)
 					{
 
 						var wattlist = new List<DataLogValue>();
 
-						foreach (var item in producingUnition.WattValues)
+						foreach (var item in unitRow.WattValues)
 						{
 							if (wattValues.ContainsKey(item.Time))
 								wattlist.Add(new DataLogValue(item.Time, item.Value + wattValues[item.Time]));
@@ -141,20 +141,20 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 								wattlist.Add(new DataLogValue(item.Time, item.Value));
 						}
 
-						producingUnition.WattValues = wattlist;
-						producingUnition.MaxWatt = Math.Round(producingUnition.WattValues.Max(x => x.Value), 2);
+						unitRow.WattValues = wattlist;
+						unitRow.MaxWatt = Math.Round(unitRow.WattValues.Max(x => x.Value), 2);
 						// Recomputed after every merged source so the unit's peak and latest value
 						// reflect all sources seen so far.
-						producingUnition.LastWatt = Math.Round(producingUnition.WattValues.Where(x => x.Time <= RSDateTime.Now).OrderBy(x => x.Time).Last()?.Value ?? 0D, 2);
+						unitRow.LastWatt = Math.Round(unitRow.WattValues.Where(x => x.Time <= RSDateTime.Now).OrderBy(x => x.Time).Last()?.Value ?? 0D, 2);
 					}
 					else
-						producingUnition.WattValues.AddRange(producingUnitPowerData.WattValues);
+						unitRow.WattValues.AddRange(producingUnitPowerData.WattValues);
 
-					if (producingUnition.KiloWattHourValues.Count() > 0)
+					if (unitRow.KiloWattHourValues.Count() > 0)
 					{
 						var kwhlist = new List<DataLogValue>();
 
-						foreach (var item in producingUnition.KiloWattHourValues)
+						foreach (var item in unitRow.KiloWattHourValues)
 						{
 
 							if (kiloWattHourValues.ContainsKey(item.Time))
@@ -163,10 +163,10 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 								kwhlist.Add(new DataLogValue(item.Time, item.Value));
 						}
 
-						producingUnition.KiloWattHourValues = kwhlist;
+						unitRow.KiloWattHourValues = kwhlist;
 					}
 					else
-						producingUnition.KiloWattHourValues.AddRange(producingUnitPowerData.KiloWattHourValues);
+						unitRow.KiloWattHourValues.AddRange(producingUnitPowerData.KiloWattHourValues);
 
 					producingUnitPowerSourceData.Add(producingUnitPowerData);
 				}
@@ -204,7 +204,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 			else
 			{
 				data.TotalWattHourValues = ConvertToDataLogList(totalWattHourValues);
-				data.TotalWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(totalWattHourValues, TimeSpan.FromHours(1), Lookup.Exact));
+				data.TotalWattHourValuesPerHour = ConvertToDataLogList(SumPerPeriod(totalWattHourValues, TimeSpan.FromHours(1), Lookup.Exact));
 				data.TotalWattValues = ConvertToDataLogList(totalWattValues);
 				data.TotalCO2e = totalCO2e;
 				data.TotalCost = totalCost;
@@ -219,7 +219,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
 		private void CalculateStopData(DateTime startDate, DateTime endDate)
 		{
-			foreach (var powerSourceData in producingUnitPowerSourceData)
+			foreach (var sourceData in producingUnitPowerSourceData)
 			{
 				var totalPowerSourceCost = 0D;
 				var totalPowerSourceCO2e = 0D;
@@ -227,11 +227,11 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
 				// Stops are fetched for the power source's producing unit, so every source of a
 				// unit is charged for the same stop intervals.
-				IEnumerable<RSStopItem> stopItems = RSStopItem.GetRSStopItemsInIntervalList(powerSourceData.ProducingUnit, startDate, endDate, 0, false, true, false, false, false);
+				IEnumerable<RSStopItem> stopItems = RSStopItem.GetRSStopItemsInIntervalList(sourceData.ProducingUnit, startDate, endDate, 0, false, true, false, false, false);
 
 				var powerSourceStopDataList = new List<StopDataItem>();
 
-				var powerSourceDataSerie = CreateTimeSerie(powerSourceData.KiloWattHourValues);
+				var powerSourceDataSerie = CreateTimeSerie(sourceData.KiloWattHourValues);
 
 				foreach (RSStopItem stopItem in stopItems)
 				{
@@ -244,8 +244,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 					// Factor and price series are multiplied by key match without forward fill, so
 					// only readings whose times exist in the factor or price series add to these
 					// sums.
-					var totalCo2e = (co2efactorsSerie[powerSourceData.EnergyType] * series).Sum();
-					var totalCost = (priceSerie[powerSourceData.EnergyType] * series).Sum();
+					var totalCo2e = (co2efactorsSerie[sourceData.EnergyType] * series).Sum();
+					var totalCost = (priceSerie[sourceData.EnergyType] * series).Sum();
 
 					stopData.kWh = double.IsNaN(sum) ? 0D : sum;
 					stopData.Emisson = double.IsNaN(totalCo2e) ? 0D : totalCo2e;
@@ -257,12 +257,12 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 					powerSourceStopDataList.Add(stopData);
 				}
 
-				powerSourceData.WasteTotalkWh = totalPowerSourceKWh;
-				powerSourceData.WasteTotalCost = totalPowerSourceCost;
-				powerSourceData.WasteTotalCO2e = totalPowerSourceCO2e;
+				sourceData.WasteTotalkWh = totalPowerSourceKWh;
+				sourceData.WasteTotalCost = totalPowerSourceCost;
+				sourceData.WasteTotalCO2e = totalPowerSourceCO2e;
 				// Stops with the same reason name merge into one entry; color comes from the first
 				// stop, and entries are listed by lost energy, highest first.
-				powerSourceData.StopData = powerSourceStopDataList.GroupBy(x => x.StopCodeName).Select(x => new StopDataItem() { StopCodeName = x.Key, StopCodeColor = x.First().StopCodeColor, kWh = x.Sum(y => y.kWh), Cost = x.Sum(y => y.Cost), Emisson = x.Sum(y => y.Emisson), Duration = x.Sum(y => y.Duration) }).OrderByDescending(x => x.kWh).ToList();
+				sourceData.StopData = powerSourceStopDataList.GroupBy(x => x.StopCodeName).Select(x => new StopDataItem() { StopCodeName = x.Key, StopCodeColor = x.First().StopCodeColor, kWh = x.Sum(y => y.kWh), Cost = x.Sum(y => y.Cost), Emisson = x.Sum(y => y.Emisson), Duration = x.Sum(y => y.Duration) }).OrderByDescending(x => x.kWh).ToList();
 			}
 
 			// Built from the unit rows' StopData, collected across units and grouped by reason

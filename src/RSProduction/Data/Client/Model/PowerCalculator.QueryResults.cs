@@ -14,12 +14,12 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         /// </summary>
         private List<DataLogResult> LoadAndDeserializeData(string query)
         {
-            var jsonstr = ioMetricClient.GetMeasuresByQueryAsync(query);
+            var response = ioMetricClient.GetMeasuresByQueryAsync(query);
 
             // Blocks the caller until the query finishes, so this method stays synchronous.
-            jsonstr.Wait();
+            response.Wait();
 
-            dynamic jsonResult = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonstr.Result);
+            dynamic jsonResult = Newtonsoft.Json.JsonConvert.DeserializeObject(response.Result);
 
             if (jsonResult == null)
                 return new List<DataLogResult>();
@@ -52,16 +52,13 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
         private Series<DateTime, double> SumColumns(Frame<DateTime, int> frame)
         {
-            var rows = frame.RowKeys;
-
             var values = new List<DataLogValue>();
 
-            foreach (var row in rows)
+            foreach (var row in frame.RowKeys)
             {
                 // Deedle's Sum skips missing cells, so a row with gaps still totals only its
                 // present columns.
-                var v = frame.GetRow<double>(row);
-                values.Add(new DataLogValue(row, v.Sum()));
+                values.Add(new DataLogValue(row, frame.GetRow<double>(row).Sum()));
             }
 
             return CreateTimeSerie(values);

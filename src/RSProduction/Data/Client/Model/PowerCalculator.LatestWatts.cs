@@ -24,7 +24,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     "|> filter(fn: (r) => r._field == \"Data\")\n" +
                     "|> last()";
 
-                var data = LoadAndDeserializeData(fluxQuery);
+                var results = LoadAndDeserializeData(fluxQuery);
 
                 // Members are resolved at run time, so a source lacking one throws; the catch
                 // below then stops the loop, and entries already added stay in powerSourceData.
@@ -33,7 +33,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     var wattSerie = powerSource.WattSerie;
                     // A source with no series tagged with its WattSerie ID adds nothing, while
                     // several matching series add one entry each.
-                    var matching = data.Where(
+                    var matching = results.Where(
                         x =>
                         x.Tags.ContainsKey("Metric") &&
                         x.Tags["Metric"] == wattSerie.ID.ToString());
@@ -42,23 +42,23 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                         // Every reading of the matched series is scaled by the source's
                         // Distribution divided by 1000.
-                        double multiplyer = powerSource.Distribution / 1000;
-                        var ws = new ProducingUnitPowerData
+                        double wattFactor = powerSource.Distribution / 1000;
+                        var powerData = new ProducingUnitPowerData
                         {
                             ProducingUnit = powerSource.ProducingUnit,
                             PowerSource = powerSource.ID,
                         };
                         foreach (var val in match.Values)
                         {
-                            ws.WattValues.Add(new DataLogValue(val.Time, val.Value * multiplyer));
+                            powerData.WattValues.Add(new DataLogValue(val.Time, val.Value * wattFactor));
                         }
 
-                        ws.WattThreshold = powerSource.WattThreshold;
+                        powerData.WattThreshold = powerSource.WattThreshold;
 
                         // A source without an energy type gets a null EnergyType instead of
                         // throwing.
-                        ws.EnergyType = powerSource.EnergyType?.ID;
-                        powerSourceData.Add(ws);
+                        powerData.EnergyType = powerSource.EnergyType?.ID;
+                        powerSourceData.Add(powerData);
                     }
 
                 }

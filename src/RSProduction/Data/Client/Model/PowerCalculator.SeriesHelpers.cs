@@ -99,7 +99,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
         private double CalculatekWh(Series<DateTime, double> series, TimeSpan period)
         {
-            return (double)series.Sum() * period.TotalHours;
+            return series.Sum() * period.TotalHours;
         }
 
         private string GetUTCString(DateTime dateTime)

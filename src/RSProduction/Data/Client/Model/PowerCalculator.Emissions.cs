@@ -53,7 +53,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     string query = $"from(bucket: \"RSProductionEnergyCommon\")\n|> range(start: {GetUTCString(startDate.AddHours(-1))}, stop: {GetUTCString(endDate.AddHours(1))})\n|> filter(fn: (r) => r._measurement == \"CO2e\")\n|> filter(fn: (r) => r._field == \"Data\")\n|> filter(fn: (r) => r.CountryName == \"{country}\")\n|> aggregateWindow(every: 1h, fn: mean, createEmpty: false)";
                     // This query reads from one hour before the start to one hour after the end,
                     // as hourly means with empty hours left out.
-                    List<DataLogResult> data = this.LoadAndDeserializeData(query);
+                    List<DataLogResult> emissionResults = this.LoadAndDeserializeData(query);
                     //Last value single
                     string queryLastMeasurement = $"from(bucket: \"RSProductionEnergyCommon\")\n|> range(start: {GetUTCString(startDate.AddDays(-daysToLookBack))}, stop: {GetUTCString(startDate)})\n|> filter(fn: (r) => r._measurement == \"CO2e\")\n|> filter(fn: (r) => r._field == \"Data\")\n|> filter(fn: (r) => r.CountryName == \"{country}\")|> last()";
                     // Takes the newest value within daysToLookBack days before the start; zero
@@ -64,18 +64,18 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     else
                         lastEmissonBeforeWindow = 0;
 
-                    if (data.Count > 0)
+                    if (emissionResults.Count > 0)
                     {
                         // Repeats the last value at endDate so the series reaches the end of the
                         // range before resampling.
-                        if (data[0].Values.Last().Time < endDate)
+                        if (emissionResults[0].Values.Last().Time < endDate)
                         {
-                            List<DataLogValue> values = new List<DataLogValue>(data[0].Values);
-                            values.Add(new DataLogValue(endDate, data[0].Values.Last().Value));
+                            List<DataLogValue> values = new List<DataLogValue>(emissionResults[0].Values);
+                            values.Add(new DataLogValue(endDate, emissionResults[0].Values.Last().Value));
                             co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(values), groupByPeriod, Lookup.ExactOrGreater));
                         }
                         else
-                            co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(data[0].Values), groupByPeriod, Lookup.ExactOrGreater));
+                            co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(emissionResults[0].Values), groupByPeriod, Lookup.ExactOrGreater));
                     }
                     else
                         co2efactorsSerie.TryAdd(energyType.ID, ResampleToTimePeriod(CreateTimeSerie(CreateEmptyList(startDate, endDate)), groupByPeriod, Lookup.ExactOrGreater));

@@ -34,7 +34,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // minute gives 0m.
                 int grouping = (int)groupByTime.TotalMinutes;
 
-                string energyQuery = $@"from(bucket: ""{((dynamic)environment.Installation).InstallationID}"")
+                string energyQuery = $@"from(bucket: ""{environment.Installation.InstallationID}"")
 |> range(start: {GetUTCString(startDate)}, stop: {GetUTCString(endDate)})
 |> filter(fn: (r) => r._measurement == ""Energy"")
 |> filter(fn: (r) => r._field == ""Data"")
@@ -51,22 +51,22 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     // data adds nothing.
                     IEnumerable<DataLogResult> dataLogResult = dataLogs.Where(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == wattHourSerie.ID.ToString());
 
-                    double multiplier = 1;
+                    double unitScale = 1;
                     if (wattHourSerie.PhysicalUnit != null)
                     {
                         // Readings in this unit are scaled by 1/1000, e.g. 2500 becomes 2.5 before
                         // the share is applied.
                         if (wattHourSerie.PhysicalUnit.ID == new Guid("b234bc74-d06f-4ad7-8177-38f5cff85ba1"))
-                            multiplier = 1 / 1000.0;
+                            unitScale = 1 / 1000.0;
                     }
 
-                    foreach (var wh in dataLogResult)
+                    foreach (var result in dataLogResult)
                     {
-                        if (wh != null)
+                        if (result != null)
                         {
                             // Share and unit scaling combine into one factor, e.g. Distribution
                             // 0.4 with 1/1000 gives 0.0004 per reading.
-                            double distribution = powerSource.Distribution * multiplier;
+                            double factor = powerSource.Distribution * unitScale;
 
                             ProducingUnitPowerData powerData = new ProducingUnitPowerData()
                             {
@@ -74,8 +74,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                                 PowerSource = powerSource.ID,
                             };
 
-                            foreach (DataLogValue value in wh.Values)
-                                powerData.KiloWattHourValues.Add(new DataLogValue(value.Time, value.Value * distribution));
+                            foreach (DataLogValue value in result.Values)
+                                powerData.KiloWattHourValues.Add(new DataLogValue(value.Time, value.Value * factor));
 
                             powerData.WattHourThreshold = powerSource.WattHourThreshold;
                             powerData.EnergyType = powerSource.EnergyType?.ID;

@@ -29,7 +29,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     var stopDataItems = new List<StopDataItem>();
 
                     // create a data interval...
-                    var iData = new ProductionDataInterval
+                    var unitInterval = new ProductionDataInterval
                     {
                         ProducingUnit = producingUnitData.ProducingUnit,
                         IntervalStart = startDate,
@@ -37,23 +37,23 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     };
 
                     // And generate Prepared Production Data Items, these are corrected with stop scheduling etc.
-                    var preparedPData = PreparedProductionDataItem.PrepareDataUsingReportModel(producingUnitData.ProducingUnit, new List<ProductionDataInterval> { iData }, this.environment.Model, this.environment.Model.ReportModel, true, false);
+                    var preparedData = PreparedProductionDataItem.PrepareDataUsingReportModel(producingUnitData.ProducingUnit, new List<ProductionDataInterval> { unitInterval }, this.environment.Model, this.environment.Model.ReportModel, true, false);
 
                     // Convert prepared production data to OEE Intervalls / PreparedIntervalDataItem 
-                    var preparedIntervallDataItems = RSOEEIntervalGenerator.GenerateOEEIntervals(preparedPData, startDate, endDate);
+                    var preparedIntervals = RSOEEIntervalGenerator.GenerateOEEIntervals(preparedData, startDate, endDate);
 
                     // Apply interval data...
-                    producingUnitData.OEEIntervals = preparedIntervallDataItems;
+                    producingUnitData.OEEIntervals = preparedIntervals;
 
                     // Prepare status intervals for this producing unit...
-                    var psIntervals = new List<ProductionStatusInterval>();
+                    var statusIntervals = new List<ProductionStatusInterval>();
 
                     // The brush is not reset for each interval. An interval that has no category,
                     // work time or schedule takes the colour of the previous interval, and it
                     // starts as idle.
                     var statusBrush = this.idleStatusBrush;
                     // Go through the intervals...
-                    foreach (var item in preparedIntervallDataItems)
+                    foreach (var item in preparedIntervals)
                     {
                         DateTime lastIntervalDateTime;
                         // An interval ending exactly at midnight keeps its end. Any other end is
@@ -95,7 +95,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         // Deedle multiplies series by pairing values with the same key. Only
                         // timestamps present in both series contribute, and Sum skips the missing
                         // values.
-                        var emisson = (intervalCO2TimeSerie * intervalTimeSerie).Sum();
+                        var emission = (intervalCO2TimeSerie * intervalTimeSerie).Sum();
                         var cost = (intervalPriceTimeSerie * intervalTimeSerie).Sum();
 
                         // A stop category takes priority over work time, and work time takes
@@ -116,7 +116,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             Start = item.IntervalStart,
                             End = item.IntervalEnd.AddMilliseconds(-1),
                             kWh = double.IsNaN(kWh) ? 0 : kWh,
-                            Emisson = double.IsNaN(emisson) ? 0 : emisson,
+                            Emisson = double.IsNaN(emission) ? 0 : emission,
                             Cost = double.IsNaN(cost) ? 0 : cost
                         };
 
@@ -128,7 +128,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             var stopCode = item.Category.StopReason;
                             // A stop without a reason is shown in red under the localized
                             // uncategorized caption.
-                            psIntervals.Add(newProductionStatusInterval);
+                            statusIntervals.Add(newProductionStatusInterval);
                             stopDataItems.Add(new StopDataItem
                             {
                                 Start = item.IntervalStart,
@@ -138,14 +138,14 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                                 StopCodeName = stopCode != null ? stopCode.Caption : environment.GetLanguageString("GENERAL_UNCATEGORIZED", true),
                                 kWh = double.IsNaN(kWh) ? 0 : kWh,
                                 Cost = double.IsNaN(cost) ? 0 : cost,
-                                Emisson = double.IsNaN(emisson) ? 0 : emisson
+                                Emisson = double.IsNaN(emission) ? 0 : emission
                             });
                         }
                         else
                         {
                             // Production, schedule and idle intervals only contribute to the
                             // status timeline.
-                            psIntervals.Add(newProductionStatusInterval);
+                            statusIntervals.Add(newProductionStatusInterval);
                         }
                     }
 
@@ -168,7 +168,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         .ToList();
 
                     // Remap production intervals....
-                    producingUnitData.ProductionStatusIntervals = psIntervals
+                    producingUnitData.ProductionStatusIntervals = statusIntervals
                         .OrderBy(x => x.Start)
                         .ToList();
 
