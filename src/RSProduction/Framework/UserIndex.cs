@@ -26,42 +26,42 @@ namespace ALNEVIO.RSProduction.Framework {
         /// Dictionary.Add throws on a duplicate, so a clashing key fails the whole collection.
         /// </summary>
         public Dictionary<string, Object> GetAllIndexData() {
-            Dictionary<string, Object> allemson = new Dictionary<string, object>();
+            Dictionary<string, Object> indexData = new Dictionary<string, object>();
             //Current installation
-            allemson.Add("UniqueEmailRecipients", UniqueEmailRecipients());
-            allemson.Add("UsersLookingAtReports", UsersLookingAtReports());
-            allemson.Add("RegularlyUsedReports", RegularlyUsedReports());
-            allemson.Add("InfoScreens", InfoScreens());
-            allemson.Add("SavedReports", SavedReports());
-            allemson.Add("AutoEmails", AutoEmails());
-            allemson.Add("AutoPrintOuts", AutoPrintOuts());
-            allemson.Add("OfficeToolsUniqueActiveUsers", OfficeToolsUniqueActiveUsers());
-            allemson.Add("OfficeToolsAllUsers", OfficeToolsAllUsers());
-            allemson.Add("OfficeToolsActivity", OfficeToolsActivity());
-            allemson.Add("OperatorToolsActivity", OperatorToolsActivity());
-            allemson.Add("TotalScheduledTime", TotalScheduledTime());
-            allemson.Add("ActivatedFeatures", ActivatedFeatures());
-            allemson.Add("IoTDevicesCollectingData", IoTDevicesCollectingData());
-            allemson.Add("HasCustomAdaptation", HasCustomAdaptation());
-            allemson.Add("HasCustomIntegration", HasCustomIntegration());
-            allemson.Add("ActiveMeasurepoints__OfLicenseMax", ActiveMeasurepoints__OfLicenseMax());
-            allemson.Add("ActiveScreens_OfLicenseMax", ActiveScreens_OfLicenseMax());
-            allemson.Add("PotentialOfFullFactory", PotentialOfFullFactory());
+            indexData.Add("UniqueEmailRecipients", UniqueEmailRecipients());
+            indexData.Add("UsersLookingAtReports", UsersLookingAtReports());
+            indexData.Add("RegularlyUsedReports", RegularlyUsedReports());
+            indexData.Add("InfoScreens", InfoScreens());
+            indexData.Add("SavedReports", SavedReports());
+            indexData.Add("AutoEmails", AutoEmails());
+            indexData.Add("AutoPrintOuts", AutoPrintOuts());
+            indexData.Add("OfficeToolsUniqueActiveUsers", OfficeToolsUniqueActiveUsers());
+            indexData.Add("OfficeToolsAllUsers", OfficeToolsAllUsers());
+            indexData.Add("OfficeToolsActivity", OfficeToolsActivity());
+            indexData.Add("OperatorToolsActivity", OperatorToolsActivity());
+            indexData.Add("TotalScheduledTime", TotalScheduledTime());
+            indexData.Add("ActivatedFeatures", ActivatedFeatures());
+            indexData.Add("IoTDevicesCollectingData", IoTDevicesCollectingData());
+            indexData.Add("HasCustomAdaptation", HasCustomAdaptation());
+            indexData.Add("HasCustomIntegration", HasCustomIntegration());
+            indexData.Add("ActiveMeasurepoints__OfLicenseMax", ActiveMeasurepoints__OfLicenseMax());
+            indexData.Add("ActiveScreens_OfLicenseMax", ActiveScreens_OfLicenseMax());
+            indexData.Add("PotentialOfFullFactory", PotentialOfFullFactory());
             // Producing units hidden from reports are left out of the count.
-            allemson.Add("TotalProducingUnits", environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.RSProducingUnit, true)
+            indexData.Add("TotalProducingUnits", environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.RSProducingUnit, true)
                 .Cast<dynamic>().Where(x=>!x.HideFromReports).Count());
             //Other installations
             Dictionary<string, string> indexDataOtherInstallation = BeyondOEE();
             foreach (KeyValuePair<string, string> entry in indexDataOtherInstallation) {
                 // A null value from another installation is stored as an empty string, so when
                 // sent it counts as 0.
-                allemson.Add(entry.Key, (entry.Value != null ? entry.Value : ""));
+                indexData.Add(entry.Key, (entry.Value != null ? entry.Value : ""));
             }
             Dictionary<string, double> indexDataDataHealth = DataHealth();
             foreach (KeyValuePair<string, double> entry in indexDataDataHealth) {
-                allemson.Add(entry.Key, entry.Value);
+                indexData.Add(entry.Key, entry.Value);
             }
-            return allemson;
+            return indexData;
         }
         /// <summary>
         /// Each value is written as its own point, named by its key and tagged with the

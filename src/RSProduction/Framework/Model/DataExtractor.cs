@@ -18,7 +18,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
 		public List<ReportDataItem> GetScraps(ReportDataItem item)
 		{
 			var result = new List<ReportDataItem>();
-			List<object> scrappedUnits = new List<object>();
+			List<object> scraps = new List<object>();
 			List<ProductionDataInterval> intervals = new List<ProductionDataInterval>();
 			foreach (DimensionInterval interval in item.DimensionIntervals)
 			{
@@ -28,7 +28,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
 				{
 					ProducingUnit = x,
 					IntervalStart = interval.StartTime,
-					IntervalEnd = new DateTime?(interval.EndTime)
+					IntervalEnd = interval.EndTime
 				}).ToList<ProductionDataInterval>();
 				if (unitIntervals.Count > 0)
 				{
@@ -39,8 +39,8 @@ namespace ALNEVIO.RSProduction.Framework.Model
 					// Half-open window: a scrap stamped exactly at EndTime belongs to the next
 					// interval. The Contains check keeps a record that several units or
 					// overlapping intervals reach from being counted twice.
-					scrappedUnits.AddRange(((RSReferenceCollectionBase)producingUnit.ProducingUnitScraps).Where((IRSProxyItem x) =>
-						((dynamic)x).TimeStamp >= interval.StartTime && ((dynamic)x).TimeStamp < interval.EndTime && !scrappedUnits.Contains(x)));
+					scraps.AddRange(((RSReferenceCollectionBase)producingUnit.ProducingUnitScraps).Where((IRSProxyItem x) =>
+						((dynamic)x).TimeStamp >= interval.StartTime && ((dynamic)x).TimeStamp < interval.EndTime && !scraps.Contains(x)));
 				}
 			}
 			RSOEEDataItem oeeDataItem = new RSOEEDataItem();
@@ -50,7 +50,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
 			{
 				oeeDataItem = RSOEEDataItem.GetRSOEEDataItem(intervals, false);
 			}
-			foreach (dynamic scrap in scrappedUnits.Where((object x) => ((dynamic)x).EntityTypeID == RSEntityTypes.RSProducingUnitScrap).ToList())
+			foreach (dynamic scrap in scraps.Where((object x) => ((dynamic)x).EntityTypeID == RSEntityTypes.RSProducingUnitScrap).ToList())
 			{
 				double quantity = scrap.Quantity;
 				if (scrap.ScrapReason != null && TypeHelper.PropertyExist(scrap.ScrapReason, "Factor"))
@@ -76,7 +76,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
 			foreach (CalculatedWorkTime workTime in oeeDataItem.CalculatedWorkTimes)
 			{
 				// The production-time check keeps the proration below from scaling by zero.
-				if (workTime.ProductionTimeDuration_data > 0.0 && ((CalculatedUnitItem)workTime).ScrappedUnits_Scheduled_data > 0.0 && workTime.WorkTime.ProducingUnitWorkTimeScraps.Count > 0)
+				if (workTime.ProductionTimeDuration_data > 0.0 && workTime.ScrappedUnits_Scheduled_data > 0.0 && workTime.WorkTime.ProducingUnitWorkTimeScraps.Count > 0)
 				{
 					foreach (dynamic workTimeScrap in workTime.WorkTime.ProducingUnitWorkTimeScraps)
 					{

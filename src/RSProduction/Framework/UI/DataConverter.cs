@@ -170,14 +170,12 @@ namespace ALNEVIO.RSProduction.Framework.UI
         {
             // A reference field starts as an empty Guid list; any other field starts with the meta
             // default value, unserialized.
-            RSField rsField = new RSField()
+            return new RSField()
             {
                 FieldDefinitionId = metacol.ID,
                 DataValue = metacol.IsReference ? new List<Guid>() : metacol.DefaultValue,
                 Source = metacol.Source
             };
-
-            return rsField;
         }
 
         private RSMetaEntity GetMetaItem(Guid entityTypeID)

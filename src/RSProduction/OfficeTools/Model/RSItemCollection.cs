@@ -39,7 +39,7 @@ namespace ALNEVIO.RSProduction.OfficeTools.Model
             // list.
             DataContractSerializer serializer = new DataContractSerializer( this.GetType(), GetKnownTypes() );
             MemoryStream memoryStream = new MemoryStream();
-            serializer.WriteObject( ( System.IO.Stream )memoryStream, ( object )this);
+            serializer.WriteObject( memoryStream, this);
             // GetBuffer returns the whole internal buffer, which is usually longer than what was
             // written. Position limits decoding to the written bytes; without it the text would
             // end in trailing zero characters.
@@ -63,10 +63,10 @@ namespace ALNEVIO.RSProduction.OfficeTools.Model
             if( serialized == null )
                 throw new ArgumentNullException("serialized");
 
-            DataContractSerializer serial = new DataContractSerializer( typeof( RSItemCollection ), GetKnownTypes() );
+            DataContractSerializer serializer = new DataContractSerializer( typeof( RSItemCollection ), GetKnownTypes() );
             // The text is encoded as UTF-8 to match the encoding used in Serialize.
             using( MemoryStream memoryStream = new MemoryStream( Encoding.UTF8.GetBytes( serialized ) ) )
-                return serial.ReadObject( memoryStream ) as RSItemCollection;
+                return serializer.ReadObject( memoryStream ) as RSItemCollection;
         }
     }
 

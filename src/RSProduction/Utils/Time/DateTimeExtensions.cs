@@ -8,8 +8,6 @@ namespace ALNEVIO.RSProduction.Utils.Time
     /// </summary>
     public static class DateTimeExtensions
     {
-        private static readonly DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         /// <summary>
         /// The culture of the current language, set by the localization service.
         /// </summary>
@@ -20,7 +18,7 @@ namespace ALNEVIO.RSProduction.Utils.Time
         /// </summary>
         public static string EpochAsString(this DateTime time)
         {
-            return ((time.ToUniversalTime() - epoch).Ticks * 100).ToString(CultureInfo.InvariantCulture);
+            return ((time.ToUniversalTime() - DateTime.UnixEpoch).Ticks * TimeSpan.NanosecondsPerTick).ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>

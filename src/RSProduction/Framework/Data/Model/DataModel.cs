@@ -188,10 +188,9 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         {
             // The proxy type name is built from the field's data type under a fixed namespace, so
             // the resolver must know that name.
-            Type refType = _container.Resolve<ITypeResolver>().Resolve("ALNEVIO.RSProduction.Framework.Data.ProxyTypes." + field.DataType.ToString());
+            Type refType = _container.Resolve<ITypeResolver>().Resolve(RSItemDataProxy.ProxyTypeNamespace + field.DataType.ToString());
             Type type = typeof(RSReferenceCollection<>).MakeGenericType(refType);
-            dynamic collection = Activator.CreateInstance(type);
-            return collection;
+            return (RSReferenceCollectionBase)Activator.CreateInstance(type);
         }
 
         #region Add Data
@@ -375,12 +374,12 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         public List<IRSProxyItem> ResolveEntitiesFromXML(string xmlData, IEnumerable<IRSProxyItem> parts = null)
         {
             // Load the xml
-            XmlSerializer xmlResolver = new XmlSerializer();
-            var data = xmlResolver.DataFromXml(xmlData);
+            XmlSerializer xmlSerializer = new XmlSerializer();
+            var data = xmlSerializer.DataFromXml(xmlData);
 
             // The datamanager
             var dataManager = _container.Resolve<DataManager>();
-            var MetaEntites = dataManager.EntityDefinitions;
+            var metaEntities = dataManager.EntityDefinitions;
 
             var entities = new List<RSEntity>();
 
@@ -388,10 +387,10 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
             {
                 // Entities whose type has no definition are dropped without logging, so the result
                 // can hold fewer items than the xml.
-                if (MetaEntites.ContainsKey(e.EntityTypeId))
+                if (metaEntities.ContainsKey(e.EntityTypeId))
                 {
                     // Check the entity is not missing any meta entity field (columns).
-                    AddMissingFields(MetaEntites, e);
+                    AddMissingFields(metaEntities, e);
                     entities.Add(e);
                 }
             }
@@ -406,10 +405,9 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
                 // Add parts filters
                 if (parts != null && parts.Count() > 0)
                 {
-                    object tmp = proxy;
                     foreach (var part in parts)
                     {
-                        ((dynamic)tmp).Parts.Add(part);
+                        ((dynamic)proxy).Parts.Add(part);
                     }
                 }
 
@@ -458,13 +456,13 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
             try
             {
                 var dataManager = _container.Resolve<DataManager>();
-                var MetaEntites = dataManager.EntityDefinitions;
+                var metaEntities = dataManager.EntityDefinitions;
 
                 // Load the xml
-                XmlSerializer xmlResolver = new XmlSerializer();
+                XmlSerializer xmlSerializer = new XmlSerializer();
                 // Every record of another type is discarded before ids are rewritten, so only
                 // entityType is copied.
-                var data = xmlResolver.DataFromXml(xmlData).Where(e => e.EntityTypeId == entityType).ToList();
+                var data = xmlSerializer.DataFromXml(xmlData).Where(e => e.EntityTypeId == entityType).ToList();
 
                 foreach (var e in data)
                 {
@@ -477,7 +475,7 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
                         // This indexes the definitions and columns directly, so an unknown type or
                         // field throws. The catch below then logs the error and returns false,
                         // after earlier records may already be saved.
-                        if (MetaEntites[e.EntityTypeId].Columns[f.FieldDefinitionId].IsCaption)
+                        if (metaEntities[e.EntityTypeId].Columns[f.FieldDefinitionId].IsCaption)
                         {
                             // Set new caption
                             f.DataValue = f.DataValue?.ToString() + " - copy";
@@ -973,10 +971,10 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         #region String overloads
         public IRSProxyItem GetItem(string id)
         {
-            Guid guedId;
-            if (Guid.TryParse(id, out guedId))
+            Guid parsedId;
+            if (Guid.TryParse(id, out parsedId))
             {
-                return GetItem(guedId);
+                return GetItem(parsedId);
             }
             else
                 return null;
@@ -984,10 +982,10 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
 
         public IRSProxyItem CreateNew(string type)
         {
-            Guid guedType;
-            if (Guid.TryParse(type, out guedType))
+            Guid parsedType;
+            if (Guid.TryParse(type, out parsedType))
             {
-                return CreateNew(guedType);
+                return CreateNew(parsedType);
             }
             else
                 return null;
@@ -1031,10 +1029,10 @@ namespace ALNEVIO.RSProduction.Framework.Data.Model
         /// <returns>True if the item is in the context, false otherwise</returns>
         public bool ContainsItem(string id)
         {
-            Guid guedId;
-            if (Guid.TryParse(id, out guedId))
+            Guid parsedId;
+            if (Guid.TryParse(id, out parsedId))
             {
-                return ContainsItem(guedId);
+                return ContainsItem(parsedId);
             }
             else
                 return false;

@@ -40,9 +40,9 @@ namespace ALNEVIO.RSProduction.Framework.UI.Data
             // Every source item that matches an incoming item on both ID and entity type is
             // removed. Then all enabled incoming items are appended, so an update ends up at the
             // end of the list.
-            var missingItems = source.Join(items, s => new { Id = s.ID, EnitityTypeId = s.EntityTypeID }, i => new { Id = i.ID, EnitityTypeId = i.EntityTypeID }, (s, i) => s).ToList();
+            var replacedItems = source.Join(items, s => new { Id = s.ID, EntityTypeId = s.EntityTypeID }, i => new { Id = i.ID, EntityTypeId = i.EntityTypeID }, (s, i) => s).ToList();
 
-            foreach (var i in missingItems)
+            foreach (var i in replacedItems)
                 source.Remove(i);
 
             foreach (IRSProxyItem item in items)
@@ -56,10 +56,10 @@ namespace ALNEVIO.RSProduction.Framework.UI.Data
         {
             // Keys are the ID alone, so two distinct items with the same ID make ToDictionary
             // throw.
-            Dictionary<Guid, IRSProxyItem> oldevents = source.Distinct().ToDictionary(i => i.ID);
+            Dictionary<Guid, IRSProxyItem> existingItems = source.Distinct().ToDictionary(i => i.ID);
             foreach (var item in items)
             {
-                if (oldevents.ContainsKey(item.ID))
+                if (existingItems.ContainsKey(item.ID))
                 {
                     // A known item is removed only when it comes in disabled. An enabled update
                     // leaves the old instance in place. A new item is added even when disabled.
@@ -75,9 +75,9 @@ namespace ALNEVIO.RSProduction.Framework.UI.Data
         {
             // This works the same way as the IList overload: matched items are removed, then
             // enabled incoming items are appended.
-            var missingItems = source.Join(items, s => new { Id = s.ID, EnitityTypeId = s.EntityTypeID }, i => new { Id = i.ID, EnitityTypeId = i.EntityTypeID }, (s, i) => s).ToList();
+            var replacedItems = source.Join(items, s => new { Id = s.ID, EntityTypeId = s.EntityTypeID }, i => new { Id = i.ID, EntityTypeId = i.EntityTypeID }, (s, i) => s).ToList();
 
-            foreach (var i in missingItems)
+            foreach (var i in replacedItems)
                 source.Remove(i);
             
             foreach (IRSProxyItem item in items)

@@ -16,7 +16,7 @@ namespace ALNEVIO.RSProduction.Framework.UI.Model
 		{
 			get
 			{
-				return _messageDispacher;
+				return _messageDispatcher;
 			}
 		}
 

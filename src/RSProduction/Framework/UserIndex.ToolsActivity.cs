@@ -52,10 +52,10 @@ namespace ALNEVIO.RSProduction.Framework
             {
                 double result = 0;
 
-                foreach (dynamic option in environment.Model.GetItems(RSEntityTypes.PageDiagnostic, true))
+                foreach (dynamic pageDiagnostic in environment.Model.GetItems(RSEntityTypes.PageDiagnostic, true))
                 {
                     // Clicks are summed as a double, so large totals do not overflow an int.
-                    result += option.OperatorToolsClicks;
+                    result += pageDiagnostic.OperatorToolsClicks;
                 }
 
                 return result;

@@ -5,7 +5,7 @@ namespace ALNEVIO.RSProduction.Framework.UI.Model
 {
     public abstract partial class BaseConfig
     {
-        private RSMessageDispatcher _messageDispacher = new RSMessageDispatcher();
+        private RSMessageDispatcher _messageDispatcher = new RSMessageDispatcher();
         private RSXAMLConverter _xamlConverter = new RSXAMLConverter();
         private RSModelBinder _modelBinder = new RSModelBinder();
         private IDataValidator _validator;

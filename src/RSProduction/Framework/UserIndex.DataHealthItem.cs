@@ -16,11 +16,11 @@ namespace ALNEVIO.RSProduction.Framework
         public dynamic CalculateDataHealthItem(dynamic oeeItem, List<ProductionDataInterval> scheduleCalculationIntervals = null)
         {
             // initialize the dynamic object
-            dynamic exo = new ExpandoObject();
+            dynamic dataHealth = new ExpandoObject();
 
             // if no schedule intervals are passed, use the production intervals of the item
             var intervals = scheduleCalculationIntervals ?? oeeItem.ProductionIntervals;
-            var dailySchedule = CalculateProductionOutsideOrderOnSchedule(intervals);
+            var scheduleProduction = CalculateProductionOutsideOrderOnSchedule(intervals);
 
             // calculate various data health parameters
             double uncategorizedStopTime = 0;
@@ -48,19 +48,19 @@ namespace ALNEVIO.RSProduction.Framework
                 .GroupBy(x => x.Category)
                 .ToList();
         
-            exo.NumberOfReasonsTotal = reasonCategories.Count;
-            exo.UncategorizedStopTime = Math.Round(uncategorizedStopTime, 1);
+            dataHealth.NumberOfReasonsTotal = reasonCategories.Count;
+            dataHealth.UncategorizedStopTime = Math.Round(uncategorizedStopTime, 1);
             // Micro stop time is subtracted here, so total stop time excludes micro stops just as
             // the uncategorised figure does.
-            exo.TotalStopTime = Math.Round(oeeItem.TotalStopTimeDuration_data - microStopTime, 1);
-            exo.ProducedOutsideSchedule = Math.Round(dailySchedule.ProducedOutsideSchedule, 0);
-            exo.ProducedTotal = Math.Round(oeeItem.ProducedUnits_Total_data, 0);
-            exo.ProducedWithoutWorktime = Math.Round(dailySchedule.ProducedWithoutWorktime, 0);
-            exo.NoWorkTimeStopDuration = Math.Round(oeeItem.NoWorkTimeStopDuration_data, 1);
+            dataHealth.TotalStopTime = Math.Round(oeeItem.TotalStopTimeDuration_data - microStopTime, 1);
+            dataHealth.ProducedOutsideSchedule = Math.Round(scheduleProduction.ProducedOutsideSchedule, 0);
+            dataHealth.ProducedTotal = Math.Round(oeeItem.ProducedUnits_Total_data, 0);
+            dataHealth.ProducedWithoutWorktime = Math.Round(scheduleProduction.ProducedWithoutWorktime, 0);
+            dataHealth.NoWorkTimeStopDuration = Math.Round(oeeItem.NoWorkTimeStopDuration_data, 1);
             // Unlike the other figures, scheduled time is passed through unrounded.
-            exo.TotalScheduledTime = oeeItem.ScheduledDuration_data;
+            dataHealth.TotalScheduledTime = oeeItem.ScheduledDuration_data;
             
-            return exo;       
+            return dataHealth;       
         }
     }
 }

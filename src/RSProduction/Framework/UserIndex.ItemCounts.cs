@@ -1,4 +1,5 @@
 using ALNEVIO.RSProduction.Framework.UI.Model;
+using DataRepositoryShared;
 using System;
 using System.Linq;
 
@@ -15,9 +16,9 @@ namespace ALNEVIO.RSProduction.Framework
         }
         public int SavedReports()
         {
-            // Keeps only items whose Page is set, with PageType 11 and no Parts; the null check
+            // Keeps only items whose Page is set, with a report page and no Parts; the null check
             // comes first so items without a page are skipped rather than throwing on PageType.
-            return environment.Model.GetItems(new Guid("177d327c-86b3-11e0-bdb8-d0004924019b"), true).Cast<dynamic>().Where(x => x.Page != null && x.Page.PageType == 11 && x.Parts.Count == 0).Count();
+            return environment.Model.GetItems(RSEntityTypes.RSMenuItem, true).Cast<dynamic>().Where(x => x.Page != null && x.Page.PageType == (int)PageType.ReportPageView && x.Parts.Count == 0).Count();
         }
         public int AutoEmails()
         {

@@ -15,18 +15,18 @@ namespace ALNEVIO.RSProduction.Framework {
 
 		public int UsersLookingAtReports() {
 			try {
-				int i = 0;
-				foreach (dynamic x in this.environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.RSUser, true).Where(x => !this.excludedUsers.Contains(x.ID))) {
-					foreach (dynamic y in x.History) {
-						if (y.TimeStamp > RSDateTime.Now.AddDays(-7) && y.Menu != null && y.Menu.Page != null && y.Menu.Page.PageType == 11) {
-							i++;
+				int userCount = 0;
+				foreach (dynamic user in this.environment.Model.GetItems(DataRepositoryShared.RSEntityTypes.RSUser, true).Where(x => !this.excludedUsers.Contains(x.ID))) {
+					foreach (dynamic historyEntry in user.History) {
+						if (historyEntry.TimeStamp > RSDateTime.Now.AddDays(-7) && historyEntry.Menu != null && historyEntry.Menu.Page != null && historyEntry.Menu.Page.PageType == (int)PageType.ReportPageView) {
+							userCount++;
 							// Stop at the first qualifying history entry so each user is counted
 							// at most once, however many recent report visits they have.
 							break;
 						}
 					}
 				}
-				return i;
+				return userCount;
 			}
 			catch (Exception) {
 				// Any failure while counting, including a missing member on the dynamic items,

@@ -17,7 +17,7 @@ namespace ALNEVIO.RSProduction.Framework
 			try
 			{
 				int result = 0;
-				IEnumerable<IRSProxyItem> userList = from x in (IEnumerable<IRSProxyItem>)environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
+				IEnumerable<IRSProxyItem> userList = from x in environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
 				foreach (IRSProxyItem user in userList)
 				{
 					// Each user is counted at most once: the break stops at the first qualifying
@@ -46,7 +46,7 @@ namespace ALNEVIO.RSProduction.Framework
 			try
 			{
 				int result = 0;
-				IEnumerable<IRSProxyItem> userList = from x in (IEnumerable<IRSProxyItem>)environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
+				IEnumerable<IRSProxyItem> userList = from x in environment.Model.GetItems(RSEntityTypes.RSUser, true) where !excludedUsers.Contains(x.ID) select x;
 				foreach (IRSProxyItem user in userList)
 				{
 					// A user counts once for any Office Tools history entry, however old.

@@ -15,18 +15,16 @@ namespace ALNEVIO.RSProduction.Framework.Model
         /// </summary>
         public List<ReportDataItem> GetScraps(dynamic producingUnit, DateTime startTime, DateTime? endTime, IDataModel model)
         {
-            var ret = new List<ReportDataItem>();
             var reportDataItem = new ReportDataItem();
-            var di = new DimensionInterval();
-            di.AddDimension(RSEntityTypes.RSProducingUnit, producingUnit.ID);
-            di.StartTime = startTime;
+            var interval = new DimensionInterval();
+            interval.AddDimension(RSEntityTypes.RSProducingUnit, producingUnit.ID);
+            interval.StartTime = startTime;
             // A null end time means the span is open and closes at the current time.
-            di.EndTime = endTime == null ? RSDateTime.Now : endTime.Value;
-            di.Model = model;
-            reportDataItem.DimensionIntervals.Add(di);
-            ret.AddRange(GetScraps(reportDataItem));
+            interval.EndTime = endTime == null ? RSDateTime.Now : endTime.Value;
+            interval.Model = model;
+            reportDataItem.DimensionIntervals.Add(interval);
             // Sorted here because the order of records from the inner overload is not relied upon.
-            return ret.OrderBy(x => x.Payload.TimeStamp).ToList();
+            return GetScraps(reportDataItem).OrderBy(x => x.Payload.TimeStamp).ToList();
         }
     }
 }

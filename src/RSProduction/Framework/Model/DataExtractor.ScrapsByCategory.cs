@@ -53,7 +53,7 @@ namespace ALNEVIO.RSProduction.Framework.Model
                 // Math.Round uses banker's rounding, so 2.5 gives 2 and 3.5 gives 4.
                 // Convert.ToInt32 throws OverflowException when the total is outside the int
                 // range.
-                groupedScrap.GroupSortKey = (IComparable)Convert.ToInt32(
+                groupedScrap.GroupSortKey = Convert.ToInt32(
                     Math.Round(g.Sum((x) =>
                     {
                         return (double)(null != x.ScrapReason && TypeHelper.PropertyExist(x.ScrapReason, "Factor")

@@ -1,3 +1,4 @@
+using ALNEVIO.RSProduction.Framework.UI.Model;
 using DataRepositoryShared;
 using System;
 using System.Collections.Generic;
@@ -13,7 +14,7 @@ namespace ALNEVIO.RSProduction.Framework {
         /// <returns></returns>
         public int RegularlyUsedReports() {
             try {
-                var shiftWeeksSum = new List<dynamic>();
+                var reportMenusPerWeek = new List<dynamic>();
                 var menuEvents = environment.Model.GetItems(new Guid("1ce65234-4693-4ae4-8c82-40c4349eee0d"), true);
                 var shifts = environment.Model.GetItems(RSEntityTypes.RSShiftInstance, true).Cast<dynamic>().Where(x => x.IntervalEnd != null && x.IntervalStart != null && x.IntervalEnd > x.IntervalStart && x.IntervalStart < x.IntervalEnd);
                 int weeks = 0;
@@ -36,13 +37,13 @@ namespace ALNEVIO.RSProduction.Framework {
                     // Each menu is added at most once per week through Distinct, so one week can
                     // never count twice. For example, on a Wednesday (DayOfWeek 3) with weeks 0,
                     // the window runs from Today-9 up to Today-2, the Monday that ends it.
-                    foreach (var menu in menuEvents.Cast<dynamic>().Where(x => x.TimeStamp >= DateTime.Today.AddDays((weeks + 1) * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.TimeStamp < DateTime.Today.AddDays(weeks * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.Menu != null && x.Menu.Page != null && x.Menu.Page.PageType == 11).Select(x => x.Menu).Distinct()) {
-                        shiftWeeksSum.Add(menu);
+                    foreach (var menu in menuEvents.Cast<dynamic>().Where(x => x.TimeStamp >= DateTime.Today.AddDays((weeks + 1) * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.TimeStamp < DateTime.Today.AddDays(weeks * -7 - (1 * (int)DateTime.Today.DayOfWeek) + 1) && x.Menu != null && x.Menu.Page != null && x.Menu.Page.PageType == (int)PageType.ReportPageView).Select(x => x.Menu).Distinct()) {
+                        reportMenusPerWeek.Add(menu);
                     }
                     weeks++;
                 }
                 // A menu needs four entries, meaning it was seen in all four measured weeks.
-                return shiftWeeksSum.GroupBy(x => x).Where(x => x.Count() >= 4).Count();
+                return reportMenusPerWeek.GroupBy(x => x).Where(x => x.Count() >= 4).Count();
             }
             catch (Exception) {
                 // Any failure, including a dynamic member lookup error, is reported as 0.

@@ -18,10 +18,10 @@ namespace ALNEVIO.RSProduction.Framework
         public dynamic CalculateProductionOutsideOrderOnSchedule(List<ProductionDataInterval> dataIntervals)
         {
             // A list to store the intervals that are within the current shifts.
-            List<ProductionDataInterval> filteredIntervals = new List<ProductionDataInterval>();
+            List<ProductionDataInterval> inShiftIntervals = new List<ProductionDataInterval>();
 
             // A list to store the intervals that are outside the current shifts.
-            List<ProductionDataInterval> notFilteredIntervals = new List<ProductionDataInterval>();
+            List<ProductionDataInterval> outsideShiftIntervals = new List<ProductionDataInterval>();
 
             // Split the intervals into parts within and outside the shifts.
             foreach (ProductionDataInterval interval in dataIntervals)
@@ -40,8 +40,8 @@ namespace ALNEVIO.RSProduction.Framework
                     // Set the itervals for every section.
                     foreach (dynamic item in shifts)
                     {
-                        ProductionDataInterval notFilteredInterval = new ProductionDataInterval();
-                        notFilteredInterval.ProducingUnit = interval.ProducingUnit;
+                        ProductionDataInterval inShiftInterval = new ProductionDataInterval();
+                        inShiftInterval.ProducingUnit = interval.ProducingUnit;
 
                         // Time from the cursor up to a later shift start lies outside the
                         // schedule. Example: interval 06:00-14:00 with shift 08:00-16:00 gives the
@@ -52,11 +52,11 @@ namespace ALNEVIO.RSProduction.Framework
                             gapInterval.ProducingUnit = interval.ProducingUnit;
                             gapInterval.IntervalStart = intervalStart;
                             gapInterval.IntervalEnd = item.IntervalStart;
-                            notFilteredIntervals.Add(gapInterval);
+                            outsideShiftIntervals.Add(gapInterval);
                             intervalStart = gapInterval.IntervalEnd.Value;
                         }
 
-                        notFilteredInterval.IntervalStart = intervalStart;
+                        inShiftInterval.IntervalStart = intervalStart;
 
                         // Fails when an earlier shift already covers past this shift's end, so
                         // overlapping shifts are not counted twice.
@@ -66,15 +66,15 @@ namespace ALNEVIO.RSProduction.Framework
                             // becomes 08:00-14:00, not 08:00-16:00.
                             if (item.IntervalEnd > interval.IntervalEnd)
                             {
-                                notFilteredInterval.IntervalEnd = interval.IntervalEnd;
+                                inShiftInterval.IntervalEnd = interval.IntervalEnd;
                             }
                             else
                             {
-                                notFilteredInterval.IntervalEnd = item.IntervalEnd;
+                                inShiftInterval.IntervalEnd = item.IntervalEnd;
                             }
 
-                            filteredIntervals.Add(notFilteredInterval);
-                            intervalStart = notFilteredInterval.IntervalEnd.Value;
+                            inShiftIntervals.Add(inShiftInterval);
+                            intervalStart = inShiftInterval.IntervalEnd.Value;
                         }
 
                         // Once the cursor reaches the interval end, later shifts cannot add
@@ -87,39 +87,39 @@ namespace ALNEVIO.RSProduction.Framework
                     if (intervalStart < interval.IntervalEnd)
                     {
                         // Add the last part of the interval, because the current shits are not affected.
-                        ProductionDataInterval notFilteredInterval = new ProductionDataInterval();
-                        notFilteredInterval.ProducingUnit = interval.ProducingUnit;
-                        notFilteredInterval.IntervalStart = intervalStart;
-                        notFilteredInterval.IntervalEnd = interval.IntervalEnd;
-                        notFilteredIntervals.Add(notFilteredInterval);
+                        ProductionDataInterval remainderInterval = new ProductionDataInterval();
+                        remainderInterval.ProducingUnit = interval.ProducingUnit;
+                        remainderInterval.IntervalStart = intervalStart;
+                        remainderInterval.IntervalEnd = interval.IntervalEnd;
+                        outsideShiftIntervals.Add(remainderInterval);
                     }
                 }
                 else
                 {
-                    notFilteredIntervals.Add(interval);
+                    outsideShiftIntervals.Add(interval);
                 }
             }
 
             // Parts of the interval that fall inside a shift are evaluated together; the gaps
             // before, between and after shifts are evaluated separately below.
-            RSOEEDataItem dataIntervalsRSOEE = RSOEEDataItem.GetRSOEEDataItem(filteredIntervals, false);
+            RSOEEDataItem inShiftOEE = RSOEEDataItem.GetRSOEEDataItem(inShiftIntervals, false);
 
             // Calculate the total amount of units that are produced within the production schedule.
             double ProducedWithinOrderOnScheduleAmount = 0;
             // Only units counted against a calculated work time are summed here.
-            foreach (CalculatedWorkTime workTime in dataIntervalsRSOEE.CalculatedWorkTimes)
+            foreach (CalculatedWorkTime workTime in inShiftOEE.CalculatedWorkTimes)
             {
                 ProducedWithinOrderOnScheduleAmount += workTime.ProducedUnits_Total_data;
             }
 
-            RSOEEDataItem OtherIntervalsRSOEE = RSOEEDataItem.GetRSOEEDataItem(notFilteredIntervals, false);
+            RSOEEDataItem outsideShiftOEE = RSOEEDataItem.GetRSOEEDataItem(outsideShiftIntervals, false);
 
             // Build the result object.
             dynamic ResultData = new ExpandoObject();
             // Total units produced within shifts minus those counted in work times gives the units
             // made in a shift but outside any recorded work time.
-            ResultData.ProducedWithoutWorktime = dataIntervalsRSOEE.ProducedUnits_Total_data - ProducedWithinOrderOnScheduleAmount;
-            ResultData.ProducedOutsideSchedule = OtherIntervalsRSOEE.ProducedUnits_Total_data;
+            ResultData.ProducedWithoutWorktime = inShiftOEE.ProducedUnits_Total_data - ProducedWithinOrderOnScheduleAmount;
+            ResultData.ProducedOutsideSchedule = outsideShiftOEE.ProducedUnits_Total_data;
             return ResultData;
         }
     }

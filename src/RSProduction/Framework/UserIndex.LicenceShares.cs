@@ -24,8 +24,8 @@ namespace ALNEVIO.RSProduction.Framework
             // Any failure while reading the model or installation reports 0 instead of throwing.
             try
             {
-                var totalmax = environment.Model.GetItems(RSEntityTypes.RSProducingUnit, true).Cast<dynamic>().Count();
-                return DivisionToPercent(totalmax, environment.Installation.PotentialMeasurePoints);
+                var producingUnitCount = environment.Model.GetItems(RSEntityTypes.RSProducingUnit, true).Cast<dynamic>().Count();
+                return DivisionToPercent(producingUnitCount, environment.Installation.PotentialMeasurePoints);
             }
             catch (Exception)
             {
@@ -64,7 +64,7 @@ namespace ALNEVIO.RSProduction.Framework
             {
 
                 // Rounded to one decimal place; for example, 3 of 8 gives 37.5.
-                return Math.Round(100 * (((double) subtotal) / ((double) total)),1);
+                return Math.Round(100 * (((double) subtotal) / total),1);
             }
         }
 

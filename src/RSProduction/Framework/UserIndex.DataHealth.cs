@@ -33,13 +33,13 @@ namespace ALNEVIO.RSProduction.Framework
                         var prodDayStart = DateTime.Today.AddDays(-(i + 1));
                         var prodDayEnd = DateTime.Today.AddDays(-(i));
 
-                        dynamic productionDataInterval = GetProductionDayIntervals(prodDayStart, prodDayEnd, item);
-                        dynamic Uncategorized_OEEDataItem = CalculateDataHealthItem(GetOEEForDataHealth(prodDayStart, prodDayEnd, item), productionDataInterval);
+                        dynamic productionDayIntervals = GetProductionDayIntervals(prodDayStart, prodDayEnd, item);
+                        dynamic dataHealthItem = CalculateDataHealthItem(GetOEEForDataHealth(prodDayStart, prodDayEnd, item), productionDayIntervals);
 
-                        ProducedWithoutWorkTimeList.Add(CalculateRedCell(Uncategorized_OEEDataItem.ProducedWithoutWorktime, Uncategorized_OEEDataItem.ProducedTotal));
-                        NoWorkTimeStopDurationList.Add(CalculateRedCell(Uncategorized_OEEDataItem.NoWorkTimeStopDuration, Uncategorized_OEEDataItem.TotalScheduledTime));
-                        ProducedOutsideScheduleList.Add(CalculateRedCell(Uncategorized_OEEDataItem.ProducedOutsideSchedule, Uncategorized_OEEDataItem.ProducedTotal));
-                        UncategorizedStopTimeList.Add(CalculateRedCell(Uncategorized_OEEDataItem.UncategorizedStopTime, Uncategorized_OEEDataItem.TotalStopTime));   
+                        ProducedWithoutWorkTimeList.Add(CalculateRedCell(dataHealthItem.ProducedWithoutWorktime, dataHealthItem.ProducedTotal));
+                        NoWorkTimeStopDurationList.Add(CalculateRedCell(dataHealthItem.NoWorkTimeStopDuration, dataHealthItem.TotalScheduledTime));
+                        ProducedOutsideScheduleList.Add(CalculateRedCell(dataHealthItem.ProducedOutsideSchedule, dataHealthItem.ProducedTotal));
+                        UncategorizedStopTimeList.Add(CalculateRedCell(dataHealthItem.UncategorizedStopTime, dataHealthItem.TotalStopTime));   
                     }
                 }
                 // Each value is the share of unflagged days among all unit-days. Example: 2 units
@@ -82,16 +82,16 @@ namespace ALNEVIO.RSProduction.Framework
 
         }
 
-        public dynamic GetOEE(DateTime from, DateTime too, dynamic producingUnit)
+        public dynamic GetOEE(DateTime from, DateTime to, dynamic producingUnit)
         {
             List<ProductionDataInterval> ProductionDataIntervals = new List<ProductionDataInterval>();
             ProductionDataInterval newProductionDataInterval = new ProductionDataInterval();
             newProductionDataInterval.IntervalStart = from;
-            newProductionDataInterval.IntervalEnd = too;
+            newProductionDataInterval.IntervalEnd = to;
             newProductionDataInterval.ProducingUnit = producingUnit;
             ProductionDataIntervals.Add(newProductionDataInterval);
 
-            // The interval list always holds exactly one interval covering from to too for this
+            // The interval list always holds exactly one interval, from `from` to `to`, for this
             // unit.
             return RSOEEDataItem.GetRSOEEDataItem(ProductionDataIntervals, false);
         }      
