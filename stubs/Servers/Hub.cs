@@ -52,7 +52,7 @@ namespace Stubs.Servers
                         ["IsCalculated"] = (bool?)field["Calculated"] ?? false,
                         ["IsCaption"] = (bool?)field["IsCaption"] ?? false,
                         ["ReferenceEndpointID"] = reference != null && field["Endpoint"] != null
-                            ? fields[types[reference]].Where(f => (string)f.Item2["Caption"] == (string)field["Endpoint"]).Select(f => FieldId(f.Item1, f.Item2)).First()
+                            ? fields[types[reference]].Where(f => (string)f.Field["Caption"] == (string)field["Endpoint"]).Select(f => FieldId(f.Declaring, f.Field)).First()
                             : Guid.Empty,
                         ["DefaultValue"] = field["Default"]
                     };
@@ -72,7 +72,7 @@ namespace Stubs.Servers
             {
                 var type = types[(string)record["Type"]];
                 var fieldData = new JObject();
-                foreach (var (declaring, field) in fields[type].Where(f => record[(string)f.Item2["Caption"]] != null))
+                foreach (var (declaring, field) in fields[type].Where(f => record[(string)f.Field["Caption"]] != null))
                 {
                     var value = record[(string)field["Caption"]];
                     bool isReference = field["Ref"] != null;
@@ -210,9 +210,9 @@ namespace Stubs.Servers
         /// <summary>
         /// The fields of a type with the type that declares each: inherited ones first.
         /// </summary>
-        private static List<(JToken, JToken)> Fields(Dictionary<string, JToken> types, JToken type)
+        private static List<(JToken Declaring, JToken Field)> Fields(Dictionary<string, JToken> types, JToken type)
         {
-            var result = type["Inherits"] != null ? Fields(types, types[(string)type["Inherits"]]) : new List<(JToken, JToken)>();
+            var result = type["Inherits"] != null ? Fields(types, types[(string)type["Inherits"]]) : new List<(JToken Declaring, JToken Field)>();
             result.AddRange(type["Fields"].Select(f => (type, f)));
             return result;
         }

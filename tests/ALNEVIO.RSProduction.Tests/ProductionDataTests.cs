@@ -21,8 +21,8 @@ namespace ALNEVIO.RSProduction.Tests
         [Fact]
         public void ScrapsAreTheUnitScrapsAndTheWorkTimeScrapsByProductionTime()
         {
-            var day = Extractor.GetScraps((object)_program.Unit, Yesterday, DateTime.Today, _program.Model);
-            var late = Extractor.GetScraps((object)_program.Unit, Yesterday.AddHours(10), Yesterday.AddHours(12), _program.Model);
+            var day = Extractor.GetScraps(_program.Unit, Yesterday, DateTime.Today, _program.Model);
+            var late = Extractor.GetScraps(_program.Unit, Yesterday.AddHours(10), Yesterday.AddHours(12), _program.Model);
 
             Assert.Equal(new[] { 1.5, 2.0 }, day.Select(r => r.DataPoint));
             Assert.Equal(new[] { "Crack", "Crack" }, day.Select(r => r.GroupCaption));
@@ -34,8 +34,8 @@ namespace ALNEVIO.RSProduction.Tests
         [Fact]
         public void ScrapsByCategoryGiveOneRowPerReason()
         {
-            var all = Extractor.GetScrapsByCategory((object)_program.Unit, Yesterday, DateTime.Today, _program.Model);
-            var bySignal = Extractor.GetScrapsByCategory((object)_program.Unit, Yesterday, DateTime.Today, _program.Model, true);
+            var all = Extractor.GetScrapsByCategory(_program.Unit, Yesterday, DateTime.Today, _program.Model);
+            var bySignal = Extractor.GetScrapsByCategory(_program.Unit, Yesterday, DateTime.Today, _program.Model, true);
 
             Assert.Equal(3.5, all.Single().DataPoint);
             Assert.Equal("Crack", all.Single().GroupCaption);

@@ -194,7 +194,7 @@ namespace ALNEVIO.RSProduction.Tests
                 Assert.Throws<WebException>(() => series.GetValues(time.AddMinutes(-1), DateTime.Now, "kiln", "power"));
                 Assert.True(SpinWait.SpinUntil(() => ProgramFixture.LogLines("[AddValues]") > failedSends, 10000));
                 var restarted = Stubs.Servers.StubHost.Start(program.Stubs.Url, Path.Combine(AppContext.BaseDirectory, "installation.json"));
-                restarted.Hub.Model(((DataRepositoryShared.Syncronization.RSClient)program.Container.Resolve<DataRepositoryShared.Syncronization.IDataStore>()).ID);
+                restarted.Hub.Model(program.Container.Resolve<DataRepositoryShared.Syncronization.IDataStore>().ID);
                 try
                 {
                     Assert.True(SpinWait.SpinUntil(() => series.GetValues(time.AddMinutes(-1), DateTime.Now, "kiln", "power").Count() == 1, 10000));

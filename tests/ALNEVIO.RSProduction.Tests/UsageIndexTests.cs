@@ -130,13 +130,13 @@ namespace ALNEVIO.RSProduction.Tests
         [Fact]
         public void ProductionIsSplitIntoInShiftWithoutWorkTimeAndOutsideTheSchedule()
         {
-            var day = new ProductionDataInterval { ProducingUnit = (dynamic)_program.Unit, IntervalStart = UsageIndexFixture.Yesterday, IntervalEnd = DateTime.Today };
+            var day = new ProductionDataInterval { ProducingUnit = _program.Unit, IntervalStart = UsageIndexFixture.Yesterday, IntervalEnd = DateTime.Today };
 
             dynamic split = new UserIndex(_program.Environment).CalculateProductionOutsideOrderOnSchedule(new List<ProductionDataInterval> { day });
 
             Assert.Equal(4.0, (double)split.ProducedWithoutWorktime);
             Assert.Equal(1.0, (double)split.ProducedOutsideSchedule);
-            var evening = new ProductionDataInterval { ProducingUnit = (dynamic)_program.Unit, IntervalStart = UsageIndexFixture.Yesterday.AddHours(17), IntervalEnd = UsageIndexFixture.Yesterday.AddHours(19) };
+            var evening = new ProductionDataInterval { ProducingUnit = _program.Unit, IntervalStart = UsageIndexFixture.Yesterday.AddHours(17), IntervalEnd = UsageIndexFixture.Yesterday.AddHours(19) };
             Assert.Equal(1.0, (double)new UserIndex(_program.Environment).CalculateProductionOutsideOrderOnSchedule(new List<ProductionDataInterval> { evening }).ProducedOutsideSchedule);
         }
 

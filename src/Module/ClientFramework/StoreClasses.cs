@@ -149,9 +149,9 @@ namespace Module.ClientFramework
 			// its own list, so editing the clone's referenced item IDs never changes the
 			// original's list.
 			reference.ReferenceRSItemID = new List<long>();
-			foreach (long l in ReferenceRSItemID)
+			foreach (long id in ReferenceRSItemID)
 			{
-				reference.ReferenceRSItemID.Add(l);
+				reference.ReferenceRSItemID.Add(id);
 			}
 
 			return reference;

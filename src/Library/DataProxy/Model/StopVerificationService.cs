@@ -17,47 +17,47 @@ namespace Library.DataProxy.Model
             // or pairwise checks.
             if (changesRemaining <= 0) return;  //make sure we don't have to do too much checking for correcting - if 0 changes are remaining, then this unit is totally "dormant"
 
-            List<ProductionEvent> defTimes = GetStopProductionEvents(unit);
+            List<ProductionEvent> events = GetStopProductionEvents(unit);
             if (!unit.DisableCycleSignalStopHandling)
             {
-                GetCycleProductionEvents(unit, defTimes);     //appends cycle events to existing defTime list
+                GetCycleProductionEvents(unit, events);     //appends cycle events to existing event list
             }
 
             // Same-start events keep a fixed order, by Type and then longest first, so each
             // adjacent pair is compared in a repeatable order.
-            defTimes = defTimes.OrderBy(e => e.StartTime)
+            events = events.OrderBy(e => e.StartTime)
                 .ThenBy(e => e.Type)
                 .ThenByDescending(e => e.EndTime - e.StartTime)
                 .ToList();
 
-            Log($"Processing {defTimes.Count} events for unit {unit.Name}");
+            Log($"Processing {events.Count} events for unit {unit.Name}");
 
             int i = 0;
             // Only adjacent pairs are compared, so one stop is checked against the event right
             // after it and not against every later event.
-            while (i + 1 < defTimes.Count)
+            while (i + 1 < events.Count)
             {
-                ProductionEvent prev = defTimes[i];
-                ProductionEvent next = defTimes[i + 1];
-                DateTime n = next.StartTime;
+                ProductionEvent prev = events[i];
+                ProductionEvent next = events[i + 1];
+                DateTime nextStart = next.StartTime;
 
                 if (IsCategorizedStop(prev))     //categorized "bad" stoptimes        
                 {
-                    if (n == prev.StartTime)
+                    if (nextStart == prev.StartTime)
                     {
                         HandleSameStart(unit, prev, next);
                     }
-                    else if (n < prev.EndTime)
+                    else if (nextStart < prev.EndTime)
                     {
-                        HandleOverlapping(unit, prev, next, n);
+                        HandleOverlapping(unit, prev, next, nextStart);
                     }
                 }
                 else   //non-categorized stoptimes
-                    if (n < prev.EndTime && WorkTimeIsOngoingAndNoSetupCycles(prev, unit))
+                    if (nextStart < prev.EndTime && WorkTimeIsOngoingAndNoSetupCycles(prev, unit))
                 {
                     // This call gets the list and the index, so it may change the list while the
                     // loop runs; Count is read again on every pass.
-                    HandleStopsWithinCycle(defTimes, i, prev); 
+                    HandleStopsWithinCycle(events, i, prev); 
                 }
 
                 if (changesRemaining <= 0)  //don't have to check any more stops on this unit
@@ -72,13 +72,13 @@ namespace Library.DataProxy.Model
         {
             // ToList takes a snapshot first, so stops that get disabled during correction do not
             // change the loop.
-            foreach (dynamic x in ((RSReferenceCollectionBase)unit.CategorizedStops).Where<dynamic>(
+            foreach (dynamic stop in ((RSReferenceCollectionBase)unit.CategorizedStops).Where<dynamic>(
                 x => !x.Disabled).ToList())     //only test those which are not disabled already
             {
                 if (changesRemaining <= 0)
                     break;  //don't have to do too much work
 
-                TryCorrectInvalidStopDuringMaintenance(unit, x);
+                TryCorrectInvalidStopDuringMaintenance(unit, stop);
             }
         }
     }

@@ -21,9 +21,9 @@ namespace Library.DataProxy.Model
                 // currentEvent.
                 Log(string.Format("Found overlapping categorized stops at {0}, removing the longest of the two", currentEvent.StartTime));
 
-                dynamic cs = currentEvent.Item;
-                DeleteStop(cs);
-                dataModel.Save(cs);
+                dynamic stop = currentEvent.Item;
+                DeleteStop(stop);
+                dataModel.Save(stop);
 
                 changesRemaining -= 1;
             }
@@ -31,25 +31,25 @@ namespace Library.DataProxy.Model
             {
                 Log(string.Format("Found stop overlapping cycle at {0}", currentEvent.StartTime));
 
-                dynamic cs = currentEvent.Item;
-                DeleteStop(cs);
-                dataModel.Save(cs);
+                dynamic stop = currentEvent.Item;
+                DeleteStop(stop);
+                dataModel.Save(stop);
 
                 changesRemaining -= 1;
             }
             else
             {
-                dynamic next = GetNextStop(currentEvent, unit);
+                dynamic nextStop = GetNextStop(currentEvent, unit);
                 // A missing next stop, or one starting at or after this end, leaves the stop
                 // unchanged and uncounted.
-                if (next != null && next.IntervalStart < currentEvent.EndTime)
+                if (nextStop != null && nextStop.IntervalStart < currentEvent.EndTime)
                 {
                     Log("Adjusting end time due to next stop overlap");
 
-                    dynamic cs = currentEvent.Item;
+                    dynamic stop = currentEvent.Item;
                     // Trims the stop so it ends exactly where the next one begins.
-                    ChangeEndTime(cs, next.IntervalStart);
-                    dataModel.Save(cs);
+                    ChangeEndTime(stop, nextStop.IntervalStart);
+                    dataModel.Save(stop);
 
                     changesRemaining -= 1;
                 }

@@ -47,8 +47,7 @@ namespace Library.DataProxy.Model
             //If we make it this far then there was no specific start/end time to revert to.  Need to remove the stop.
             Log(string.Format("Stop is invalid, removing it {0}", stop.ID));
             // Disables the stop through the event's item rather than the dynamic stop.
-            var proxyItem = modelEvent.Item;
-            proxyItem.Disabled = true;
+            modelEvent.Item.Disabled = true;
             dataModel.Save(stop);
             return true;
         }
